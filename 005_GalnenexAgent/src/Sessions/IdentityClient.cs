@@ -1,0 +1,3 @@
+namespace Galnenex.Agent.Sessions;
+
+public sealed record IdentityClient(int ProcessId, string Image, int? SessionId, string? UserName);
