@@ -1,7 +1,5 @@
 namespace Galnenex.Agent.Core.Interfaces;
 
-using Galnenex.Agent.Core.Sap;
-
 /// <summary>Drives SAP GUI through the SAPGUI scripting engine.</summary>
 public interface ISapGui
 {
