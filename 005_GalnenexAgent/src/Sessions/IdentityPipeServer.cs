@@ -13,27 +13,19 @@ namespace Galnenex.Agent.Sessions;
 /// <summary>
 /// Hands the machine's agent identity to the agents inside the sessions. The identity file is
 /// DPAPI-protected for the machine and readable only by SYSTEM and administrators, while the tray
-/// runs with its user's rights; it asks here (IdentityPipeClient) instead. Only the programs of
-/// this installation are answered, whichever user runs them.
+/// runs with its user's rights; it asks here (<see cref="IdentityPipeClient"/>) instead. Only the
+/// programs of this installation are answered, whichever user runs them.
 /// </summary>
 /// <remarks>
-/// One request per connection, one line of UTF-8 JSON each way:
-/// <c>{"request":"load"}</c> is answered with <c>{"machineKey","registrationToken","agentSecret"}</c>,
-/// <c>{"request":"secret","secret":"…"}</c> with <c>{"ok":true}</c>, and a refusal or failure
-/// with <c>{"error":"…"}</c>.
+/// The client's protocol: one request per connection, one <see cref="IdentityPipeMessage"/> line
+/// each way; "load" is answered with the identity, "storeSecret" keeps the secret, and a refusal
+/// or failure comes back as the message's error.
 /// </remarks>
 public sealed class IdentityPipeServer(ProtectedIdentityFile identity, SupervisorOptions options,
     ILogger<IdentityPipeServer> logger) : BackgroundService
 {
-    public const string PipeName = "Melvedex.Agent.Identity";
-
     /// <summary>A client that connects and says nothing must not hold up the next one for long.</summary>
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
-
-    /// <summary>A request is a few dozen bytes; a secret is well within this.</summary>
-    private const int MaxRequestBytes = 16 * 1024;
-
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -45,12 +37,15 @@ public sealed class IdentityPipeServer(ProtectedIdentityFile identity, Superviso
                 {
                     await using var pipe = CreatePipe();
                     await pipe.WaitForConnectionAsync(stoppingToken);
+                    // The message is read and written synchronously: closing the pipe is what
+                    // ends a request that takes too long.
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                     timeout.CancelAfter(RequestTimeout);
-                    await ServeAsync(pipe, timeout.Token);
+                    using var closeOnTimeout = timeout.Token.Register(pipe.Dispose);
+                    Serve(pipe);
                 }
                 catch (Exception ex) when (!stoppingToken.IsCancellationRequested && ex is IOException
-                    or UnauthorizedAccessException or Win32Exception or OperationCanceledException)
+                    or UnauthorizedAccessException or Win32Exception or ObjectDisposedException or InvalidDataException)
                 {
                     // Also when another process holds the pipe name (FirstPipeInstance): that pipe
                     // is never served from here, and the name is tried again shortly.
@@ -59,61 +54,69 @@ public sealed class IdentityPipeServer(ProtectedIdentityFile identity, Superviso
                 }
             }
         }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        catch (Exception ex) when (stoppingToken.IsCancellationRequested
+            && ex is OperationCanceledException or ObjectDisposedException or IOException)
         {
         }
     }
 
-    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken)
+    private void Serve(NamedPipeServerStream pipe)
     {
+        IdentityPipeMessage? request;
+        try
+        {
+            request = IdentityPipeMessage.Read(pipe);
+        }
+        catch (JsonException)
+        {
+            Answer(pipe, new IdentityPipeMessage { Error = "Not an identity request" });
+            return;
+        }
+
+        // Asked once the client has written: only then does the pipe know its user.
         var client = Identify(pipe);
         if (!IsAgent(client))
         {
             logger.LogWarning("Refused the agent identity to {Image} (process {Process}, session {Session}, {User})",
                 client.Image, client.ProcessId, client.SessionId, client.UserName);
-            await AnswerAsync(pipe, new { error = "Only the Melvedex agent may ask for its identity" }, cancellationToken);
+            Answer(pipe, new IdentityPipeMessage { Error = "Only the Melvedex agent may ask for its identity" });
             return;
         }
 
-        IdentityRequest? request;
+        IdentityPipeMessage answer;
         try
         {
-            request = JsonSerializer.Deserialize<IdentityRequest>(await ReadLineAsync(pipe, cancellationToken), Json);
-        }
-        catch (Exception ex) when (ex is JsonException or InvalidDataException)
-        {
-            await AnswerAsync(pipe, new { error = "Not an identity request" }, cancellationToken);
-            return;
-        }
-
-        object answer;
-        try
-        {
-            switch (request?.Request)
+            switch (request?.Action)
             {
-                case "load":
-                    answer = identity.Load();
+                case IdentityPipeMessage.LoadAction:
+                    var loaded = identity.Load();
+                    answer = new IdentityPipeMessage
+                    {
+                        MachineKey = loaded.MachineKey,
+                        RegistrationToken = loaded.RegistrationToken,
+                        AgentSecret = loaded.AgentSecret,
+                    };
                     logger.LogDebug("Gave the agent identity to {Image} (process {Process}, session {Session}, {User})",
                         client.Image, client.ProcessId, client.SessionId, client.UserName);
                     break;
-                case "secret":
-                    identity.StoreSecret(request.Secret ?? string.Empty);
-                    answer = new { ok = true };
+                case IdentityPipeMessage.StoreSecretAction:
+                    identity.StoreSecret(request.AgentSecret ?? string.Empty);
+                    answer = new IdentityPipeMessage();
                     logger.LogInformation("Stored the agent secret from {Image} (process {Process}, session {Session}, {User})",
                         client.Image, client.ProcessId, client.SessionId, client.UserName);
                     break;
                 default:
-                    answer = new { error = "Unknown request " + request?.Request };
+                    answer = new IdentityPipeMessage { Error = "Unknown identity request " + request?.Action };
                     break;
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException)
         {
             logger.LogWarning("Could not serve the agent identity to {Image}: {Error}", client.Image, ex.Message);
-            answer = new { error = ex.Message };
+            answer = new IdentityPipeMessage { Error = ex.Message };
         }
 
-        await AnswerAsync(pipe, answer, cancellationToken);
+        Answer(pipe, answer);
     }
 
     /// <summary>
@@ -185,49 +188,17 @@ public sealed class IdentityPipeServer(ProtectedIdentityFile identity, Superviso
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
             PipeAccessRights.FullControl, AccessControlType.Deny));
         // FirstPipeInstance: a pipe of the same name that someone else created first is not joined.
-        return NamedPipeServerStreamAcl.Create(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
+        return NamedPipeServerStreamAcl.Create(IdentityPipeClient.DefaultPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance, 0, 0, security);
     }
 
-    private static async Task<string> ReadLineAsync(Stream pipe, CancellationToken cancellationToken)
+    /// <summary>
+    /// The client reads to the line's end; waiting for it keeps the answer from being cut off when
+    /// the pipe is closed.
+    /// </summary>
+    private static void Answer(NamedPipeServerStream pipe, IdentityPipeMessage answer)
     {
-        var buffer = new byte[MaxRequestBytes];
-        var length = 0;
-        while (length < buffer.Length)
-        {
-            var read = await pipe.ReadAsync(buffer.AsMemory(length), cancellationToken);
-            if (read == 0)
-            {
-                break;
-            }
-
-            var newline = Array.IndexOf(buffer, (byte)'\n', length, read);
-            if (newline >= 0)
-            {
-                return Encoding.UTF8.GetString(buffer, 0, newline);
-            }
-            length += read;
-        }
-
-        // A client that ends its request by closing its side is read to the end.
-        return length < buffer.Length
-            ? Encoding.UTF8.GetString(buffer, 0, length)
-            : throw new InvalidDataException("The request is too long");
+        IdentityPipeMessage.Write(pipe, answer);
+        pipe.WaitForPipeDrain();
     }
-
-    private static async Task AnswerAsync(Stream pipe, object answer, CancellationToken cancellationToken)
-    {
-        var line = JsonSerializer.SerializeToUtf8Bytes(answer, answer.GetType(), Json);
-        await pipe.WriteAsync(line, cancellationToken);
-        await pipe.WriteAsync("\n"u8.ToArray(), cancellationToken);
-        await pipe.FlushAsync(cancellationToken);
-        // The client reads to the line's end; waiting for it keeps the answer from being cut off
-        // when the pipe is closed.
-        if (pipe is NamedPipeServerStream server)
-        {
-            server.WaitForPipeDrain();
-        }
-    }
-
-    private sealed record IdentityRequest(string? Request, string? Secret);
 }
