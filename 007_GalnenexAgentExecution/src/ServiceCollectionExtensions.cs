@@ -37,17 +37,23 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICommandExecutor, VariableExecutor>();
         services.AddSingleton<ICommandExecutor, ExcelExecutor>();
         services.AddSingleton<ICommandExecutor, XmlExecutor>();
-        services.AddSingleton<ICommandExecutor, JsonExecutor>();
+        // TODO(next issue): JsonExecutor is not written yet.
+        // services.AddSingleton<ICommandExecutor, JsonExecutor>();
         services.AddSingleton<ICommandExecutor, PdfExecutor>();
         services.AddSingleton<ICommandExecutor, CsvExecutor>();
         services.AddSingleton<ICommandExecutor, ZipExecutor>();
         services.AddSingleton<ICommandExecutor, ClipboardExecutor>();
         services.AddSingleton<ICommandExecutor, ProcessExecutor>();
-        services.AddSingleton<ICommandExecutor, JavaScriptExecutor>();
-        services.AddSingleton<ICommandExecutor, DatabaseExecutor>();
+        // TODO(next issue): JavaScriptExecutor and DatabaseExecutor are not written yet.
+        // services.AddSingleton<ICommandExecutor, JavaScriptExecutor>();
+        // services.AddSingleton<ICommandExecutor, DatabaseExecutor>();
         services.AddSingleton<ICommandExecutor, FileExecutor>();
         services.AddSingleton<ICommandExecutor, FolderExecutor>();
         services.AddSingleton<ICommandExecutor, RunExecutor>();
+        // The engine runs the called task, and the engine takes every executor, this one included: it is
+        // resolved at the call, not here. Without a task resolver runtask says the tasks are missing.
+        services.AddSingleton<ICommandExecutor>(provider =>
+            new RunTaskExecutor(provider.GetRequiredService<ExecutionEngine>, provider.GetService<ITaskResolver>()));
         services.AddSingleton<ICommandExecutor>(provider =>
             new MailExecutor(provider.GetService<ICredentialProvider>(), provider.GetService<IServerMail>()));
         services.AddSingleton<ICommandExecutor>(provider => new RestApiExecutor(provider.GetService<ICredentialProvider>()));
@@ -80,7 +86,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICommandExecutor, SendKeysExecutor>();
         services.AddSingleton<ICommandExecutor, MouseExecutor>();
         services.AddSingleton<ICommandExecutor, ScreenshotExecutor>();
-        services.AddSingleton<ICommandExecutor, ImageExecutor>();
+        // TODO(next issue): ImageExecutor is not written yet.
+        // services.AddSingleton<ICommandExecutor, ImageExecutor>();
         services.TryAddSingleton<ISapGui, Galnenex.Agent.Automation.Desktop.Sap.SapGuiScripting>();
         services.AddSingleton<ICommandExecutor>(provider => new SapExecutor(provider.GetService<ISapGui>(), provider.GetService<ICredentialProvider>()));
 
@@ -89,8 +96,9 @@ public static class ServiceCollectionExtensions
         // unlike the OCR engine, which may be null.
         services.AddSingleton<ICommandExecutor>(provider => new OcrExecutor(provider.GetRequiredService<IDesktopAutomationFactory>(), provider.GetService<IOcrEngine>()));
 
-        services.TryAddSingleton<IDocumentImaging, WindowsDocumentImaging>();
-        services.AddSingleton<ICommandExecutor>(provider => new DocumentExecutor(provider.GetService<IDocumentImaging>(), provider.GetService<IAiClient>()));
+        // TODO(next issue): WindowsDocumentImaging (006) and DocumentExecutor are not written yet.
+        // services.TryAddSingleton<IDocumentImaging, WindowsDocumentImaging>();
+        // services.AddSingleton<ICommandExecutor>(provider => new DocumentExecutor(provider.GetService<IDocumentImaging>(), provider.GetService<IAiClient>()));
 
         // The wait is registered once and shared, so the condition evaluator
         // and the command list use the same instance.

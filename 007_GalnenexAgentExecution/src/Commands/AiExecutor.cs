@@ -103,7 +103,7 @@ public sealed partial class AiExecutor(IAiClient? ai = null) : ICommandExecutor
         }
 
         var value = action == "extract" ? TypedRecord(answer.Value, fields) : answer.Value;
-        context.Log(ExecutionLogLevel.Info, $"AI {action} answered by {answer.Model}{Describe(action, value)}");
+        context.Log(ExecutionLogLevel.Information, $"AI {action} answered by {answer.Model}{Describe(action, value)}");
         Web.SetOutput(command, context, value);
     }
 

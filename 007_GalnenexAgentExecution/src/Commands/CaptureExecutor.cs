@@ -56,7 +56,7 @@ public sealed class CaptureExecutor : ICommandExecutor
         {
             var found = await web.ExistsAsync(selector, ct).ConfigureAwait(false)
                         || await ElementLocating.FirstExistingAsync(fallbacks, Exists).ConfigureAwait(false) is not null;
-            Web.SetOutput(command, context, found, settable: true);
+            Web.SetOutput(command, context, found);
             return;
         }
         // Extraction handles its own wrapper, paging and columns, so it bypasses fallbacks,
@@ -134,7 +134,7 @@ public sealed class CaptureExecutor : ICommandExecutor
                 break;
             case "selectindex":
             {
-                var index = command.Number(context, "index")!.Value;
+                var index = command.Number(context, "index");
                 // The index is 1-based and must be whole; 2.5 or 0 is rejected before the cast to
                 // int.
                 if (index < 1 || index != decimal.Truncate(index))
@@ -163,7 +163,7 @@ public sealed class CaptureExecutor : ICommandExecutor
                 await web.ScrollIntoViewAsync(selector, timeout, ct).ConfigureAwait(false);
                 break;
             case "scroll":
-                await web.WheelAsync(selector, (double)command.Number(context, "amount")!.Value, timeout, ct)
+                await web.WheelAsync(selector, (double)command.Number(context, "amount"), timeout, ct)
                         .ConfigureAwait(false);
                 break;
             case "waitfor":
@@ -189,13 +189,13 @@ public sealed class CaptureExecutor : ICommandExecutor
             {
                 var saved = await web.DownloadAsync(selector, Path.GetFullPath(command.Text(context, "path")!),
                     timeout, ct).ConfigureAwait(false);
-                context.Log(ExecutionLogLevel.Info, $"Downloaded {saved}");
+                context.Log(ExecutionLogLevel.Information, $"Downloaded {saved}");
                 // The saved path is output but not settable, unlike the read actions.
-                Web.SetOutput(command, context, saved, settable: false);
+                Web.SetOutput(command, context, saved);
                 break;
             }
             case "gettext":
-                Web.SetOutput(command, context, await web.GetTextAsync(selector, timeout, ct).ConfigureAwait(false), settable: true);
+                Web.SetOutput(command, context, await web.GetTextAsync(selector, timeout, ct).ConfigureAwait(false));
                 break;
             case "gettable":
             {
@@ -208,14 +208,13 @@ public sealed class CaptureExecutor : ICommandExecutor
         : table.Rows.Select(row => row.ToList()).ToList();
                 var value = CsvText.ToTable(rows, header);
                 context.Log(ExecutionLogLevel.Debug, $"Read a table of {value.Count} row(s) and {value.Columns.Count} column(s)");
-                Web.SetOutput(command, context, value, settable: true);
+                Web.SetOutput(command, context, value);
                 break;
             }
             case "getproperty":
             case "getattribute":
                 Web.SetOutput(command, context,
-                    await Checked(web.GetPropertyAsync(selector, command.Text(context, "property")!, timeout, ct)).ConfigureAwait(false),
-                    settable: true);
+                    await Checked(web.GetPropertyAsync(selector, command.Text(context, "property")!, timeout, ct)).ConfigureAwait(false));
                 break;
             case "setproperty":
                 await web.SetPropertyAsync(selector, command.Text(context, "property")!,
@@ -285,8 +284,8 @@ public sealed class CaptureExecutor : ICommandExecutor
         var columns = ExtractColumns(command, context);
         var next = command.Param("next") is null ? null : command.Text(context, "next")!.Trim();
         // Both limits are truncated to int before being range-checked, so 2.7 pages means 2.
-        var maxPages = (int)command.Number(context, "maxpages", 10m)!.Value;
-        var maxRows = (int)command.Number(context, "maxrows", 0m)!.Value;
+        var maxPages = (int)command.Number(context, "maxpages", 10m);
+        var maxRows = (int)command.Number(context, "maxrows", 0m);
         if (maxPages < 1) throw new DslRuntimeException($"--maxpages must be 1 or more, not {maxPages}");
         // Zero rows means no row limit.
         if (maxRows < 0) throw new DslRuntimeException($"--maxrows must be 0 (all) or more, not {maxRows}");
@@ -301,11 +300,11 @@ public sealed class CaptureExecutor : ICommandExecutor
         rows.AddRange(extraction.Rows.Select(row => row.ToList()));
         var value = CsvText.ToTable(rows, header: true);
         // Finding nothing is a warning, not a failure; the stop reason is logged either way.
-        context.Log(extraction.Rows.Count == 0 ? ExecutionLogLevel.Warning : ExecutionLogLevel.Info,
+        context.Log(extraction.Rows.Count == 0 ? ExecutionLogLevel.Warning : ExecutionLogLevel.Information,
             extraction.Rows.Count == 0
                 ? $"Extract data: no items found for {selector} ({extraction.StopReason}); the table is empty"
                 : $"Extracted {value.Count} row(s) from {extraction.Pages} page(s); stopped because {extraction.StopReason}");
-        Web.SetOutput(command, context, value, settable: true);
+        Web.SetOutput(command, context, value);
     }
 
     private static async Task<bool> SelectIndexAsync(IWebAutomation web, string selector, int index,

@@ -45,7 +45,7 @@ public static class CommandParamExtensions
             : ValueConverter.ToNumber(command.Evaluated(context, name, raw), $"--{name}");
     }
 
-    public static bool Bool(this CommandNode command, TaskExecutionContext context, string name, bool fallback)
+    public static bool Bool(this CommandNode command, TaskExecutionContext context, string name, bool fallback = false)
     {
         var raw = command.Param(name);
         // A missing parameter always uses the fallback; an existing one is converted and may

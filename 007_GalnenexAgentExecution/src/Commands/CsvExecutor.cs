@@ -37,7 +37,7 @@ public sealed class CsvExecutor : ICommandExecutor
     {
         var file = FileSystem.FullPath(command, context, "file");
         var encoding = FileSystem.Encoding(command, context);
-        var header = command.Bool(context, "header", defaultValue: true);
+        var header = command.Bool(context, "header", true);
         var action = command.Required("action").ToLowerInvariant();
 
         switch (action)
@@ -49,7 +49,7 @@ public sealed class CsvExecutor : ICommandExecutor
                 }
                 var text = await File.ReadAllTextAsync(file, encoding, cancellationToken);
                 var delimiter = Delimiter(command.Text(context, "delimiter", "auto")!) ?? CsvText.DetectDelimiter(text);
-                Web.SetOutput(command, context, CsvText.ToTable(CsvText.Parse(text, delimiter), header), preferDataTableForJson: true);
+                Web.SetOutput(command, context, CsvText.ToTable(CsvText.Parse(text, delimiter), header));
                 break;
 
             case "write":

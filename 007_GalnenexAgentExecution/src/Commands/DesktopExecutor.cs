@@ -73,18 +73,18 @@ public sealed class DesktopExecutor(IDesktopAutomationFactory factory) : IComman
                         return await desktop.FindCandidatesAsync(element.Window, controlType, element.Technology, timeout, cancellationToken);
                     // UIA3 gets the full timeout; when it returns nothing, UIA2 below is probed
                     // with no wait, so automatic healing waits at most one timeout in total.
-                    var fromUia3 = await desktop.FindCandidatesAsync(element.Window, controlType, DesktopTechnology.UIA3, timeout, cancellationToken);
+                    var fromUia3 = await desktop.FindCandidatesAsync(element.Window, controlType, DesktopTechnology.Uia3, timeout, cancellationToken);
                     if (fromUia3.Count > 0)
                     {
-                        healedTechnology = DesktopTechnology.UIA3;
+                        healedTechnology = DesktopTechnology.Uia3;
                         return fromUia3;
                     }
                     // Set before the UIA2 search, so it stays UIA2 even when that search also
                     // returns no candidates.
-                    healedTechnology = DesktopTechnology.UIA2;
-                    return await desktop.FindCandidatesAsync(element.Window, controlType, DesktopTechnology.UIA2, TimeSpan.Zero, cancellationToken);
+                    healedTechnology = DesktopTechnology.Uia2;
+                    return await desktop.FindCandidatesAsync(element.Window, controlType, DesktopTechnology.Uia2, TimeSpan.Zero, cancellationToken);
                 },
-                locator => element with { By = ElementLocator.Control, Target = locator, Technology = healedTechnology }),
+                locator => element with { By = ElementLocator.XPath, Target = locator, Technology = healedTechnology }),
             check);
     }
 
@@ -126,14 +126,14 @@ public sealed class DesktopExecutor(IDesktopAutomationFactory factory) : IComman
             case "settext":
             // An alias of settext: both replace the whole content instead of typing after it.
             case "type":
-                await desktop.ElementActionAsync(element, ElementAction.SetText, CommandParamExtensions.Text(command, context, "value"), timeout, cancellationToken);
+                await desktop.ElementActionAsync(element, ElementAction.Type, CommandParamExtensions.Text(command, context, "value"), timeout, cancellationToken);
                 break;
 
             case "appendtext":
                 // Reads the value and writes it back with the text joined on; a missing value
                 // counts as empty, so "ab" plus "c" sets "abc".
                 var current = await desktop.GetElementPropertyAsync(element, "value", timeout, cancellationToken) ?? string.Empty;
-                await desktop.ElementActionAsync(element, ElementAction.SetText, current + CommandParamExtensions.Text(command, context, "value"), timeout, cancellationToken);
+                await desktop.ElementActionAsync(element, ElementAction.Type, current + CommandParamExtensions.Text(command, context, "value"), timeout, cancellationToken);
                 break;
 
             case "clear":

@@ -115,7 +115,7 @@ internal static partial class ElementHealing
                 : null;
             // Repair needs both the policy and no risky word; the entry is written either way, so
             // the editor gets the suggestion even when it was used.
-            var repair = context.Healing.Mode == HealingMode.Repair && risky is null;
+            var repair = context.Healing.Mode == HealingMode.Auto && risky is null;
             context.HealingSink?.Write(new HealingEntry(
                 command.Id, command.Line, kind, originalLocator, candidate.Locator, score,
                 candidate.Properties, repair));
@@ -132,7 +132,7 @@ internal static partial class ElementHealing
                     + $" {reason}: check and apply the suggestion in the editor", score);
             }
 
-            context.Log(ExecutionLogLevel.Recovery,
+            context.Log(ExecutionLogLevel.Warning,
                 $"Not found: {original}. Self-healed: used {Describe(kind, candidate)} instead ({Percent(score)} similar);"
                 + " apply the suggestion in the editor so the task stays reliable");
             return new Outcome<TLocator>(toLocator(candidate.Locator), null, score);

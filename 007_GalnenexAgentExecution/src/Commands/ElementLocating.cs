@@ -77,6 +77,79 @@ internal static class ElementLocating
         }
     }
 
+    /// <summary>
+    /// Acts on the primary locator; when it is not found, on the first fallback that exists; when none
+    /// does, on what self-healing finds. An action that fails on an element that is there is not moved
+    /// to another element: the failure goes on, marked as a once-only action that may have taken effect.
+    /// Each outcome is filed with the run's element health.
+    /// </summary>
+    /// <param name="check">The command's <c>--check</c>; its failure is the action's, so it is never retried elsewhere.</param>
+    public static async Task WithFallbackAsync<TLocator>(
+        TLocator primary,
+        IReadOnlyList<TLocator> fallbacks,
+        System.Func<TLocator, Task> act,
+        System.Func<TLocator, Task<bool>> exists,
+        System.Func<TLocator, string> describe,
+        TaskExecutionContext context,
+        System.Func<Task<ElementHealing.Outcome<TLocator>>>? healing,
+        ElementCheck? check)
+        where TLocator : class
+    {
+        System.Exception missed;
+        try
+        {
+            await act(primary);
+            Report(context, ElementOutcome.Found, null);
+            return;
+        }
+        catch (System.Exception exception) when (exception is not System.OperationCanceledException)
+        {
+            // A failed --check, or any failure on an element that is there, happened after the
+            // element was found: another element would be the wrong one.
+            if ((check is not null && exception is DslRuntimeException { Retryable: false }) || await Quietly(exists, primary))
+            {
+                context.OnceOnlyActionFailed = true;
+                throw;
+            }
+            missed = exception;
+        }
+
+        var fallback = await FirstExistingAsync(fallbacks, exists);
+        if (fallback is not null)
+        {
+            context.Log(ExecutionLogLevel.Warning, $"Not found: {describe(primary)} ({Brief(missed.Message)}); used the fallback {describe(fallback)}");
+            await act(fallback);
+            Report(context, ElementOutcome.Fallback, null);
+            return;
+        }
+
+        if (healing is not null)
+        {
+            var outcome = await healing();
+            if (outcome.Locator is { } healed)
+            {
+                await act(healed);
+                Report(context, ElementOutcome.Healed, outcome.Score);
+                return;
+            }
+            Report(context, ElementOutcome.Failed, outcome.Score);
+            throw new DslRuntimeException($"Not found: {describe(primary)} ({Brief(missed.Message)}). {outcome.Problem}", missed);
+        }
+
+        Report(context, ElementOutcome.Failed, null);
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(missed).Throw();
+    }
+
+    /// <summary>One element outcome for the run's element health, filed under the command being run.</summary>
+    private static void Report(TaskExecutionContext context, ElementOutcome outcome, double? score)
+    {
+        if (context.ElementHealth is not { } sink || context.CurrentCommand is not { } command)
+        {
+            return;
+        }
+        sink.Write(new ElementHealthEntry(command.Id, command.Line, command.Type, outcome, score, 1));
+    }
+
     /// <summary>The first line of <paramref name="message"/>, cut to 160 characters.</summary>
     private static string Brief(string message)
     {

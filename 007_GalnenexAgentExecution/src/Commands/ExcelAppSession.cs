@@ -196,7 +196,7 @@ public sealed class ExcelAppSession : IDisposable
         switch (action)
         {
             case "readcell":
-                Web.SetOutput(command, context, FromExcel((object?)((dynamic)Cell(command, context)).Value), keep: true);
+                Web.SetOutput(command, context, FromExcel((object?)((dynamic)Cell(command, context)).Value));
                 return;
             
             case "writecell":
@@ -214,7 +214,7 @@ public sealed class ExcelAppSession : IDisposable
                 return;
             
             case "find":
-                Web.SetOutput(command, context, Find(command, context), keep: true);
+                Web.SetOutput(command, context, Find(command, context));
                 return;
             
             case "readrow":
@@ -222,7 +222,7 @@ public sealed class ExcelAppSession : IDisposable
                 int lastColumn = LastColumn();
                 // With an empty sheet LastColumn is 0, and a range ending at column 0 cannot be
                 // built, so an empty list comes back.
-                Web.SetOutput(command, context, lastColumn == 0 ? new() : Values(Range(row, 1, row, lastColumn))[0], keep: true);
+                Web.SetOutput(command, context, lastColumn == 0 ? new() : Values(Range(row, 1, row, lastColumn))[0]);
                 return;
             
             case "writerow":
@@ -234,7 +234,7 @@ public sealed class ExcelAppSession : IDisposable
                 int lastRow = LastRow();
                 // The column is read from row 1 to the last row of the whole sheet, not of that
                 // column, so the blank cells at its end come back as nulls.
-                Web.SetOutput(command, context, lastRow == 0 ? new() : Values(Range(1, column, lastRow, column)).Select(row => row[0]).ToList(), keep: true);
+                Web.SetOutput(command, context, lastRow == 0 ? new() : Values(Range(1, column, lastRow, column)).Select(row => row[0]).ToList());
                 return;
             
             case "readrange":
@@ -264,15 +264,15 @@ public sealed class ExcelAppSession : IDisposable
                 return;
             
             case "getrowcount":
-                Web.SetOutput(command, context, (decimal)LastRow(), keep: true);
+                Web.SetOutput(command, context, (decimal)LastRow());
                 return;
             
             case "getcolumncount":
-                Web.SetOutput(command, context, (decimal)LastColumn(), keep: true);
+                Web.SetOutput(command, context, (decimal)LastColumn());
                 return;
             
             case "getsheets":
-                Web.SetOutput(command, context, SheetNames().Select(sheet => (object)sheet).ToList(), keep: true);
+                Web.SetOutput(command, context, SheetNames().Select(sheet => (object)sheet).ToList());
                 return;
             
             case "createsheet":

@@ -19,7 +19,7 @@ internal static class FileSystem
     /// elsewhere when the working folder changes. A missing parameter is an error because no
     /// fallback is given.
     /// </summary>
-    public static string FullPath(CommandNode command, TaskExecutionContext context, string name) =>
+    public static string FullPath(this CommandNode command, TaskExecutionContext context, string name) =>
         Path.GetFullPath(command.Text(context, name, null));
 
     public static Encoding Encoding(CommandNode command, TaskExecutionContext context)
@@ -150,7 +150,7 @@ public sealed class FileExecutor : ICommandExecutor
                     await File.WriteAllBytesAsync(path, bytes, cancellationToken);
                     // The byte count in the log lets a run confirm the decoded size, e.g. "QUJD"
                     // gives 3 bytes.
-                    context.Log(ExecutionLogLevel.Info, $"{bytes.Length} bytes written to {path}");
+                    context.Log(ExecutionLogLevel.Information, $"{bytes.Length} bytes written to {path}");
                     break;
                 }
             case "wait":

@@ -136,7 +136,7 @@ public sealed class HumanTaskExecutor : ICommandExecutor
         Description: Optional(command, context, "description"),
         Fields: command.Text(context, "fields"),
         Required: Optional(command, context, "required"),
-        Readonly: Optional(command, context, "readonly"),
+        ReadOnly: Optional(command, context, "readonly"),
         Values: command.Param("values") is null ? null : command.Value(context, "values"),
         Outcomes: List(Optional(command, context, "outcomes") ?? "Done"),
         Assignees: List(Optional(command, context, "assignee") ?? string.Empty),

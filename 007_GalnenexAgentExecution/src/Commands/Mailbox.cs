@@ -74,7 +74,7 @@ internal static class Mailbox
     {
         if (action == "folders")
         {
-            Web.SetOutput(command, context, await FoldersAsync(client, cancellationToken), asList: true);
+            Web.SetOutput(command, context, await FoldersAsync(client, cancellationToken));
             return;
         }
 
@@ -90,13 +90,13 @@ internal static class Mailbox
         switch (action)
         {
             case "read":
-                Web.SetOutput(command, context, await ReadAsync(folder, command, context, cancellationToken), asList: true);
+                Web.SetOutput(command, context, await ReadAsync(folder, command, context, cancellationToken));
                 break;
             case "count":
             {
                 var count = (await FindAsync(folder, command, context, cancellationToken)).Count;
                 context.Log(ExecutionLogLevel.Debug, $"{count} matching message(s) in {folder.FullName}");
-                Web.SetOutput(command, context, (decimal)count, asList: true);
+                Web.SetOutput(command, context, (decimal)count);
                 break;
             }
             case "saveattachments":
@@ -108,7 +108,7 @@ internal static class Mailbox
                     command.Text(context, "filter", "*"),
                     cancellationToken);
                 context.Log(ExecutionLogLevel.Debug, $"{saved.Count} attachment(s) saved");
-                Web.SetOutput(command, context, saved.Select(path => (object)path).ToList(), asList: false);
+                Web.SetOutput(command, context, saved.Select(path => (object)path).ToList());
                 break;
             }
             case "move":

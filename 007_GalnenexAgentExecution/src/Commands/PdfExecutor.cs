@@ -1,5 +1,4 @@
 using System.Globalization;
-using Galnenex.Agent.Core.Enums;
 using Galnenex.Agent.Core.Models;
 using Galnenex.Agent.Execution.Context;
 using Galnenex.Agent.Execution.Engine;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using Galnenex.Agent.Core.Enums;
 using Galnenex.Agent.Core.Models;
 using Galnenex.Agent.Execution.Context;
 using Galnenex.Agent.Execution.Engine;

@@ -51,7 +51,7 @@ public sealed class QueueExecutor : ICommandExecutor
                     (int)command.Number(context, "priority", 0),
                     Due(command, context),
                     cancellationToken));
-                context.Log(ExecutionLogLevel.Info, created
+                context.Log(ExecutionLogLevel.Information, created
                     ? $"Added item {id} to queue '{command.Text(context, "queue")}'"
                     : $"Queue '{command.Text(context, "queue")}' already has item {id} with reference '{reference}'");
                 Web.SetOutput(command, context, id);
@@ -59,7 +59,7 @@ public sealed class QueueExecutor : ICommandExecutor
 
             case "next":
                 var next = await Checked(queueClient.NextAsync(command.Text(context, "queue")!, cancellationToken));
-                Web.SetOutput(command, context, ToRecord(next), record: true);
+                Web.SetOutput(command, context, ToRecord(next));
                 break;
 
             case "complete":

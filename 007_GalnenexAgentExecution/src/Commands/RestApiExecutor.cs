@@ -102,7 +102,7 @@ public sealed class RestApiExecutor : ICommandExecutor
 
             if (command.Param("output") is not null)
             {
-                Web.SetOutput(command, context, output, preferDataTableForJson: false);
+                Web.SetOutput(command, context, output);
             }
             else if (!response.IsSuccessStatusCode)
             {

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using Galnenex.Agent.Core.Enums;
 using Galnenex.Agent.Core.Models;
 using Galnenex.Agent.Execution.Context;
 using Galnenex.Agent.Execution.Engine;

@@ -66,7 +66,7 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
 
         if (succeeded)
         {
-            context.Log(ExecutionLogLevel.Info,
+            context.Log(ExecutionLogLevel.Information,
                 $"Waited {stopwatch.Elapsed.TotalSeconds:0.##}s until {description}");
         }
         else
@@ -208,9 +208,9 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
             throw new DslRuntimeException($"Unknown --until '{until}'. Use change or stable.");
         }
 
-        var tolerance = (double)command.Number(context, "tolerance", 0m)!.Value;
+        var tolerance = (double)command.Number(context, "tolerance", 0m);
         var stableFor = TimeSpan.FromSeconds(
-            (double)command.Number(context, "stablefor", (decimal)defaultStableFor)!.Value);
+            (double)command.Number(context, "stablefor", (decimal)defaultStableFor));
 
         var where = (area is null ? string.Empty : $"area {area.X},{area.Y} {area.Width}x{area.Height} of ")
                     + (window is null ? "the screen" : $"window {window}");
@@ -345,30 +345,33 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
                     .ConfigureAwait(false);
             case ScreenTarget.Image:
             {
-                var needle = ImageExecutor.Needle(command, context);
-                var minScore = ImageExecutor.MinScore(command, context);
-                var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
-                var desktop = Desktop(context);
+                // TODO(next issue): ImageExecutor (the "image" command) is not written yet; this
+                // search comes back with its statics Needle, MinScore and LookAsync.
+                throw new CommandNotSupportedException("Picture waits need the image command, which this agent version does not have yet");
+//                var needle = ImageExecutor.Needle(command, context);
+//                var minScore = ImageExecutor.MinScore(command, context);
+//                var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
+//                var desktop = Desktop(context);
 
-                async Task<bool> ExistsNowAsync()
-                {
-                    // With a window given, the window must be open right now (zero wait) before
-                    // the picture search runs. A closed window counts as the picture being absent,
-                    // so "imagegone" succeeds.
-                    if (window is not null &&
-                        !await desktop.WaitForWindowStateAsync(
-                            window, true, TimeSpan.Zero, cancellationToken).ConfigureAwait(false))
-                    {
-                        return false;
-                    }
+//                async Task<bool> ExistsNowAsync()
+//                {
+//                    // With a window given, the window must be open right now (zero wait) before
+//                    // the picture search runs. A closed window counts as the picture being absent,
+//                    // so "imagegone" succeeds.
+//                    if (window is not null &&
+//                        !await desktop.WaitForWindowStateAsync(
+//                            window, true, TimeSpan.Zero, cancellationToken).ConfigureAwait(false))
+//                    {
+//                        return false;
+//                    }
 
-                    return await ImageExecutor.LookAsync(desktop, window, needle, minScore, cancellationToken)
-                               .ConfigureAwait(false) is not null;
-                }
+//                    return await ImageExecutor.LookAsync(desktop, window, needle, minScore, cancellationToken)
+//                               .ConfigureAwait(false) is not null;
+//                }
 
-                return await PollAsync(
-                    async () => await ExistsNowAsync().ConfigureAwait(false) == shouldExist,
-                    timeout, cancellationToken).ConfigureAwait(false);
+//                return await PollAsync(
+//                    async () => await ExistsNowAsync().ConfigureAwait(false) == shouldExist,
+//                    timeout, cancellationToken).ConfigureAwait(false);
             }
             default:
                 throw new ArgumentOutOfRangeException(nameof(target), target, null);

@@ -100,7 +100,7 @@ namespace Galnenex.Agent.Execution.Commands
             return TimeSpan.FromSeconds((double)command.Number(context, "timeout", 30)!);
         }
 
-        public static void SetOutput(CommandNode command, TaskExecutionContext context, object? value, bool required = false)
+        public static void SetOutput(this CommandNode command, TaskExecutionContext context, object? value, bool required = false)
         {
             // With no --output the result is dropped, unless required is true, which turns the
             // absence into an error.

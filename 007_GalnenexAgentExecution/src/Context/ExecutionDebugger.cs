@@ -182,7 +182,7 @@ public sealed class ExecutionDebugger
             _resume = resume;
         }
 
-        context.Log(ExecutionLogLevel.Info,
+        context.Log(ExecutionLogLevel.Information,
             $"Debugger stopped at line {command.Line?.ToString(CultureInfo.InvariantCulture) ?? "?"} ({reason})");
         Paused?.Invoke(new DebugPause(reason, command, error, Snapshot(context)));
 

@@ -139,6 +139,13 @@ public sealed partial class TaskExecutionContext
     /// <summary>The command currently running — its line and type go into log entries.</summary>
     public CommandNode? CurrentCommand { get; internal set; }
 
+    /// <summary>
+    /// Set when the action of the current command failed on an element that was there, so it may
+    /// have taken effect: the engine then retries a once-only action (a click, typed text) only on
+    /// signs that it never did. Cleared before each attempt.
+    /// </summary>
+    public bool OnceOnlyActionFailed { get; internal set; }
+
     public IReadOnlyDictionary<string, object?> Inputs { get; }
     public IReadOnlyDictionary<string, object?> Variables => _variables;
 

@@ -275,9 +275,9 @@ public sealed partial class ExecutionEngine
     private static async Task ExecuteWithRetryAsync(ICommandExecutor executor, CommandNode command, TaskExecutionContext context, CancellationToken cancellationToken)
     {
         const int Attempts = 5;
-        // Membership is by command type, so every executor registered under one of those names is
-        // retried under the stricter once-only rule.
-        var onceOnly = OnceOnlyActions.Contains(command.Type);
+        // The list holds command types (sendkeys) and actions (click, send), so both are looked up:
+        // capture --action:click is as once-only as a sendkeys command.
+        var onceOnly = OnceOnlyActions.Contains(command.Type) || OnceOnlyActions.Contains(command.Param("action")?.Trim() ?? string.Empty);
         for (var attempt = 1; ; attempt++)
         {
             await context.Control.WaitIfPausedAsync(cancellationToken);
@@ -531,7 +531,7 @@ public sealed partial class ExecutionEngine
                 var message = context.Secrets.Redact(exception.Message);
                 var recoverable = await QueueExecutor.Checked(_queues.FailAsync(item.Id,
                     $"Line {exception.Line?.ToString() ?? "?"}: {message}",
-                    exception.Type != ErrorType.Business, cancellationToken));
+                    exception.Type != ErrorType.Business, cancellationToken: cancellationToken));
                 context.CurrentCommand = command;
                 context.Log(ExecutionLogLevel.Warning,
                     $"Item {item.Id} failed at line {exception.Line?.ToString() ?? "?"} ({exception.Type.ToString().ToLowerInvariant()} error): "

@@ -10,7 +10,7 @@ namespace Galnenex.Agent.Core.Interfaces;
 /// <param name="CompletedAt">When the run finished.</param>
 /// <param name="UnitCount">How many work units the run covers, such as items or rows.</param>
 /// <param name="HumanSeconds">Estimated seconds for a human to do the same work.</param>
-/// <param name="BusinessUnit">The business unit the run is attributed to.</param>
+/// <param name="BusinessUnit">The business unit the run is attributed to, when the task names one.</param>
 /// <param name="Succeeded"><c>true</c> when the run completed, <c>false</c> when it failed.</param>
 public sealed record PerformanceEntry(
     int? Line,
@@ -18,5 +18,5 @@ public sealed record PerformanceEntry(
     DateTimeOffset CompletedAt,
     int UnitCount,
     double HumanSeconds,
-    string BusinessUnit,
+    string? BusinessUnit,
     bool Succeeded);

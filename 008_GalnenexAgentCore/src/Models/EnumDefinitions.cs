@@ -16,7 +16,7 @@ public enum ExecutionStatus
 public enum ExecutionLogLevel
 {
     Debug,
-    Info,
+    Information,
     Warning,
     Error,
 }
