@@ -337,8 +337,10 @@ public sealed class FolderExecutor : ICommandExecutor
         return path;
     }
 
+    /// <summary>Both paths come from Path.GetFullPath, so they use this system's separator.</summary>
     private static bool IsInside(string path, string folder) =>
-        (path.TrimEnd('\\') + "\\").StartsWith(folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        (Path.TrimEndingDirectorySeparator(path) + Path.DirectorySeparatorChar).StartsWith(
+            Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private static void CopyFolder(string source, string destination, CancellationToken cancellationToken)
     {

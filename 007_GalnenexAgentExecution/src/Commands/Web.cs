@@ -62,11 +62,11 @@ namespace Galnenex.Agent.Execution.Commands
         public static IWebAutomation Target(CommandNode command, TaskExecutionContext context, IWebAutomationFactory factory)
         {
             IWebAutomation web = Session(context, factory);
-            // The frame is set before the --browser switch, so with --browser it is applied to the
-            // page that was current before the switch.
-            UseFrame(web, command, context);
             if (command.Param("browser") == null)
+            {
+                UseFrame(web, command, context);
                 return web;
+            }
 
             object? value = command.Value(context, "browser");
             // Only a record that open wrote as output counts: Kind must be "browser" and SessionId
@@ -83,6 +83,8 @@ namespace Galnenex.Agent.Execution.Commands
                 {
                     throw new DslRuntimeException(error.Message + " (" + command.Param("browser") + ")");
                 }
+                // The frame is chosen after the page switch, so --frame applies inside the --browser page.
+                UseFrame(web, command, context);
                 return web;
             }
 
