@@ -199,7 +199,7 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
     {
         switch (action)
         {
-            case WindowAction.BringToFront:
+            case WindowAction.Activate:
                 // A minimized window is brought to front un-minimized, which is exactly what asking for it means
                 if (VisualState(window) == FlaUI.Core.Definitions.WindowVisualState.Minimized)
                     SetVisualState(window, FlaUI.Core.Definitions.WindowVisualState.Normal);
@@ -267,10 +267,10 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
 
         /* Bring the window forward and mark the target; the pointer moves there too, except when
          * scrolling into view. Finding alone touches nothing. */
-        if (action != ElementAction.Find)
+        if (action != ElementAction.WaitFor)
         {
             ActivateWindowOf(query.Window);
-            Indicate(element, movePointer: action != ElementAction.ScrollIntoView);
+            Indicate(element, movePointer: action != ElementAction.ScrollTo);
         }
 
         Uia2Proxies.For(element, () => Act(element, action, value));
@@ -280,24 +280,24 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
     {
         switch (action)
         {
-            case ElementAction.Find:
+            case ElementAction.WaitFor:
                 break;
-            case ElementAction.LeftClick:
+            case ElementAction.Click:
                 // Invoke avoids moving the real mouse; only elements without it are clicked
                 // physically.
                 if (element.Patterns.Invoke.IsSupported) element.Patterns.Invoke.Pattern.Invoke();
                 else element.Click(false);
                 break;
-            case ElementAction.DoubleLeftClick:
+            case ElementAction.DoubleClick:
                 element.DoubleClick(false);
                 break;
             case ElementAction.RightClick:
                 element.RightClick(false);
                 break;
-            case ElementAction.TypeText:
+            case ElementAction.Type:
                 SetText(element, value ?? string.Empty);
                 break;
-            case ElementAction.ClearText:
+            case ElementAction.Clear:
                 SetText(element, string.Empty);
                 break;
             case ElementAction.Select:
@@ -307,27 +307,27 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
             case ElementAction.Uncheck:
                 SetToggle(element, action == ElementAction.Check);
                 break;
-            case ElementAction.MoveTo:
+            case ElementAction.Hover:
                 Mouse.MoveTo(element.GetClickablePoint());
                 break;
             case ElementAction.Focus:
                 element.Focus();
                 break;
-            case ElementAction.ToggleExpanded:
+            case ElementAction.ExpandCollapse:
                 var expand = element.Patterns.ExpandCollapse.Pattern;
                 // Reading an Expanded state collapses; every other state, including partially
                 // expanded, expands.
                 if (expand.ExpandCollapseState.Value == ExpandCollapseState.Expanded) expand.Collapse();
                 else expand.Expand();
                 break;
-            case ElementAction.ScrollIntoView:
+            case ElementAction.ScrollTo:
                 element.Patterns.ScrollItem.Pattern.ScrollIntoView();
                 break;
         }
     }
 
     /// <inheritdoc />
-    public async Task<string> GetElementPropertyAsync(ElementQuery query, string property,
+    public async Task<string?> GetElementPropertyAsync(ElementQuery query, string property,
         TimeSpan timeout, CancellationToken cancellationToken)
     {
         var element = await RequireElementAsync(query, timeout, cancellationToken);

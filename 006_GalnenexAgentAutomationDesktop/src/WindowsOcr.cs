@@ -8,6 +8,7 @@ using Windows.Foundation;
 using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
+using OcrLine = Galnenex.Agent.Core.Interfaces.OcrLine;
 using BitmapData = System.Drawing.Imaging.BitmapData;
 using GdiBitmap = System.Drawing.Bitmap;
 using GdiImage = System.Drawing.Image;

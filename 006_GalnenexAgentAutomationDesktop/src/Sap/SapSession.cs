@@ -69,10 +69,10 @@ internal sealed class SapSession : ISapSession, IDisposable
         {
             switch (logon.MultipleLogon)
             {
-                case SapMultipleLogon.ContinueWithout:
+                case SapMultipleLogon.Continue:
                     Select("wnd[1]/usr/radMULTI_LOGON_OPT2");
                     break;
-                case SapMultipleLogon.End:
+                case SapMultipleLogon.EndOthers:
                     Select("wnd[1]/usr/radMULTI_LOGON_OPT1");
                     break;
                 // The third option is chosen and confirmed before throwing, so the dialog is

@@ -78,8 +78,8 @@ public interface IDesktopAutomation : IWindowProbe, IDisposable
     Task<ElementQuery?> ResolveNearAsync(ElementQuery element, ElementQuery anchor, AnchorPosition position, TimeSpan timeout, CancellationToken cancellationToken);
     /// <summary>Every element of the given UI Automation type in the window.</summary>
     Task<IReadOnlyList<ElementCandidate>> FindCandidatesAsync(WindowQuery window, string controlType, DesktopTechnology technology, TimeSpan timeout, CancellationToken cancellationToken);
-    /// <summary>A live element's identifying attributes.</summary>
-    Task<IReadOnlyDictionary<string, string>> ReadElementPropertiesAsync(ElementQuery element, CancellationToken cancellationToken);
+    /// <summary>A live element's identifying attributes; null while the element is not there.</summary>
+    Task<IReadOnlyDictionary<string, string>?> ReadElementPropertiesAsync(ElementQuery element, CancellationToken cancellationToken);
     /// <summary>The element's children — lets a discovery pass expand one level at a time.</summary>
     Task<IReadOnlyList<ElementInfo>> GetChildrenAsync(ElementQuery element, TimeSpan timeout, CancellationToken cancellationToken);
     /// <summary>
