@@ -418,8 +418,8 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
     /// <inheritdoc />
     public async Task<bool> ElementExistsAsync(ElementQuery query, TimeSpan timeout,
         CancellationToken cancellationToken) =>
-        await PollAsync(() => FindWindow(query.Window), timeout, cancellationToken) is { } window
-        && FindElement(window, query) is not null;
+        await PollAsync(() => FindWindow(query.Window) is { } window ? FindElement(window, query) : null,
+            timeout, cancellationToken) is not null;
 
     /* Resolves the query to the match lying in the given position relative to the anchor, as an
        indexed XPath in the tree it was found in, so that later steps find that same element. */
