@@ -18,7 +18,7 @@ namespace FlaUI.Core
 
         public ITreeWalkerFactory TreeWalkerFactory { get; }
 
-        public ConditionFactory ConditionFactory { get; }
+        internal ConditionFactory ConditionFactory { get; }
 
         /// <summary>UIA2 sees the elements marked as visible only to it; UIA3 does not.</summary>
         internal abstract bool SeesUia2Only { get; }
@@ -81,8 +81,6 @@ namespace FlaUI.Core
             : throw new Exceptions.ElementNotAvailableException($"The element is no longer available (reading {name})");
 
         public T ValueOrDefault => Value;
-
-        public static implicit operator T(AutomationProperty<T> property) => property.Value;
     }
 }
 

@@ -7,7 +7,7 @@ using FlaUI.Core.WindowsAPI;
 
 namespace FlaUI.Core.Input
 {
-    public enum MouseButton { Left, Middle, Right, XButton1, XButton2 }
+    public enum MouseButton { Left, Middle, Right }
 
     /// <summary>The pointer: clicks are recorded against the element under them.</summary>
     public static class Mouse
