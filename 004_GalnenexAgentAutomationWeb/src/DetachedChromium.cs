@@ -217,6 +217,13 @@ internal static class DetachedChromium
 
     private static bool IsInUse(string profile)
     {
+        // Outside Windows Chromium holds no lockfile: its SingletonLock link names the host and the
+        // process id of the browser that owns the profile, as "host-1234".
+        if (!OperatingSystem.IsWindows())
+        {
+            return OwnerIsRunning(Path.Combine(profile, "SingletonLock"));
+        }
+
         var lockfile = Path.Combine(profile, "lockfile");
 
         // No lockfile means the profile was never opened or its browser has gone.
@@ -242,6 +249,28 @@ internal static class DetachedChromium
     }
 
     /// <remarks>
+    /// A link left behind by a browser that has exited names a process that is gone.
+    /// </remarks>
+    private static bool OwnerIsRunning(string singletonLock)
+    {
+        var owner = new FileInfo(singletonLock).LinkTarget;
+        if (owner is null || !int.TryParse(owner[(owner.LastIndexOf('-') + 1)..], out var id))
+        {
+            return false;
+        }
+
+        try
+        {
+            using var process = Process.GetProcessById(id);
+            return !process.HasExited;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    /// <remarks>
     /// The App Paths registrations are asked first; the well-known install folders are the fallback.
     /// </remarks>
     private static string? ExecutablePath(BrowserKind kind)
@@ -250,8 +279,9 @@ internal static class DetachedChromium
             ? (new[] { @"Google\Chrome\Application" }, "chrome.exe")
             : (new[] { @"Microsoft\Edge\Application" }, "msedge.exe");
 
-        // The current user's registration wins over the machine-wide one.
-        foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
+        // The current user's registration wins over the machine-wide one. Only Windows has a
+        // registry; elsewhere the folders below are asked alone.
+        foreach (var hive in OperatingSystem.IsWindows() ? new[] { Registry.CurrentUser, Registry.LocalMachine } : [])
         {
             using var key = hive.OpenSubKey($@"Software\Microsoft\Windows\CurrentVersion\App Paths\{exe}");
 

@@ -15,13 +15,13 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
     private readonly string _capture = RobotBrowserPicker.LoadPickerScript() ?? throw new InvalidOperationException("This agent was built without the element capture script (extension/dist/content.js)");
 
     /// <summary>Element number → (frame, selector chain of that frame): the frame's own registry holds the element.</summary>
-    private readonly Dictionary<int, (IFrame Frame, string Chain)> _numbers = [];
+    private readonly Dictionary<int, (IFrame Frame, string? Chain)> _numbers = [];
     private bool _screenshot;
 
     public async Task<string> StartAsync(string url, bool screenshot, CancellationToken cancellationToken)
     {
         _screenshot = screenshot;
-        await _web.OpenAsync(url, BrowserKind.System, cancellationToken: cancellationToken);
+        await _web.OpenAsync(url, BrowserKind.Default, cancellationToken: cancellationToken);
         await SettleAsync();
         return await ReplyAsync(new JsonObject { ["action"] = "open", ["source"] = "web", ["url"] = _web.Page.Url, ["at"] = Now() }, null);
     }
@@ -140,7 +140,7 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
         {
             case "click":
                 step["action"] = "click";
-                if (perform) await _web.ClickAsync(selector, WebClickKind.Left, ActionTimeout, cancellationToken);
+                if (perform) await _web.ClickAsync(selector, WebClickKind.Single, ActionTimeout, cancellationToken);
                 break;
             case "type":
                 step["action"] = "settext";

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace Galnenex.Agent.Core.Interfaces
 {
     /// <summary>Result of an interactive pick session (element or cancellation).</summary>
-    public sealed record RobotPick(string Status, System.Text.Json.JsonElement? Element, string Message);
+    public sealed record RobotPick(string Status, System.Text.Json.JsonElement? Element, string? Message);
 
     /// <summary>Result of arming the pick: whether it is armed and the title of the focused page.</summary>
     public sealed record RobotPickStart(bool Armed, string? FocusedTitle)
@@ -35,7 +35,7 @@ namespace Galnenex.Agent.Core.Interfaces
         /// Renders a scoped wait.extract on the open page.
         /// Default: unavailable (null result).
         /// </summary>
-        Task<WebExtractPreviewResult?> PreviewExtractAsync(string? url, string itemSelector, IReadOnlyList<WebExtractColumn>? columns, int maxRows, CancellationToken cancellationToken)
+        Task<WebExtractPreviewResult?> PreviewExtractAsync(string? url, string itemSelector, IReadOnlyList<WebExtractColumn> columns, int maxRows, CancellationToken cancellationToken)
             => Task.FromResult<WebExtractPreviewResult?>(null);
     }
 

@@ -24,7 +24,7 @@ public enum WebClickKind
 public interface IWebAutomation : IAsyncDisposable
 {
     /// <summary>Opens the browser at <paramref name="url"/>, making it the current page. <paramref name="browser"/> picks the engine.</summary>
-    Task<string> OpenAsync(string url, BrowserKind browser, bool headless, CancellationToken cancellationToken);
+    Task<string> OpenAsync(string? url, BrowserKind browser, bool headless, CancellationToken cancellationToken);
 
     /// <summary>Makes the session with the given id current.</summary>
     void Use(string sessionId);
@@ -69,8 +69,8 @@ public interface IWebAutomation : IAsyncDisposable
     /// </summary>
     Task ClickAsync(string selector, WebClickKind kind, TimeSpan timeout, CancellationToken cancellationToken);
     /// <summary>
-    /// Callers that need to replace a field's content can call ClearAsync first; the contract does
-    /// not say whether typing appends.
+    /// Replaces the field's content, which is why appending text reads the value first and types
+    /// the two together.
     /// </summary>
     Task TypeAsync(string selector, string text, TimeSpan timeout, CancellationToken cancellationToken);
     /// <summary>
@@ -81,7 +81,7 @@ public interface IWebAutomation : IAsyncDisposable
     /// <summary>Selects an option in a &lt;select&gt;.</summary>
     Task SelectAsync(string selector, string option, TimeSpan timeout, CancellationToken cancellationToken);
 
-    /// <summary>Selects an option in a <c>&lt;select&gt;</c> by its <paramref name="index"/>.</summary>
+    /// <summary>Selects an option in a <c>&lt;select&gt;</c> by its <paramref name="index"/>, 1 for the first option.</summary>
     Task SelectIndexAsync(string selector, int index, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Checks (<paramref name="isChecked"/>) or unchecks a checkbox/radio.</summary>
@@ -139,7 +139,7 @@ public interface IWebAutomation : IAsyncDisposable
     Task<WebExtraction> ExtractAsync(WebExtractRequest request, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Reads a property/attribute of the element.</summary>
-    Task<string> GetPropertyAsync(string selector, string property, TimeSpan timeout, CancellationToken cancellationToken);
+    Task<string?> GetPropertyAsync(string selector, string property, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Sets a property of the element to <paramref name="value"/>.</summary>
     Task SetPropertyAsync(string selector, string property, string value, TimeSpan timeout, CancellationToken cancellationToken);
@@ -148,13 +148,13 @@ public interface IWebAutomation : IAsyncDisposable
     Task ElementScreenshotAsync(string selector, string path, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Confines action selectors to an iframe.</summary>
-    void UseFrame(string frameSelector);
+    void UseFrame(string? frameSelector);
 
     /// <summary>Focuses the tab whose title/url matches the patterns.</summary>
-    Task SwitchTabAsync(string titlePattern, string urlPattern, TimeSpan timeout, CancellationToken cancellationToken);
+    Task SwitchTabAsync(string? titlePattern, string? urlPattern, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Opens a new tab at <paramref name="url"/>.</summary>
-    Task NewTabAsync(string url, CancellationToken cancellationToken);
+    Task NewTabAsync(string? url, CancellationToken cancellationToken);
 
     /// <summary>
     /// Acts on the currently focused tab; GetTabsAsync lists the tabs that remain.
@@ -173,10 +173,10 @@ public interface IWebAutomation : IAsyncDisposable
     Task<string> DownloadAsync(string selector, string path, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Decides whether the next dialog (alert/confirm/prompt) is accepted, and with what prompt text.</summary>
-    void SetDialogAnswer(bool accept, string promptText);
+    void SetDialogAnswer(bool accept, string? promptText);
 
     /// <summary>Message of the most recently handled dialog.</summary>
-    string LastDialogMessage { get; }
+    string? LastDialogMessage { get; }
 
     /// <summary>
     /// Cookies belong to the current session, so ClearCookiesAsync and SetCookieAsync change what
@@ -186,7 +186,7 @@ public interface IWebAutomation : IAsyncDisposable
     /// <summary>
     /// Domain and path scope the cookie, and it then applies only to matching requests.
     /// </summary>
-    Task SetCookieAsync(string name, string value, string domain, string path, CancellationToken cancellationToken);
+    Task SetCookieAsync(string name, string value, string? domain, string? path, CancellationToken cancellationToken);
 
     /// <summary>Clears the session's cookies.</summary>
     Task ClearCookiesAsync(CancellationToken cancellationToken);

@@ -11,10 +11,10 @@ namespace Galnenex.Agent.Core.Interfaces;
 public interface IWebExplorer : IAsyncDisposable
 {
     /// <summary>Opens <paramref name="url"/> and returns a description of the page.</summary>
-    Task<string> StartAsync(string url, bool screenshot, CancellationToken cancellationToken);
+    Task<string> StartAsync(string url, bool screenshot, CancellationToken cancellationToken = default);
 
     /// <summary>Performs one action against the current page and returns an observation.</summary>
-    Task<string> ActAsync(string actionJson, CancellationToken cancellationToken);
+    Task<string> ActAsync(string actionJson, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Creates a fresh web explorer session.</summary>
