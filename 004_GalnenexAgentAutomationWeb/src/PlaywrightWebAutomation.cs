@@ -27,7 +27,7 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
     /// <summary>The frame chain set by <see cref="UseFrame"/>, outermost first, joined by " &gt;&gt; ".</summary>
     private string? _frame;
 
-    /// <summary>Until a flow says otherwise, dialogs are accepted so that a page never hangs on one.</summary>
+    /// <summary>Unless a flow says otherwise for the next one, dialogs are accepted so that a page never hangs on one.</summary>
     private (bool Accept, string? Text) _dialogAnswer = (true, null);
 
     /// <inheritdoc />
@@ -619,7 +619,7 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
         return Path.GetFullPath(target);
     }
 
-    /// <summary>Holds for every later dialog until it is set again.</summary>
+    /// <summary>Holds for the next dialog only; the one after it is accepted again.</summary>
     public void SetDialogAnswer(bool accept, string? promptText) => _dialogAnswer = (accept, promptText);
 
     /// <inheritdoc />
@@ -724,6 +724,7 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
         {
             LastDialogMessage = dialog.Message;
             var (accept, text) = _dialogAnswer;
+            _dialogAnswer = (true, null);
             try
             {
                 if (accept)

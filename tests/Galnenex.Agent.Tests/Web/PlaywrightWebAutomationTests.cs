@@ -15,7 +15,9 @@ public sealed class WebBrowserFixture : IAsyncLifetime
 
     public string Url(string path) => Site.Url(path);
 
-    public Task InitializeAsync() => Web.OpenAsync(Site.Url("/"), BrowserKind.Chrome, true, CancellationToken.None);
+    public string Session { get; private set; } = "";
+
+    public async Task InitializeAsync() => Session = await Web.OpenAsync(Site.Url("/"), BrowserKind.Chrome, true, CancellationToken.None);
 
     public async Task DisposeAsync()
     {
@@ -93,7 +95,19 @@ public sealed class PlaywrightWebAutomationTests(WebBrowserFixture fixture) : IC
         Assert.Equal("Page B", await _web.ExecuteScriptAsync("document.title", _none));
         Assert.Equal("3", await _web.ExecuteScriptAsync("() => 1 + 2", _none));
         Assert.Equal("", await _web.ExecuteScriptAsync("undefined", _none));
-        Assert.Throws<InvalidOperationException>(() => _web.Use("no-such-session"));
+
+        // A second browser is a session of its own; a desktop window title finds its page.
+        var second = await _web.OpenAsync(fixture.Url("/"), BrowserKind.Chrome, true, _none);
+        Assert.Equal("Home", await _web.GetTitleAsync(_none));
+        _web.Use(fixture.Session);
+        Assert.Equal("Page B", await _web.GetTitleAsync(_none));
+        _web.Use(second);
+        await _web.UseByTitleAsync("Page B - Google Chrome", Short, _none);
+        Assert.Equal(fixture.Url("/b"), await _web.GetUrlAsync(_none));
+        _web.Use(second);
+        await _web.CloseAsync(_none);
+        Assert.Equal("Page B", await _web.GetTitleAsync(_none));
+        Assert.Throws<InvalidOperationException>(() => _web.Use(second));
     }
 
     [Fact]
@@ -211,6 +225,9 @@ public sealed class PlaywrightWebAutomationTests(WebBrowserFixture fixture) : IC
         _web.SetDialogAnswer(false, null);
         await _web.ClickAsync("#ask", WebClickKind.Single, Wait, _none);
         await _web.WaitForElementAsync("text=2:null", Wait, _none);
+        // The answer was for that one dialog: the next is accepted with the prompt's own default.
+        await _web.ClickAsync("#ask", WebClickKind.Single, Wait, _none);
+        await _web.WaitForElementAsync("#answer:text-is('3:')", Wait, _none);
 
         var folder = Directory.CreateTempSubdirectory("web-io-");
         try
