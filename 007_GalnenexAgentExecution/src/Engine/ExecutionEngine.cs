@@ -281,8 +281,9 @@ public sealed partial class ExecutionEngine
         for (var attempt = 1; ; attempt++)
         {
             await context.Control.WaitIfPausedAsync(cancellationToken);
-            // The executor sets this flag when a once-only action failed before taking effect; it
-            // is cleared before each attempt so an earlier attempt's value cannot leak in.
+            // The executor sets this flag when a once-only action failed on an element that was
+            // there, so it may have taken effect; it is cleared before each attempt so an earlier
+            // attempt's value cannot leak in.
             context.OnceOnlyActionFailed = false;
             try
             {
