@@ -11,6 +11,7 @@ namespace Galnenex.Agent.Tests.Web;
 public sealed class VirtualDisplay : IDisposable
 {
     private readonly Process? _server;
+    private readonly int _number;
     private readonly string? _previous = Environment.GetEnvironmentVariable("DISPLAY");
 
     public VirtualDisplay()
@@ -20,7 +21,7 @@ public sealed class VirtualDisplay : IDisposable
             return;
         }
 
-        var number = Enumerable.Range(90, 10).First(candidate => !File.Exists($"/tmp/.X11-unix/X{candidate}") && !File.Exists($"/tmp/.X{candidate}-lock"));
+        var number = _number = Enumerable.Range(90, 10).First(candidate => !File.Exists($"/tmp/.X11-unix/X{candidate}") && !File.Exists($"/tmp/.X{candidate}-lock"));
         _server = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 1280x800x24 -nolisten tcp") { RedirectStandardError = true })!;
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!File.Exists($"/tmp/.X11-unix/X{number}") && DateTime.UtcNow < deadline && !_server.HasExited)
@@ -42,6 +43,9 @@ public sealed class VirtualDisplay : IDisposable
         _server.Kill();
         _server.WaitForExit();
         _server.Dispose();
+        // A killed Xvfb leaves its lock and socket behind, which would use up the display numbers.
+        File.Delete($"/tmp/.X{_number}-lock");
+        File.Delete($"/tmp/.X11-unix/X{_number}");
     }
 }
 
