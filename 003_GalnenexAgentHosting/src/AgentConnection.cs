@@ -204,13 +204,13 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 _exploration = (sessionId, explorer);
                 _activity.Add(ExecutionLogLevel.Info, "The AI task generator is exploring a web page in a browser here");
                 var screenshot = request.TryGetProperty("screenshot", out var sc) && sc.ValueKind == JsonValueKind.True;
-                observation = await explorer.StartAsync(request.GetProperty("url").GetString() ?? "about:blank", screenshot);
+                observation = await explorer.StartAsync(request.GetProperty("url").GetString() ?? "about:blank", screenshot, CancellationToken.None);
             }
             else
             {
                 if (_exploration is not { } current || current.SessionId != sessionId)
                     return new { ok = false, error = "This exploration has ended on the agent" };
-                observation = await current.Explorer.ActAsync(request.GetProperty("action").GetRawText());
+                observation = await current.Explorer.ActAsync(request.GetProperty("action").GetRawText(), CancellationToken.None);
             }
             return new { ok = true, value = JsonDocument.Parse(observation).RootElement };
         }
@@ -312,14 +312,14 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             if (refused && LastError != reportedRefusal)
             {
                 reportedRefusal = LastError;
-                _activity.Add(ExecutionLogLevel.Fail, "The server refused this agent: " + LastError + ". " + ReconnectPolicy.AdviceFor(LastError));
+                _activity.Add(ExecutionLogLevel.Error, "The server refused this agent: " + LastError + ". " + ReconnectPolicy.AdviceFor(LastError));
             }
             else if (!refused)
             {
                 reportedRefusal = null;
                 _activity.Add(ExecutionLogLevel.Debug, $"Reconnecting in {delay.TotalSeconds:0} s (attempt {failures + 1})");
             }
-            SetState(refused ? ConnectionState.Refused : ConnectionState.Reconnecting, LastError, failures, DateTimeOffset.Now + delay);
+            SetState(refused ? ConnectionState.Refused : ConnectionState.Disconnected, LastError, failures, DateTimeOffset.Now + delay);
             await Task.Delay(delay, stop);
         }
     }
@@ -346,6 +346,34 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         if (settings.AgentSecret.Length > 0) auth["agentSecret"] = settings.AgentSecret;
         return auth;
     }
+    // agent:secret {secret}: the server's secret for this machine, kept where the identity is kept;
+    // the ack says whether it was kept.
+    private async Task SaveAgentSecretAsync(IEventContext context)
+    {
+        var payload = context.GetValue<JsonElement>(0);
+        var secret = payload.ValueKind == JsonValueKind.Object ? ReadNonEmpty(payload, "secret") : null;
+        var saved = false;
+        if (secret is not null)
+        {
+            try
+            {
+                _store.SaveSecret(secret);
+                var settings = Settings.Clone();
+                settings.AgentSecret = secret;
+                Settings = settings;
+                saved = true;
+                _activity.Add(ExecutionLogLevel.Info, "The server gave this agent its own secret; it is kept and used from now on");
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException
+                                          or System.Security.Cryptography.CryptographicException or PlatformNotSupportedException)
+            {
+                _logger.LogError(e, "The agent secret could not be kept");
+                _activity.Add(ExecutionLogLevel.Warning, "The agent secret the server sent could not be kept: " + e.Message);
+            }
+        }
+        await context.SendAckDataAsync([new { ok = saved }]);
+    }
+
     private async Task<bool> ConnectAndServeAsync(CancellationToken stop)
     {
         SetState(ConnectionState.Connecting, null);
@@ -427,7 +455,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 if (request.TryGetProperty("run", out _))
                 {
                     var result = await _host.RunWhilePausedAsync(request);
-                    await context.SendAckDataAsync([new { ok = result.Ok, changedStep = result.Ok, error = result.Error, commands = result.Commands }]);
+                    await context.SendAckDataAsync([new { ok = result.Ok, changedStep = result.Commands > 0, error = result.Error, commands = result.Commands }]);
                     return;
                 }
                 var accepted = _host.Debug(request);
@@ -677,11 +705,11 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             }
             finally
             {
+                await _host.CancelAllAsync("the connection to the server was lost");
                 _client = null;
                 StopBrowserUiWatch(null);
                 await heartbeatStop.CancelAsync();
                 await heartbeats;
-                await _host.CancelAllAsync("the connection to the server was lost");
                 if (client.Connected) await client.DisconnectAsync(CancellationToken.None);
             }
             return true;
@@ -708,7 +736,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         try
         {
             using var desktop = _desktop.Create();
-            await desktop.WindowActionAsync(query, WindowAction.Focus, TimeSpan.FromSeconds(2), CancellationToken.None);
+            await desktop.WindowActionAsync(query, WindowAction.Activate, TimeSpan.FromSeconds(2), CancellationToken.None);
         }
         catch (Exception e) { _activity.Add(ExecutionLogLevel.Warning, $"Could not bring {query} to the front: {e.Message}"); }
     }
@@ -1131,7 +1159,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     private void ApplyApproval()
     {
         var approval = _approval;
-        SetState(approval == "Pending" ? ConnectionState.PendingApproval : ConnectionState.Connected, null);
+        SetState(approval == "Pending" ? ConnectionState.AwaitingApproval : ConnectionState.Connected, null);
         lock (_approvalGate)
         {
             if (approval is null || approval == _announcedApproval) return;
@@ -1145,7 +1173,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     }
 
     private void SetState(ConnectionState state, string? error) =>
-        SetState(state, error, state is ConnectionState.Connected or ConnectionState.PendingApproval ? 0 : FailedAttempts, null);
+        SetState(state, error, state is ConnectionState.Connected or ConnectionState.AwaitingApproval ? 0 : FailedAttempts, null);
 
     private void SetState(ConnectionState state, string? error, int failedAttempts, DateTimeOffset? nextRetryAt)
     {

@@ -166,6 +166,41 @@ public sealed partial class AgentSettingsStore
         return settings;
     }
 
+    /// <summary>
+    /// Takes the key, token and secret from the identity store. An elevated caller (the identity
+    /// file) first moves what an earlier version kept in this settings file into it, once.
+    /// </summary>
+    private void LoadIdentity(AgentSettings settings, StoredSettings? stored)
+    {
+        AgentIdentity identity;
+        try
+        {
+            identity = _identity!.Load();
+            var legacySecret = _identity is ProtectedIdentityFile ? LoadSecretFile() : string.Empty;
+            if (_identity is ProtectedIdentityFile file
+                && (stored?.MachineKey is { Length: > 0 } || stored?.ProtectedToken is not null || legacySecret.Length > 0))
+            {
+                // The registration the old file holds is the one the server knows: it wins.
+                identity = new AgentIdentity(
+                    stored?.MachineKey is { Length: > 0 } key ? key : identity.MachineKey,
+                    Unprotect(stored?.ProtectedToken, Entropy) is { Length: > 0 } token ? token : identity.RegistrationToken,
+                    legacySecret.Length > 0 ? legacySecret : identity.AgentSecret);
+                file.Save(identity);
+                RemoveLegacyIdentity(stored);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
+                                       or CryptographicException or JsonException or TimeoutException)
+        {
+            settings.IdentityError = "The agent's identity could not be read: " + ex.Message;
+            return;
+        }
+
+        settings.MachineKey = identity.MachineKey;
+        settings.RegistrationToken = identity.RegistrationToken;
+        settings.AgentSecret = identity.AgentSecret;
+    }
+
     private void RemoveLegacyIdentity(StoredSettings? stored)
     {
         if (stored?.MachineKey is not null || stored?.ProtectedToken is not null)

@@ -49,7 +49,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
         {
             request = ExecutionRequest.Parse(payload);
         }
-        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
         {
             logger.LogWarning(exception, "Rejected an invalid task:execute payload");
             return false;
@@ -151,10 +151,10 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
         private static HealingOptions ParseHealing(JsonElement healing)
         {
             var enabled = !healing.TryGetProperty("enabled", out var enabledElement) || enabledElement.ValueKind != JsonValueKind.False;
-            // An explicit, readable mode wins; otherwise the enabled flag picks Enabled or
-            // Disabled, and enabled defaults to true.
+            // An explicit, readable mode wins; otherwise the enabled flag picks Auto or Off, and
+            // enabled defaults to true.
             var mode = (healing.TryGetProperty("mode", out var modeElement) ? ParseMode(modeElement) : null)
-                       ?? (enabled ? HealingMode.Enabled : HealingMode.Disabled);
+                       ?? (enabled ? HealingMode.Auto : HealingMode.Off);
             // The threshold arrives as a percentage and is kept as a fraction, clamped to 0..1, so
             // 85 becomes 0.85 and 150 becomes 1.
             var threshold = healing.TryGetProperty("threshold", out var thresholdElement) && thresholdElement.ValueKind == JsonValueKind.Number
@@ -377,7 +377,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
 
             // At least 1 so progress ratios never divide by zero on an empty command list.
             var total = Math.Max(1, CommandDescriber.CountLines(request.Commands));
-            _progress = new ExecutionProgress(request.ExecutionId, request.TaskName, startedAt, 0, total, "Starting…");
+            _progress = new ExecutionProgress(request.ExecutionId, request.TaskName, startedAt, 0, total, "Starting…", false);
 
             var context = new TaskExecutionContext(sink, request.Inputs)
             {
@@ -424,7 +424,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
         {
             logger.LogError(exception, "Execution {ExecutionId} crashed", request.ExecutionId);
             result = new ExecutionResult(
-                ExecutionStatus.Error,
+                ExecutionStatus.Failed,
                 new Dictionary<string, object?>(),
                 new ExecutionError($"Agent error: {exception.Message}", null, null, DateTimeOffset.Now, null));
         }
@@ -443,7 +443,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
         {
             executionId = request.ExecutionId,
             status = result.Status.ToString(),
-            outputs = result.Status == ExecutionStatus.Success ? JsonValues.ToJson(result.Outputs) : null,
+            outputs = result.Status == ExecutionStatus.Completed ? JsonValues.ToJson(result.Outputs) : null,
             error = error == null
                 ? null
                 : new
@@ -481,7 +481,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
             : error?.Message;
 
         var finished = new FinishedExecution(request.ExecutionId, request.TaskName, startedAt, DateTimeOffset.Now - startedAt, result.Status, message);
-        activity.Add(result.Status == ExecutionStatus.Success ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning,
+        activity.Add(result.Status == ExecutionStatus.Completed ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning,
             $"'{request.TaskName}' {result.Status.ToString().ToLowerInvariant()}{(error == null ? string.Empty : $": {error.Message}")}");
 
         lock (_gate)

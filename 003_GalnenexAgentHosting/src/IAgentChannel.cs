@@ -8,5 +8,5 @@ public interface IAgentChannel
     /// <summary>
     /// The bool tells the caller whether the event was emitted.
     /// </summary>
-    Task<bool> EmitAsync(string eventName, object payload, CancellationToken cancellationToken);
+    Task<bool> EmitAsync(string eventName, object payload, CancellationToken cancellationToken = default);
 }

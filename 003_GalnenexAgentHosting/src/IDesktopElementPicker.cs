@@ -12,7 +12,7 @@ public interface IDesktopElementPicker
     /// The technology is optional so it follows the token; callers that omit it pick with UIA.
     /// Check for an empty result before use.
     /// </summary>
-    Task<DesktopPickResult> PickAsync(CancellationToken cancellationToken, DesktopTechnology technology = DesktopTechnology.Uia);
+    Task<DesktopPickResult> PickAsync(CancellationToken cancellationToken, DesktopTechnology technology = DesktopTechnology.Auto);
 
     /// <summary>
     /// Picks a screen region, or a single point when <paramref name="point"/> is set.

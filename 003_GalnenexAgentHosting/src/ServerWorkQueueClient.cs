@@ -21,7 +21,7 @@ public sealed class ServerWorkQueueClient : IWorkQueueClient
 
     public ServerWorkQueueClient(IServiceProvider services) => this.services = services;
 
-    public async Task<(string ItemId, bool Added)> AddAsync(string queue, object? data, string? reference, int priority, DateTimeOffset? due, CancellationToken cancellationToken)
+    public async Task<(string? Id, bool Deduplicated)> AddAsync(string queue, object? data, string? reference, int priority, DateTimeOffset? due, CancellationToken cancellationToken)
     {
         // The due time is sent with a fixed invariant format that includes the offset, for example
         // "2024-05-01T09:30:00.000+02:00", so the machine's culture cannot change how it is
@@ -29,10 +29,10 @@ public sealed class ServerWorkQueueClient : IWorkQueueClient
         var dueWire = due?.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
         // Every operation carries the run's execution id next to its own fields.
         var reply = await RequestAsync(new { operation = "add", executionId = ExecutionId(), queue, data = JsonValues.ToJson(data), reference, priority, dueAt = dueWire }, cancellationToken);
-        // A missing "id" throws. "added" is true only when the server says so, and any other value
-        // reads as false.
+        // A missing "id" throws. Only an "added" of true is a new item; anything else is the item
+        // that already had this reference.
         return (reply.GetProperty("id").GetString() ?? string.Empty,
-                reply.TryGetProperty("added", out var added) && added.ValueKind == JsonValueKind.True);
+                !(reply.TryGetProperty("added", out var added) && added.ValueKind == JsonValueKind.True));
     }
 
     public async Task<WorkItem?> NextAsync(string queue, CancellationToken cancellationToken)

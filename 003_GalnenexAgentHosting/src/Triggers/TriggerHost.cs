@@ -98,7 +98,7 @@ public sealed class TriggerHost : IDisposable
                 try
                 {
                     _watchers[trigger.Id] = (trigger.Key, trigger, Start(trigger));
-                    _activity.Add(ExecutionLogLevel.Information, $"Watching trigger '{trigger.Name}' ({trigger.Type})");
+                    _activity.Add(ExecutionLogLevel.Info, $"Watching trigger '{trigger.Name}' ({trigger.Type})");
                 }
                 catch (Exception ex)
                 {
@@ -152,11 +152,12 @@ public sealed class TriggerHost : IDisposable
         if (_hotkeys is null)
             throw new InvalidOperationException("Key combinations need the Melvedex Agent tray app on the machine");
 
-        var registration = _hotkeys.Register(hotkey, () => FireAsync(trigger, new Dictionary<string, object?>
+        var registration = _hotkeys.Register(hotkey, () => _ = FireAsync(trigger, new Dictionary<string, object?>
         {
             ["Keys"] = hotkey.Text, ["Machine"] = Environment.MachineName,
             ["UserName"] = Environment.UserName, ["Time"] = DateTime.Now,
-        }), out problem);
+        }).ContinueWith(task => _logger.LogWarning(task.Exception, "Trigger {TriggerId} key press could not be handled", trigger.Id),
+            TaskContinuationOptions.OnlyOnFaulted), out problem);
         if (registration is null)
             throw new InvalidOperationException($"Windows did not give the key combination {hotkey.Text} to the agent: {problem}");
         // A null message reports that the trigger now works, clearing an earlier problem on the
@@ -197,7 +198,7 @@ public sealed class TriggerHost : IDisposable
         }
 
         // An accepted reply with Status "Failed" is still logged as a warning.
-        _activity.Add(reply.Ok && reply.Status != "Failed" ? ExecutionLogLevel.Information : ExecutionLogLevel.Warning,
+        _activity.Add(reply.Ok && reply.Status != "Failed" ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning,
             reply.Ok
                 ? $"Trigger '{trigger.Name}': {reply.Status?.ToLowerInvariant()}{(reply.ExecutionId is null ? "" : " (execution " + reply.ExecutionId + ")")}"
                 : $"Trigger '{trigger.Name}' did not start: {reply.Reason}");
@@ -226,7 +227,7 @@ public sealed class TriggerHost : IDisposable
         }
         // A null reply counts as not sent; unlike FireAsync nothing is queued.
         if (reply is null) return false;
-        _activity.Add(reply.Ok ? ExecutionLogLevel.Information : ExecutionLogLevel.Warning, reply.Ok
+        _activity.Add(reply.Ok ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning, reply.Ok
             ? $"Trigger '{trigger.Name}': {reply.Status?.ToLowerInvariant()}"
             : $"Trigger '{trigger.Name}' did not start: {reply.Reason}");
         return true;

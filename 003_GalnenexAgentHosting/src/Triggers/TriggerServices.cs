@@ -3,8 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Galnenex.Agent.Automation.Desktop;
 using Galnenex.Agent.Automation.Web;
-using Galnenex.Agent.Core.Credentials;
-using Galnenex.Agent.Core.Execution;
 using Galnenex.Agent.Core.Interfaces;
 using Galnenex.Agent.Execution;
 
