@@ -6,4 +6,4 @@ namespace Galnenex.Agent.Hosting.Triggers;
 /// <summary>
 /// A watch-box check: hands each matching message to <paramref name="handle"/> and returns a count.
 /// </summary>
-public delegate Task<int> MailCheck(MailTriggerSettings settings, CredentialSecret secret, Func<Dictionary<string, object>, Task<bool>> handle, CancellationToken cancellationToken);
+public delegate Task<int> MailCheck(MailTriggerSettings settings, CredentialSecret secret, Func<Dictionary<string, object?>, Task<bool>> handle, CancellationToken cancellationToken);

@@ -194,7 +194,7 @@ public sealed class ServerTriggerServer : ITriggerServer
     /// <summary>
     /// The server's answer, if any, is ignored.
     /// </summary>
-    public async Task ReportProblemAsync(int triggerId, string message, CancellationToken cancellationToken) =>
+    public async Task ReportProblemAsync(int triggerId, string? message, CancellationToken cancellationToken) =>
         await Connection.RequestAsync(
             ServerTriggerServer.ProblemEvent, new { triggerId, message }, cancellationToken);
 
