@@ -35,9 +35,9 @@ public sealed class ExecutionScopeTaskResolver : ITaskResolver
         return new Scope(previous);
     }
 
-    /// <summary>The task of that name sent with the run; null when the run has none, as the engine expects.</summary>
-    public async Task<ResolvedTask> ResolveAsync(string name, CancellationToken cancellationToken) =>
-        Current.Value is { } tasks ? (await tasks.ResolveAsync(name, cancellationToken))! : null!;
+    /// <summary>The task of that name sent with the run; null when the run has none.</summary>
+    public Task<ResolvedTask?> ResolveAsync(string name, CancellationToken cancellationToken) =>
+        Current.Value is { } tasks ? tasks.ResolveAsync(name, cancellationToken) : Task.FromResult<ResolvedTask?>(null);
 
     private sealed class Scope(InMemoryTaskResolver? previous) : IDisposable
     {

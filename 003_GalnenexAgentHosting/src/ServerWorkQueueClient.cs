@@ -21,18 +21,18 @@ public sealed class ServerWorkQueueClient : IWorkQueueClient
 
     public ServerWorkQueueClient(IServiceProvider services) => this.services = services;
 
-    public async Task<(string? Id, bool Deduplicated)> AddAsync(string queue, object? data, string? reference, int priority, DateTimeOffset? due, CancellationToken cancellationToken)
+    public async Task<(string? Id, bool Added)> AddAsync(string queue, object? data, string? reference, int priority, DateTimeOffset? due, CancellationToken cancellationToken)
     {
         // The due time is sent with a fixed invariant format that includes the offset, for example
         // "2024-05-01T09:30:00.000+02:00", so the machine's culture cannot change how it is
         // written.
-        var dueWire = due?.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
+        var dueWire = DueWire(due);
         // Every operation carries the run's execution id next to its own fields.
         var reply = await RequestAsync(new { operation = "add", executionId = ExecutionId(), queue, data = JsonValues.ToJson(data), reference, priority, dueAt = dueWire }, cancellationToken);
-        // A missing "id" throws. Only an "added" of true is a new item; anything else is the item
-        // that already had this reference.
+        // A missing "id" throws. "added" is true only when the server says so, and any other value
+        // reads as false.
         return (reply.GetProperty("id").GetString() ?? string.Empty,
-                !(reply.TryGetProperty("added", out var added) && added.ValueKind == JsonValueKind.True));
+                reply.TryGetProperty("added", out var added) && added.ValueKind == JsonValueKind.True);
     }
 
     public async Task<WorkItem?> NextAsync(string queue, CancellationToken cancellationToken)
@@ -61,12 +61,12 @@ public sealed class ServerWorkQueueClient : IWorkQueueClient
     /// <summary>
     /// The reply is discarded; only a failure, raised as an exception, reaches the caller.
     /// </summary>
-    public Task CompleteAsync(string itemId, object? result, CancellationToken cancellationToken)
-        => RequestAsync(new { operation = "complete", executionId = ExecutionId(), itemId, result = JsonValues.ToJson(result) }, cancellationToken);
+    public Task CompleteAsync(string itemId, object? result = null, DateTimeOffset? due = null, CancellationToken cancellationToken = default)
+        => RequestAsync(new { operation = "complete", executionId = ExecutionId(), itemId, result = JsonValues.ToJson(result), dueAt = DueWire(due) }, cancellationToken);
 
-    public async Task<bool> FailAsync(string itemId, string? reason, bool allowRetry, CancellationToken cancellationToken)
+    public async Task<bool> FailAsync(string itemId, string reason, bool allowRetry, DateTimeOffset? due = null, CancellationToken cancellationToken = default)
     {
-        var reply = await RequestAsync(new { operation = "fail", executionId = ExecutionId(), itemId, reason, allowRetry }, cancellationToken);
+        var reply = await RequestAsync(new { operation = "fail", executionId = ExecutionId(), itemId, reason, allowRetry, dueAt = DueWire(due) }, cancellationToken);
         // True only when the server confirms that the item went back for another attempt.
         return reply.TryGetProperty("retried", out var retried) && retried.ValueKind == JsonValueKind.True;
     }
@@ -78,6 +78,8 @@ public sealed class ServerWorkQueueClient : IWorkQueueClient
         // back to defaults.
         return reply.GetProperty("count").GetInt32();
     }
+
+    private static string? DueWire(DateTimeOffset? due) => due?.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
 
     private static string ExecutionId()
         => ExecutionScope.ExecutionId ?? throw new InvalidOperationException("Work queues can only be used while the agent runs a task from the server");
