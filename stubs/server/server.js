@@ -41,6 +41,11 @@
 //
 // The stand-in never emits agent:wake: the agent would answer it with a broadcast to
 // 255.255.255.255, and everything here stays on 127.0.0.1.
+//
+// Standard input drives the other server-to-agent events (cancel, pause, debug, listings,
+// exploration, ...) as a test or a person needs them: each line {"emit": EVENT, "data": {...}}
+// is sent to every connected agent, and the agent's ack is printed as the event "ack:EVENT".
+// agent:wake is refused there too.
 
 'use strict';
 
@@ -365,6 +370,19 @@ agents.on('connection', socket => {
       setTimeout(() => process.exit(0), 200);
     }
   });
+});
+
+// ---- standard input: server-to-agent events on request ------------------------------------
+
+require('node:readline').createInterface({ input: process.stdin }).on('line', line => {
+  if (!line.trim()) return;
+  let request;
+  try { request = JSON.parse(line); } catch (e) { return note(`stdin: not JSON: ${e.message}`); }
+  if (typeof request.emit !== 'string' || request.emit === 'agent:wake') return note(`stdin: cannot emit ${request.emit}`);
+  for (const socket of agents.sockets.values()) {
+    socket.timeout(30000).emit(request.emit, request.data ?? {}, (err, reply) =>
+      print(`ack:${request.emit}`, err ? { error: 'no answer' } : reply ?? null));
+  }
 });
 
 httpServer.listen(options.port, '127.0.0.1', () => {

@@ -31,7 +31,7 @@ internal sealed class StandInServer : IAsyncDisposable
     /// <summary>Starts the stand-in with these arguments (a --port 0 is added when none is given).</summary>
     public static async Task<StandInServer> StartAsync(params string[] arguments)
     {
-        var start = new ProcessStartInfo("node") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        var start = new ProcessStartInfo("node") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         start.ArgumentList.Add(Path.Combine(Root, "stubs", "server", "server.js"));
         if (!arguments.Contains("--port")) { start.ArgumentList.Add("--port"); start.ArgumentList.Add("0"); }
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
@@ -54,6 +54,21 @@ internal sealed class StandInServer : IAsyncDisposable
         server._process.BeginErrorReadLine();
         server.Port = await server._port.Task.WaitAsync(TimeSpan.FromSeconds(20));
         return server;
+    }
+
+    /// <summary>Has the stand-in send this event to the agent; the agent's ack comes back as "ack:EVENT".</summary>
+    public async Task<JsonElement> EmitAsync(string name, object data, int seconds = 30)
+    {
+        var acks = Events("ack:" + name).Count;
+        await _process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(new { emit = name, data }));
+        await _process.StandardInput.FlushAsync();
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (Events("ack:" + name).Count == acks)
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"The agent did not answer {name}");
+            await Task.Delay(50);
+        }
+        return Events("ack:" + name)[acks];
     }
 
     public IReadOnlyList<JsonElement> Events(string name) => [.. _events.Where(e => e.Event == name).Select(e => e.Data)];
