@@ -396,7 +396,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             {
                 var element = context.GetValue<JsonElement>(0);
                 _approval = element.GetProperty("status").GetString();
-                if (_client is not null) ApplyApproval();
+                if (client.Connected) ApplyApproval();
                 return Task.CompletedTask;
             });
             // The server gave this machine a secret (it announced none): keep it and present it from
@@ -677,22 +677,31 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 StopBrowserUiWatch(captureId);
                 await _webCapture.CancelCaptureAsync(captureId);
             });
+            // The server may hand over a task as soon as the connection stands, before ConnectAsync
+            // returns: the run's events and requests need the client from that moment on.
+            _client = client;
             try
             {
                 await client.ConnectAsync(stop);
             }
             catch (Exception e) when (e is not OperationCanceledException || !stop.IsCancellationRequested)
             {
+                _client = null;
                 SetState(ConnectionState.Disconnected, Describe(refusal ?? e.Message, settings));
                 _activity.Add(ExecutionLogLevel.Warning, "Cannot connect to " + settings.ServerUrl + ": " + LastError);
                 return false;
             }
+            catch (OperationCanceledException)
+            {
+                _client = null;
+                throw;
+            }
             if (!client.Connected)
             {
+                _client = null;
                 SetState(ConnectionState.Disconnected, Describe(refusal ?? "The server refused the connection", settings));
                 return false;
             }
-            _client = client;
             _activity.Add(ExecutionLogLevel.Information, $"Connected to {settings.ServerUrl} as '{settings.AgentName}'");
             ApplyApproval();
             using var heartbeatStop = CancellationTokenSource.CreateLinkedTokenSource(stop);
