@@ -85,7 +85,7 @@ public sealed class WebCaptureBridge(IRobotBrowserPicker robotBrowsers, IBridgeP
         if (record || !robotBrowsers.HasOpenBrowsers) return false;
         Volatile.Write(ref _robotCapture, captureId);
         var started = await robotBrowsers.StartAsync(url, focus, focusAny: url is null,
-            pick => Finish(new WebCaptureResult(captureId, pick.Status, pick.Element, pick.Message)), _stop.Token);
+            pick => Finish(new WebCaptureResult(captureId, pick.Status, pick.Element, pick.Message ?? string.Empty)), _stop.Token);
         if (started.Armed && started.FocusedTitle is { } title) TabFocused?.Invoke(this, title);
         return started.Armed;
     }
