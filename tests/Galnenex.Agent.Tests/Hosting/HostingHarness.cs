@@ -17,6 +17,7 @@ internal sealed class StandInServer : IAsyncDisposable
     private readonly ConcurrentQueue<(string Event, JsonElement Data)> _events = new();
     private readonly TaskCompletionSource<int> _port = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly ConcurrentQueue<string> _notes = new();
+    private int _disposed;
 
     private StandInServer(Process process) => _process = process;
 
@@ -88,6 +89,7 @@ internal sealed class StandInServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
         if (!_process.HasExited) _process.Kill();
         await _process.WaitForExitAsync();
         _process.Dispose();
