@@ -124,4 +124,20 @@ public sealed class TaskRunTests
             Assert.Equal("Completed", (await server.WaitForAsync("task:complete")).GetProperty("status").GetString());
         }
     }
+
+    [Fact]
+    public async Task A_run_stopped_with_the_connection_still_reports_its_end_to_the_server()
+    {
+        var task = TaskFile(new { executionId = "s", variableSyntax = 3, commands = new[] { Command(1, "delay", new { milliseconds = "60000" }) } });
+        await using var server = await StandInServer.StartAsync("--task", task, "--delay", "100");
+        await using var agent = await AgentUnderTest.StartAsync(server.Url);
+        await server.WaitForAsync("task:status");
+
+        await agent.Connection.StopAsync();
+
+        var complete = await server.WaitForAsync("task:complete", seconds: 10);
+        Assert.Equal("Cancelled", complete.GetProperty("status").GetString());
+        var host = (ExecutionHost)agent.Services.GetService(typeof(ExecutionHost))!;
+        Assert.Equal("Stopped because the connection to the server was lost", Assert.Single(host.Recent).Error);
+    }
 }
