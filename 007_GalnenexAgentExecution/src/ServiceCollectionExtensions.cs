@@ -37,16 +37,14 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICommandExecutor, VariableExecutor>();
         services.AddSingleton<ICommandExecutor, ExcelExecutor>();
         services.AddSingleton<ICommandExecutor, XmlExecutor>();
-        // TODO(next issue): JsonExecutor is not written yet.
-        // services.AddSingleton<ICommandExecutor, JsonExecutor>();
+        services.AddSingleton<ICommandExecutor, JsonExecutor>();
         services.AddSingleton<ICommandExecutor, PdfExecutor>();
         services.AddSingleton<ICommandExecutor, CsvExecutor>();
         services.AddSingleton<ICommandExecutor, ZipExecutor>();
         services.AddSingleton<ICommandExecutor, ClipboardExecutor>();
         services.AddSingleton<ICommandExecutor, ProcessExecutor>();
-        // TODO(next issue): JavaScriptExecutor and DatabaseExecutor are not written yet.
-        // services.AddSingleton<ICommandExecutor, JavaScriptExecutor>();
-        // services.AddSingleton<ICommandExecutor, DatabaseExecutor>();
+        services.AddSingleton<ICommandExecutor, JavaScriptExecutor>();
+        services.AddSingleton<ICommandExecutor, DatabaseExecutor>();
         services.AddSingleton<ICommandExecutor, FileExecutor>();
         services.AddSingleton<ICommandExecutor, FolderExecutor>();
         services.AddSingleton<ICommandExecutor, RunExecutor>();
@@ -86,8 +84,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICommandExecutor, SendKeysExecutor>();
         services.AddSingleton<ICommandExecutor, MouseExecutor>();
         services.AddSingleton<ICommandExecutor, ScreenshotExecutor>();
-        // TODO(next issue): ImageExecutor is not written yet.
-        // services.AddSingleton<ICommandExecutor, ImageExecutor>();
+        services.AddSingleton<ICommandExecutor, ImageExecutor>();
         services.TryAddSingleton<ISapGui, Galnenex.Agent.Automation.Desktop.Sap.SapGuiScripting>();
         services.AddSingleton<ICommandExecutor>(provider => new SapExecutor(provider.GetService<ISapGui>(), provider.GetService<ICredentialProvider>()));
 
@@ -96,9 +93,8 @@ public static class ServiceCollectionExtensions
         // unlike the OCR engine, which may be null.
         services.AddSingleton<ICommandExecutor>(provider => new OcrExecutor(provider.GetRequiredService<IDesktopAutomationFactory>(), provider.GetService<IOcrEngine>()));
 
-        // TODO(next issue): WindowsDocumentImaging (006) and DocumentExecutor are not written yet.
-        // services.TryAddSingleton<IDocumentImaging, WindowsDocumentImaging>();
-        // services.AddSingleton<ICommandExecutor>(provider => new DocumentExecutor(provider.GetService<IDocumentImaging>(), provider.GetService<IAiClient>()));
+        services.TryAddSingleton<IDocumentImaging, WindowsDocumentImaging>();
+        services.AddSingleton<ICommandExecutor>(provider => new DocumentExecutor(provider.GetService<IDocumentImaging>(), provider.GetService<IAiClient>()));
 
         // The wait is registered once and shared, so the condition evaluator
         // and the command list use the same instance.

@@ -345,33 +345,30 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
                     .ConfigureAwait(false);
             case ScreenTarget.Image:
             {
-                // TODO(next issue): ImageExecutor (the "image" command) is not written yet; this
-                // search comes back with its statics Needle, MinScore and LookAsync.
-                throw new CommandNotSupportedException("Picture waits need the image command, which this agent version does not have yet");
-//                var needle = ImageExecutor.Needle(command, context);
-//                var minScore = ImageExecutor.MinScore(command, context);
-//                var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
-//                var desktop = Desktop(context);
+                var needle = ImageExecutor.Needle(command, context);
+                var minScore = ImageExecutor.MinScore(command, context);
+                var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
+                var desktop = Desktop(context);
 
-//                async Task<bool> ExistsNowAsync()
-//                {
-//                    // With a window given, the window must be open right now (zero wait) before
-//                    // the picture search runs. A closed window counts as the picture being absent,
-//                    // so "imagegone" succeeds.
-//                    if (window is not null &&
-//                        !await desktop.WaitForWindowStateAsync(
-//                            window, true, TimeSpan.Zero, cancellationToken).ConfigureAwait(false))
-//                    {
-//                        return false;
-//                    }
+                async Task<bool> ExistsNowAsync()
+                {
+                    // With a window given, the window must be open right now (zero wait) before
+                    // the picture search runs. A closed window counts as the picture being absent,
+                    // so "imagegone" succeeds.
+                    if (window is not null &&
+                        !await desktop.WaitForWindowStateAsync(
+                            window, true, TimeSpan.Zero, cancellationToken).ConfigureAwait(false))
+                    {
+                        return false;
+                    }
 
-//                    return await ImageExecutor.LookAsync(desktop, window, needle, minScore, cancellationToken)
-//                               .ConfigureAwait(false) is not null;
-//                }
+                    return await ImageExecutor.LookAsync(desktop, window, needle, minScore, cancellationToken)
+                               .ConfigureAwait(false) is not null;
+                }
 
-//                return await PollAsync(
-//                    async () => await ExistsNowAsync().ConfigureAwait(false) == shouldExist,
-//                    timeout, cancellationToken).ConfigureAwait(false);
+                return await PollAsync(
+                    async () => await ExistsNowAsync().ConfigureAwait(false) == shouldExist,
+                    timeout, cancellationToken).ConfigureAwait(false);
             }
             default:
                 throw new ArgumentOutOfRangeException(nameof(target), target, null);
