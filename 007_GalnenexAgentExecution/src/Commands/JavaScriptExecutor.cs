@@ -56,12 +56,16 @@ public sealed class JavaScriptExecutor : ICommandExecutor
         }
         catch (JavaScriptException exception)
         {
+            // Jint reports code it cannot read as a thrown SyntaxError; the same code fails the same way every time.
+            var syntax = exception.Error is ObjectInstance error && error.Get("name").ToString() == "SyntaxError";
             throw new DslRuntimeException(
-                $"JavaScript error at line {exception.Location.Start.Line}: {exception.Message}", exception);
+                $"JavaScript {(syntax ? "syntax error" : "error")} at line {exception.Location.Start.Line}: {exception.Message}", exception)
+            {
+                Retryable = !syntax
+            };
         }
         catch (Acornima.ParseErrorException exception)
         {
-            // The same code fails the same way every time.
             throw new DslRuntimeException($"JavaScript syntax error: {exception.Message}", exception) { Retryable = false };
         }
         catch (TimeoutException exception)
