@@ -1,0 +1,40 @@
+using Galnenex.Agent.Core.Models;
+using SkiaSharp;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+
+namespace Galnenex.Agent.Tests.Execution;
+
+public sealed class DocumentExecutorTests
+{
+    [Fact]
+    public async Task Pagecount_and_render_draw_the_pages_of_a_pdf_through_pdfium()
+    {
+        var d = TaskRun.Folder();
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        builder.AddPage(PageSize.A4).AddText("Page one", 12, new PdfPoint(40, 700), font);
+        builder.AddPage(PageSize.A4).AddText("INVOICE 2", 48, new PdfPoint(40, 700), font);
+        File.WriteAllBytes($"{d}/scan.pdf", builder.Build());
+        File.WriteAllText($"{d}/fake.pdf", "not a pdf");
+
+        var run = await TaskRun.RunAsync($$$"""
+            [{'type':'document','params':{'action':'pagecount','file':'{{{d}}}/scan.pdf','output':'pages'}},
+             {'type':'document','params':{'action':'render','file':'{{{d}}}/scan.pdf','pages':'2','dpi':'72','folder':'{{{d}}}/png','output':'files'}},
+             {'type':'document','params':{'action':'pagecount','file':'{{{d}}}/fake.pdf','output':'x'}}]
+            """);
+
+        Assert.Equal(2m, run["pages"]);
+        var file = (string)Assert.Single((List<object?>)run["files"]!)!;
+        Assert.Equal("scan_2.png", Path.GetFileName(file));
+        using var page = SKBitmap.Decode(file);
+        // A4 at 72 dpi, white paper with the dark heading drawn on it.
+        Assert.Equal((595, 842), (page.Width, page.Height));
+        Assert.Equal(SKColors.White, page.GetPixel(300, 800));
+        Assert.Contains(Enumerable.Range(40, 200), x => page.GetPixel(x, 842 - 715).Red < 100);
+        Assert.Equal(ExecutionStatus.Failed, run.Result.Status);
+        Assert.Contains("Could not open the PDF", run.Result.Error!.Message);
+    }
+}
