@@ -45,9 +45,15 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
         var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
         var desktop = DesktopParams.Session(context, factory);
 
+        // As the picture wait has it: a window that is not open now holds no picture yet.
+        async Task<ImageMatch?> LookNowAsync() =>
+            window is not null && !await desktop.WaitForWindowStateAsync(window, true, TimeSpan.Zero, cancellationToken)
+                ? null
+                : await LookAsync(desktop, window, needle, minScore, cancellationToken);
+
         if (action == "find")
         {
-            var found = await LookAsync(desktop, window, needle, minScore, cancellationToken);
+            var found = await LookNowAsync();
             context.Log(ExecutionLogLevel.Debug, found is null ? "The picture is not on the screen" : $"The picture is at {found.X},{found.Y} (score {found.Score:0.###})");
             Web.SetOutput(command, context, ToRecord(found));
             return;
@@ -57,7 +63,7 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
         var deadline = DateTime.UtcNow + timeout;
         ImageMatch? match;
         // Looked at least once, so a zero timeout still checks the screen.
-        while ((match = await LookAsync(desktop, window, needle, minScore, cancellationToken)) is null)
+        while ((match = await LookNowAsync()) is null)
         {
             if (DateTime.UtcNow >= deadline)
             {

@@ -199,10 +199,9 @@ public sealed partial class JsonExecutor : ICommandExecutor
         }
     }
 
-    /// <summary>The record's own spelling of a property name, matched ignoring case like every task name.</summary>
+    /// <summary>The key a property name finds in the record, matched ignoring case like every task name.</summary>
     private static string? Key(IDictionary<string, object?> record, string name) =>
-        record.ContainsKey(name) ? record.Keys.First(key => key.Equals(name, StringComparison.OrdinalIgnoreCase))
-            : null;
+        record.ContainsKey(name) ? name : record.Keys.FirstOrDefault(key => key.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     private static string Where(string walked) => walked.Length == 0 ? "The value" : $"'{walked}'";
 
