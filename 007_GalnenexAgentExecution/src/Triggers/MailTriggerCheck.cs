@@ -1,83 +1,89 @@
 using Galnenex.Agent.Core.Interfaces;
+using Galnenex.Agent.Core.Models;
 using Galnenex.Agent.Execution.Commands;
-using MailKit;
-using MailKit.Net.Imap;
-using MailKit.Search;
-using MailKit.Security;
+using Galnenex.Agent.Execution.Context;
 
 namespace Galnenex.Agent.Execution.Triggers;
 
 /// <summary>
-/// The mailbox a mail trigger watches, as the server configures it: the IMAP server, the folder
-/// and which messages count (unread ones, optionally from a sender or with words in the subject).
-/// </summary>
-public sealed record MailTriggerSettings
-{
-    public string Server { get; init; } = string.Empty;
-
-    /// <summary>The IMAP port; none takes 993 (TLS from the start).</summary>
-    public int? Port { get; init; }
-
-    /// <summary>auto, ssl, starttls or none, as the mail command's --security.</summary>
-    public string Security { get; init; } = "auto";
-
-    public string Folder { get; init; } = "INBOX";
-
-    public string? From { get; init; }
-
-    public string? Subject { get; init; }
-}
-
-/// <summary>
-/// One look into a mail trigger's mailbox: each unread matching message, oldest first, is handed
-/// on as the record the mail command reads (with its Folder); a message the handler took is
-/// marked read, so it is not handed on again.
+/// One look into a mail trigger's mailbox: every unread message that matches the settings is handed to the trigger,
+/// oldest first, with the record <c>mail --action:read</c> gives a task (Id, From, Subject, Body, Attachments, …) and
+/// the <c>Folder</c> it lies in. It runs the mail command's own mailbox code, so the trigger connects, logs in and
+/// filters exactly as a task would.
+/// <para>
+/// A message counts as seen once it is read: the look marks what it reads as read, so the next look hands on only
+/// what arrived since. A message the trigger could not pass on at that moment is not offered again, so mail from
+/// days ago never fires all at once when the server comes back.
+/// </para>
 /// </summary>
 public static class MailTriggerCheck
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
-
-    /// <summary>How many messages the handler took.</summary>
-    public static async Task<int> RunAsync(MailTriggerSettings settings, CredentialSecret secret,
-        Func<Dictionary<string, object?>, Task<bool>> handle, CancellationToken cancellationToken)
+    /// <returns>How many messages the handler took.</returns>
+    public static async Task<int> RunAsync(
+        MailTriggerSettings settings,
+        CredentialSecret secret,
+        Func<Dictionary<string, object?>, Task<bool>> handle,
+        CancellationToken cancellationToken)
     {
-        if (string.IsNullOrWhiteSpace(settings.Server)) throw new InvalidOperationException("The mail trigger names no mail server");
-        var port = settings.Port ?? 993;
-        var security = settings.Security.Trim().ToLowerInvariant() switch
+        var context = new TaskExecutionContext(new NoLog());
+        var parameters = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            "ssl" => SecureSocketOptions.SslOnConnect,
-            "starttls" => SecureSocketOptions.StartTls,
-            "none" => SecureSocketOptions.None,
-            _ => port == 993 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls,
+            ["action"] = "read",
+            ["unread"] = "true",
+            ["markread"] = "true",
+            ["output"] = "messages",
         };
-        using var client = new ImapClient { Timeout = (int)Timeout.TotalMilliseconds };
-        try
+
+        // Every setting goes in as a variable the parameter names whole, so text in it is taken as it is and never
+        // read as a $reference$.
+        void Set(string name, object? value)
         {
-            await client.ConnectAsync(settings.Server.Trim(), port, security, cancellationToken);
-            await client.AuthenticateAsync(secret.Username, secret.Password, cancellationToken);
-            var folder = settings.Folder.Trim().Equals("INBOX", StringComparison.OrdinalIgnoreCase)
-                ? client.Inbox
-                : await client.GetFolderAsync(settings.Folder.Trim(), cancellationToken);
-            await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken);
-            var query = SearchQuery.NotSeen;
-            if (!string.IsNullOrWhiteSpace(settings.From)) query = query.And(SearchQuery.FromContains(settings.From.Trim()));
-            if (!string.IsNullOrWhiteSpace(settings.Subject)) query = query.And(SearchQuery.SubjectContains(settings.Subject.Trim()));
-            var taken = 0;
-            foreach (var id in (await folder.SearchAsync(query, cancellationToken)).OrderBy(id => id.Id))
+            if (value is null || value is string { Length: 0 })
             {
-                // Reading the message marks nothing: only a message the server took is marked read.
-                var message = await folder.GetMessageAsync(id, cancellationToken);
-                var record = Mailbox.ToRecord(message, id.Id, isRead: false);
-                record["Folder"] = folder.FullName;
-                if (!await handle(record)) continue;
-                await folder.AddFlagsAsync(id, MessageFlags.Seen, true, cancellationToken);
-                taken++;
+                return;
             }
-            return taken;
+
+            context.SetVariable("trigger_" + name, value);
+            parameters[name] = $"$trigger_{name}$";
         }
-        finally
+
+        var login = Variables.ValueConverter.NewRecord();
+        login["Username"] = secret.Username;
+        login["Password"] = secret.Password;
+        Set("credential", login);
+        Set("server", settings.Server);
+        Set("port", settings.Port is { } port ? (decimal)port : null);
+        Set("security", settings.Security);
+        Set("folder", settings.Folder);
+        Set("from", settings.From);
+        Set("to", settings.To);
+        Set("subject", settings.Subject);
+        Set("hasattachments", settings.HasAttachments);
+
+        var read = new CommandNode { Type = "mail", Params = parameters };
+        await Mailbox.ExecuteAsync(read, context, null!, cancellationToken);
+
+        var folder = string.IsNullOrWhiteSpace(settings.Folder) ? "INBOX" : settings.Folder.Trim();
+        var handled = 0;
+        // The read lists the newest first; the trigger fires in the order the mail arrived.
+        foreach (var message in ((List<object>)context.GetVariable("messages")!).Cast<Dictionary<string, object?>>().Reverse())
         {
-            await MailConnection.CloseAsync(client);
+            cancellationToken.ThrowIfCancellationRequested();
+            message["Folder"] = folder;
+            if (await handle(message))
+            {
+                handled++;
+            }
+        }
+
+        return handled;
+    }
+
+    /// <summary>A look has no task whose log would show its lines; what goes wrong comes back as its error.</summary>
+    private sealed class NoLog : IExecutionLogSink
+    {
+        public void Write(ExecutionLogEntry entry)
+        {
         }
     }
 }
