@@ -3,8 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Galnenex.Agent.Automation.Desktop;
 using Galnenex.Agent.Automation.Web;
-using Galnenex.Agent.Core.Credentials;
-using Galnenex.Agent.Core.Execution;
 using Galnenex.Agent.Core.Interfaces;
 using Galnenex.Agent.Execution;
 
@@ -196,7 +194,7 @@ public sealed class ServerTriggerServer : ITriggerServer
     /// <summary>
     /// The server's answer, if any, is ignored.
     /// </summary>
-    public async Task ReportProblemAsync(int triggerId, string message, CancellationToken cancellationToken) =>
+    public async Task ReportProblemAsync(int triggerId, string? message, CancellationToken cancellationToken) =>
         await Connection.RequestAsync(
             ServerTriggerServer.ProblemEvent, new { triggerId, message }, cancellationToken);
 
