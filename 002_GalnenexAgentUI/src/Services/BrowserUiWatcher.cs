@@ -287,7 +287,7 @@ internal sealed class BrowserUiWatcher
 
     private void WorkLoop()
     {
-        using var inspector = new DesktopElementInspector(DesktopTechnology.Win32);
+        using var inspector = new DesktopElementInspector(DesktopTechnology.Uia3);
         var processNames = new Dictionary<int, string>();
         var lastPoint = new PointStruct(int.MinValue, 0);
         var stillSince = Stopwatch.GetTimestamp();

@@ -19,7 +19,7 @@ public sealed class DesktopPicker : IDesktopElementPicker
     /// Returns before the overlay is shown; the task completes only when the overlay raises
     /// Finished.
     /// </summary>
-    public Task<DesktopPickResult> PickAsync(CancellationToken cancellationToken, DesktopTechnology technology = DesktopTechnology.Any)
+    public Task<DesktopPickResult> PickAsync(CancellationToken cancellationToken, DesktopTechnology technology = DesktopTechnology.Auto)
     {
         // Continuations run asynchronously so a caller resuming on completion does not run inline
         // inside the event handler or the thread pool work item.
@@ -87,7 +87,7 @@ public sealed class DesktopPicker : IDesktopElementPicker
                     PickedWindow? window = null;
                     try
                     {
-                        using var inspector = new DesktopElementInspector(DesktopTechnology.Any);
+                        using var inspector = new DesktopElementInspector(DesktopTechnology.Auto);
                         // The host window is looked up at the area's centre, e.g. an area at (100,
                         // 200) sized 40 by 20 is probed at (120, 210).
                         if (inspector.WindowAt(area.X + (area.Width / 2), area.Y + (area.Height / 2)) is { } found)

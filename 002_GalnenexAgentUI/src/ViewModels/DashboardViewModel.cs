@@ -137,8 +137,8 @@ public sealed partial class DashboardViewModel : ObservableObject
         var retry = RetryText(_connection.NextRetryAt);
         (StatusText, StatusBrush) = state switch
         {
-            ConnectionState.Approved => (Loc.T("Connected"), Success),
-            ConnectionState.Pending => (Loc.T("Waiting for approval"), Warning),
+            ConnectionState.Connected => (Loc.T("Connected"), Success),
+            ConnectionState.AwaitingApproval => (Loc.T("Waiting for approval"), Warning),
             // A connection that has already failed shows that it is trying again.
             ConnectionState.Connecting when _connection.FailedAttempts > 0 =>
                 (Loc.T("Reconnecting… (attempt {attempt})", ("attempt", _connection.FailedAttempts + 1)), Warning),
@@ -150,8 +150,8 @@ public sealed partial class DashboardViewModel : ObservableObject
 
         StatusDetail = state switch
         {
-            ConnectionState.Approved => Loc.T("Ready to run tasks from {server}", ("server", settings.ServerUrl)),
-            ConnectionState.Pending => Loc.T("Connected to {server}, but an administrator has to approve this agent (Administration → Agents in the web app) before it runs tasks.", ("server", settings.ServerUrl)),
+            ConnectionState.Connected => Loc.T("Ready to run tasks from {server}", ("server", settings.ServerUrl)),
+            ConnectionState.AwaitingApproval => Loc.T("Connected to {server}, but an administrator has to approve this agent (Administration → Agents in the web app) before it runs tasks.", ("server", settings.ServerUrl)),
             ConnectionState.Refused when _connection.LastError is { } refusal =>
                 refusal + ". " + Loc.T(ReconnectPolicy.AdviceFor(refusal)) + (retry is null ? string.Empty : " " + Loc.T("Trying again {when}.", ("when", retry))),
             _ => _connection.LastError is { } error ? Loc.T(error) : null,
@@ -191,7 +191,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         {
             var brush = finished.Status switch
             {
-                ExecutionStatus.Success => Success,
+                ExecutionStatus.Completed => Success,
                 ExecutionStatus.Cancelled => Warning,
                 _ => Danger,
             };

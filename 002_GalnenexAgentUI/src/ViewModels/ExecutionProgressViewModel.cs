@@ -119,17 +119,17 @@ public sealed partial class ExecutionProgressViewModel : ObservableObject, IDisp
 
         (StatusText, StatusBrush) = result.Status switch
         {
-            ExecutionStatus.Succeeded => (Loc.T("Completed"), Success),
+            ExecutionStatus.Completed => (Loc.T("Completed"), Success),
             ExecutionStatus.Cancelled => (Loc.T("Stopped"), Paused),
             _ => (Loc.T("Failed"), Failure),
         };
 
         // Only a successful run jumps to 100; stopped or failed runs keep the last percentage
         // reached.
-        if (result.Status == ExecutionStatus.Succeeded) Percent = 100;
+        if (result.Status == ExecutionStatus.Completed) Percent = 100;
         // A recorded error message wins over the default text, whatever the status.
         Command = result.Error
-            ?? (result.Status == ExecutionStatus.Succeeded ? Loc.T("All commands finished") : Loc.T("The task was stopped"));
+            ?? (result.Status == ExecutionStatus.Completed ? Loc.T("All commands finished") : Loc.T("The task was stopped"));
 
         Finished?.Invoke();
     }

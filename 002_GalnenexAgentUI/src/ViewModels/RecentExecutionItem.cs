@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Galnenex.Agent.Core.Models;
 using Galnenex.Agent.Hosting;
-using Galnenex.Agent.Hosting.Backend;
 
 namespace Galnenex.Agent.UI.ViewModels;
 
@@ -12,4 +11,4 @@ namespace Galnenex.Agent.UI.ViewModels;
 /// </summary>
 public sealed record RecentExecutionItem(
     string TaskName, string When, string Duration, string Status,
-    System.Windows.Media.Brush StatusBrush, string Error);
+    System.Windows.Media.Brush StatusBrush, string? Error);

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using Galnenex.Agent.Hosting;
 using Galnenex.Agent.UI.Localization;
 using Galnenex.Agent.UI.Services;
