@@ -9,7 +9,7 @@ using Galnenex.Agent.Hosting;
 namespace Galnenex.Agent.UI.Views;
 
 /// <summary>Full-screen overlay that highlights the element under the cursor and lets the user pick it.</summary>
-public partial class PickerOverlayWindow : Window
+public partial class PickerOverlayWindow : System.Windows.Window
 {
     private const int WhMouseLl = 14;
     private const int WhKeyboardLl = 13;
