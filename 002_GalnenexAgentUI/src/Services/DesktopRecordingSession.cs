@@ -384,7 +384,8 @@ public sealed class DesktopRecordingSession : IDesktopRecording
             var password = field.Properties.IsPassword.ValueOrDefault;
             var text = password ? null : field.Patterns.Value.PatternOrDefault?.Value.ValueOrDefault ?? field.Name;
             var inspected = inspector.Inspect(field);
-            Add(Step(password ? "typepassword" : "type", inspected, text));
+            // A password field's step carries no text, so no secret leaves the machine in a recording.
+            Add(Step("type", inspected, text));
             Show(inspected, password ? "••••" : text ?? string.Empty);
         }
         catch (Exception exception) when (IsUiaFailure(exception))
@@ -435,28 +436,12 @@ public sealed class DesktopRecordingSession : IDesktopRecording
     }
 
     /// <summary>The step with the element's description and a picture of its window, the element outlined.</summary>
-    private static DesktopRecordedStep Step(string action, InspectedElement inspected, string? text)
-    {
-        var element = (Dictionary<string, object?>)DesktopPickResults.Captured(inspected).Element!;
-        object? screenshot = null;
-        if (ElementScreenshot.Take(inspected.WindowBounds, inspected.Bounds, 1600, 75L) is { } shot)
-        {
-            screenshot = new
-            {
-                dataUrl = shot.DataUrl,
-                width = shot.Width,
-                height = shot.Height,
-                highlight = new { x = shot.Highlight.X, y = shot.Highlight.Y, width = shot.Highlight.Width, height = shot.Highlight.Height },
-            };
-        }
-
-        return new DesktopRecordedStep(
-            action,
-            new RecordedWindow(inspected.Window.Title, inspected.Window.Path, inspected.Window.ProcessName),
-            element,
-            text,
-            screenshot);
-    }
+    private static DesktopRecordedStep Step(string action, InspectedElement inspected, string? text) => new(
+        action,
+        new RecordedWindow(inspected.Window.Title, inspected.Window.Path, inspected.Window.ProcessName),
+        (Dictionary<string, object?>)DesktopPickResults.Captured(inspected).Element!,
+        text,
+        ElementScreenshot.Take(inspected.WindowBounds, inspected.Bounds, 1600, 75L)?.DataUrl);
 
     private static bool Same(DesktopRecordedStep step, InspectedElement inspected) =>
         step.Element is { } element && Equals(element["target"], inspected.Target) && Equals(element["by"], inspected.By);
