@@ -253,7 +253,7 @@ public sealed class DesktopRecordingSession : IDesktopRecording
                             RecordClick(click, inspector, editor);
                             continue;
                         case Key key:
-                            RecordKey(key, inspector, automation);
+                            RecordKey(key, inspector, automation, editor);
                             continue;
                     }
 
@@ -342,14 +342,14 @@ public sealed class DesktopRecordingSession : IDesktopRecording
         Show(inspected, click.Right ? "rightclick" : "click");
     }
 
-    private void RecordKey(Key key, DesktopElementInspector inspector, UIA3Automation automation)
+    private void RecordKey(Key key, DesktopElementInspector inspector, UIA3Automation automation, InspectedWindow? editor)
     {
         var typing = key.Modifiers.Count == 0 || key.Modifiers is ["SHIFT"];
         if (typing && !KeyNames.ContainsKey(key.Code) || typing && Editing.Contains(key.Code))
         {
             // The text itself is read from the field once typing ends, so no keyboard layout has to
             // be worked out here.
-            if (_typingInto is null && automation.FocusedElement() is { } focused && Recordable(focused, null))
+            if (_typingInto is null && automation.FocusedElement() is { } focused && Recordable(focused, editor))
             {
                 _typingInto = focused;
             }
@@ -358,7 +358,7 @@ public sealed class DesktopRecordingSession : IDesktopRecording
         }
 
         FinishTyping(inspector);
-        if (automation.FocusedElement() is not { } target || !Recordable(target, null))
+        if (automation.FocusedElement() is not { } target || !Recordable(target, editor))
         {
             return;
         }

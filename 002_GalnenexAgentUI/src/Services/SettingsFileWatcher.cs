@@ -52,9 +52,9 @@ public sealed class SettingsFileWatcher(AgentSettingsStore store, AgentConnectio
         {
             // The unattended flag is the one display setting this tray acts on; it belongs to the UI
             // thread, where RobotSession made its request at startup.
-            if (await connection.ReloadSettingsAsync())
+            if (await connection.ReloadSettingsAsync() && System.Windows.Application.Current?.Dispatcher is { } dispatcher)
             {
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => RobotSession.Apply(connection.Settings.Unattended));
+                await dispatcher.InvokeAsync(() => RobotSession.Apply(connection.Settings.Unattended));
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
