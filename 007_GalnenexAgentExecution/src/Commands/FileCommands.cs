@@ -19,7 +19,7 @@ internal static class FileSystem
     /// elsewhere when the working folder changes. A missing parameter is an error because no
     /// fallback is given.
     /// </summary>
-    public static string FullPath(CommandNode command, TaskExecutionContext context, string name) =>
+    public static string FullPath(this CommandNode command, TaskExecutionContext context, string name) =>
         Path.GetFullPath(command.Text(context, name, null));
 
     public static Encoding Encoding(CommandNode command, TaskExecutionContext context)
@@ -150,7 +150,7 @@ public sealed class FileExecutor : ICommandExecutor
                     await File.WriteAllBytesAsync(path, bytes, cancellationToken);
                     // The byte count in the log lets a run confirm the decoded size, e.g. "QUJD"
                     // gives 3 bytes.
-                    context.Log(ExecutionLogLevel.Info, $"{bytes.Length} bytes written to {path}");
+                    context.Log(ExecutionLogLevel.Information, $"{bytes.Length} bytes written to {path}");
                     break;
                 }
             case "wait":
@@ -337,8 +337,10 @@ public sealed class FolderExecutor : ICommandExecutor
         return path;
     }
 
+    /// <summary>Both paths come from Path.GetFullPath, so they use this system's separator.</summary>
     private static bool IsInside(string path, string folder) =>
-        (path.TrimEnd('\\') + "\\").StartsWith(folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        (Path.TrimEndingDirectorySeparator(path) + Path.DirectorySeparatorChar).StartsWith(
+            Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private static void CopyFolder(string source, string destination, CancellationToken cancellationToken)
     {
