@@ -146,7 +146,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     {
         _store.Save(settings);
         Settings = settings.Clone();
-        _activity.Add(ExecutionLogLevel.Info, "Settings saved");
+        _activity.Add(ExecutionLogLevel.Information, "Settings saved");
         await StartAsync();
     }
 
@@ -161,7 +161,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         Settings = saved;
         if (connectionChanged)
         {
-            _activity.Add(ExecutionLogLevel.Info, "Settings were changed; reconnecting");
+            _activity.Add(ExecutionLogLevel.Information, "Settings were changed; reconnecting");
             await StartAsync();
         }
         return displayChanged;
@@ -202,15 +202,15 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 if (_exploration is { } previous) await previous.Explorer.DisposeAsync();
                 var explorer = _explorers.Create();
                 _exploration = (sessionId, explorer);
-                _activity.Add(ExecutionLogLevel.Info, "The AI task generator is exploring a web page in a browser here");
+                _activity.Add(ExecutionLogLevel.Information, "The AI task generator is exploring a web page in a browser here");
                 var screenshot = request.TryGetProperty("screenshot", out var sc) && sc.ValueKind == JsonValueKind.True;
-                observation = await explorer.StartAsync(request.GetProperty("url").GetString() ?? "about:blank", screenshot);
+                observation = await explorer.StartAsync(request.GetProperty("url").GetString() ?? "about:blank", screenshot, CancellationToken.None);
             }
             else
             {
                 if (_exploration is not { } current || current.SessionId != sessionId)
                     return new { ok = false, error = "This exploration has ended on the agent" };
-                observation = await current.Explorer.ActAsync(request.GetProperty("action").GetRawText());
+                observation = await current.Explorer.ActAsync(request.GetProperty("action").GetRawText(), CancellationToken.None);
             }
             return new { ok = true, value = JsonDocument.Parse(observation).RootElement };
         }
@@ -312,14 +312,14 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             if (refused && LastError != reportedRefusal)
             {
                 reportedRefusal = LastError;
-                _activity.Add(ExecutionLogLevel.Fail, "The server refused this agent: " + LastError + ". " + ReconnectPolicy.AdviceFor(LastError));
+                _activity.Add(ExecutionLogLevel.Error, "The server refused this agent: " + LastError + ". " + ReconnectPolicy.AdviceFor(LastError));
             }
             else if (!refused)
             {
                 reportedRefusal = null;
                 _activity.Add(ExecutionLogLevel.Debug, $"Reconnecting in {delay.TotalSeconds:0} s (attempt {failures + 1})");
             }
-            SetState(refused ? ConnectionState.Refused : ConnectionState.Reconnecting, LastError, failures, DateTimeOffset.Now + delay);
+            SetState(refused ? ConnectionState.Refused : ConnectionState.Disconnected, LastError, failures, DateTimeOffset.Now + delay);
             await Task.Delay(delay, stop);
         }
     }
@@ -346,6 +346,34 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         if (settings.AgentSecret.Length > 0) auth["agentSecret"] = settings.AgentSecret;
         return auth;
     }
+    // agent:secret {secret}: the server's secret for this machine, kept where the identity is kept;
+    // the ack says whether it was kept.
+    private async Task SaveAgentSecretAsync(IEventContext context)
+    {
+        var payload = context.GetValue<JsonElement>(0);
+        var secret = payload.ValueKind == JsonValueKind.Object ? ReadNonEmpty(payload, "secret") : null;
+        var saved = false;
+        if (secret is not null)
+        {
+            try
+            {
+                _store.SaveSecret(secret);
+                var settings = Settings.Clone();
+                settings.AgentSecret = secret;
+                Settings = settings;
+                saved = true;
+                _activity.Add(ExecutionLogLevel.Information, "The server gave this agent its own secret; it is kept and used from now on");
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException
+                                          or System.Security.Cryptography.CryptographicException or PlatformNotSupportedException)
+            {
+                _logger.LogError(e, "The agent secret could not be kept");
+                _activity.Add(ExecutionLogLevel.Warning, "The agent secret the server sent could not be kept: " + e.Message);
+            }
+        }
+        await context.SendAckDataAsync([new { ok = saved }]);
+    }
+
     private async Task<bool> ConnectAndServeAsync(CancellationToken stop)
     {
         SetState(ConnectionState.Connecting, null);
@@ -368,7 +396,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             {
                 var element = context.GetValue<JsonElement>(0);
                 _approval = element.GetProperty("status").GetString();
-                if (_client is not null) ApplyApproval();
+                if (client.Connected) ApplyApproval();
                 return Task.CompletedTask;
             });
             // The server gave this machine a secret (it announced none): keep it and present it from
@@ -394,7 +422,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                         if (target.TryGetProperty("mac", out var mac) && target.TryGetProperty("broadcast", out var broadcast))
                             targets.Add(new WakeTarget(mac.GetString() ?? "", broadcast.GetString() ?? ""));
                 var woken = await WakeOnLan.SendAsync(targets.Take(64), CancellationToken.None);
-                if (woken > 0) _activity.Add(ExecutionLogLevel.Info, $"Woke {woken} machine(s) of this network for the server (Wake-on-LAN)");
+                if (woken > 0) _activity.Add(ExecutionLogLevel.Information, $"Woke {woken} machine(s) of this network for the server (Wake-on-LAN)");
             });
             client.On("task:cancel", async context =>
             {
@@ -427,7 +455,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 if (request.TryGetProperty("run", out _))
                 {
                     var result = await _host.RunWhilePausedAsync(request);
-                    await context.SendAckDataAsync([new { ok = result.Ok, changedStep = result.Ok, error = result.Error, commands = result.Commands }]);
+                    await context.SendAckDataAsync([new { ok = result.Ok, changedStep = result.Commands > 0, error = result.Error, commands = result.Commands }]);
                     return;
                 }
                 var accepted = _host.Debug(request);
@@ -649,23 +677,32 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 StopBrowserUiWatch(captureId);
                 await _webCapture.CancelCaptureAsync(captureId);
             });
+            // The server may hand over a task as soon as the connection stands, before ConnectAsync
+            // returns: the run's events and requests need the client from that moment on.
+            _client = client;
             try
             {
                 await client.ConnectAsync(stop);
             }
             catch (Exception e) when (e is not OperationCanceledException || !stop.IsCancellationRequested)
             {
+                _client = null;
                 SetState(ConnectionState.Disconnected, Describe(refusal ?? e.Message, settings));
                 _activity.Add(ExecutionLogLevel.Warning, "Cannot connect to " + settings.ServerUrl + ": " + LastError);
                 return false;
             }
+            catch (OperationCanceledException)
+            {
+                _client = null;
+                throw;
+            }
             if (!client.Connected)
             {
+                _client = null;
                 SetState(ConnectionState.Disconnected, Describe(refusal ?? "The server refused the connection", settings));
                 return false;
             }
-            _client = client;
-            _activity.Add(ExecutionLogLevel.Info, $"Connected to {settings.ServerUrl} as '{settings.AgentName}'");
+            _activity.Add(ExecutionLogLevel.Information, $"Connected to {settings.ServerUrl} as '{settings.AgentName}'");
             ApplyApproval();
             using var heartbeatStop = CancellationTokenSource.CreateLinkedTokenSource(stop);
             var heartbeats = HeartbeatAsync(heartbeatStop.Token);
@@ -677,11 +714,11 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             }
             finally
             {
+                await _host.CancelAllAsync("the connection to the server was lost");
                 _client = null;
                 StopBrowserUiWatch(null);
                 await heartbeatStop.CancelAsync();
                 await heartbeats;
-                await _host.CancelAllAsync("the connection to the server was lost");
                 if (client.Connected) await client.DisconnectAsync(CancellationToken.None);
             }
             return true;
@@ -708,7 +745,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         try
         {
             using var desktop = _desktop.Create();
-            await desktop.WindowActionAsync(query, WindowAction.Focus, TimeSpan.FromSeconds(2), CancellationToken.None);
+            await desktop.WindowActionAsync(query, WindowAction.Activate, TimeSpan.FromSeconds(2), CancellationToken.None);
         }
         catch (Exception e) { _activity.Add(ExecutionLogLevel.Warning, $"Could not bring {query} to the front: {e.Message}"); }
     }
@@ -834,7 +871,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             }
             _desktopPick = pick;
         }
-        _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Info, what + " capture started");
+        _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Information, what + " capture started");
         _ = Task.Run(async () =>
         {
             PickOutcome outcome;
@@ -853,7 +890,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             }
             if (pick.Replaced) outcome = new PickOutcome("cancelled", string.Empty, null, "A new capture was started");
             else Galnenex.Agent.Core.Interop.Foreground.Bring(editorWindow);
-            _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Info, what + " capture " + outcome.Status);
+            _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Information, what + " capture " + outcome.Status);
             var payload = new Dictionary<string, object?> { ["captureId"] = captureId, ["status"] = outcome.Status, ["message"] = outcome.Message };
             if (outcome.Field.Length > 0) payload[outcome.Field] = outcome.Value;
             await EmitAsync(resultEvent, payload, System.Threading.CancellationToken.None);
@@ -972,7 +1009,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             return "Could not start the recording";
         }
         var where = web && session.Desktop is not null ? "in the browser and on the desktop" : web ? "in the browser" : "on the desktop";
-        _activity.Add(ExecutionLogLevel.Info, $"Recording started {where}: do the steps, then click Stop");
+        _activity.Add(ExecutionLogLevel.Information, $"Recording started {where}: do the steps, then click Stop");
         return null;
     }
 
@@ -1032,7 +1069,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         if (pictureFit > 0)
             _activity.Add(ExecutionLogLevel.Warning, $"The recording is large; {pictureFit} steps are sent without their screenshot");
         Galnenex.Agent.Core.Interop.Foreground.Bring(session.EditorWindow);
-        _activity.Add(ExecutionLogLevel.Info, $"Recording finished ({steps.Count} steps)");
+        _activity.Add(ExecutionLogLevel.Information, $"Recording finished ({steps.Count} steps)");
         await EmitAsync("capture:web:result", new { captureId = session.CaptureId, status = "recorded", steps }, CancellationToken.None);
     }
 
@@ -1131,7 +1168,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     private void ApplyApproval()
     {
         var approval = _approval;
-        SetState(approval == "Pending" ? ConnectionState.PendingApproval : ConnectionState.Connected, null);
+        SetState(approval == "Pending" ? ConnectionState.AwaitingApproval : ConnectionState.Connected, null);
         lock (_approvalGate)
         {
             if (approval is null || approval == _announcedApproval) return;
@@ -1140,12 +1177,12 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             if (approval == "Pending")
                 _activity.Add(ExecutionLogLevel.Warning, "Waiting for an administrator to approve this agent (Administration → Agents). No task runs until then.");
             else if (approval == "Approved" && !first)
-                _activity.Add(ExecutionLogLevel.Info, "An administrator approved this agent: it now runs tasks");
+                _activity.Add(ExecutionLogLevel.Information, "An administrator approved this agent: it now runs tasks");
         }
     }
 
     private void SetState(ConnectionState state, string? error) =>
-        SetState(state, error, state is ConnectionState.Connected or ConnectionState.PendingApproval ? 0 : FailedAttempts, null);
+        SetState(state, error, state is ConnectionState.Connected or ConnectionState.AwaitingApproval ? 0 : FailedAttempts, null);
 
     private void SetState(ConnectionState state, string? error, int failedAttempts, DateTimeOffset? nextRetryAt)
     {
