@@ -265,8 +265,9 @@ public sealed partial class AgentSettingsStore
         stored.MachineKey = settings.MachineKey;
         stored.ProtectedToken = settings.RegistrationToken.Length == 0
             ? null
-            : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(settings.RegistrationToken), Entropy, _scope));
+            : Convert.ToBase64String(Protect(Encoding.UTF8.GetBytes(settings.RegistrationToken), Entropy));
         File.WriteAllText(_path, JsonSerializer.Serialize(stored, JsonOptions));
+        KeepToOwner(_path);
         if (serverChanged)
         {
             TrySaveSecretFile(string.Empty);
@@ -286,8 +287,9 @@ public sealed partial class AgentSettingsStore
         // An empty secret writes an empty file, which LoadSecretFile reads back as no secret.
         var bytes = secret.Length == 0
             ? []
-            : Encoding.UTF8.GetBytes(Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), SecretEntropy, _scope)));
+            : Encoding.UTF8.GetBytes(Convert.ToBase64String(Protect(Encoding.UTF8.GetBytes(secret), SecretEntropy)));
         File.WriteAllBytes(SecretPath, bytes);
+        KeepToOwner(SecretPath);
 
         if (secret.Length > 0 && File.Exists(_path))
         {
@@ -332,11 +334,28 @@ public sealed partial class AgentSettingsStore
 
         try
         {
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedToken), entropy, _scope));
+            var data = Convert.FromBase64String(protectedToken);
+            return Encoding.UTF8.GetString(OperatingSystem.IsWindows() ? ProtectedData.Unprotect(data, entropy, _scope) : data);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException)
         {
             return string.Empty;
+        }
+    }
+
+    /// <summary>
+    /// DPAPI exists on Windows only. Elsewhere (the console agent run with --settings) the token and
+    /// secret are kept as they are, in files that <see cref="KeepToOwner"/> makes readable by their
+    /// owner alone, as such systems keep their credentials.
+    /// </summary>
+    private byte[] Protect(byte[] data, byte[] entropy) =>
+        OperatingSystem.IsWindows() ? ProtectedData.Protect(data, entropy, _scope) : data;
+
+    private static void KeepToOwner(string path)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
     }
 

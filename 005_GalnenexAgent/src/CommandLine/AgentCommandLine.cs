@@ -149,12 +149,6 @@ public static class AgentCommandLine
             return ShowUsage($"--server-url needs an http or https address, e.g. http://rpa-server:3000 (not {url}).");
         }
 
-        if (options.ContainsKey("--token") && !OperatingSystem.IsWindows())
-        {
-            Console.Error.WriteLine("The registration token is kept with Windows data protection (DPAPI), which this system does not have.");
-            return Failed;
-        }
-
         AgentSettingsStore store;
         if (options.TryGetValue("--settings", out var file))
         {
