@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Galnenex.Agent.Hosting;
 using Galnenex.Agent.Hosting.Triggers;
@@ -60,7 +59,9 @@ public sealed class WorkerTests : IDisposable
         var incomplete = await RunAsync(new AgentSettingsStore(file), "incomplete");
         Assert.Contains($"Error: Agent settings are incomplete (Enter the server URL, agent name and registration token in Settings). Edit {file}", incomplete.All);
 
-        var run = await RunAsync(new AgentSettingsStore(file, DataProtectionScope.CurrentUser, new GivenIdentity("token")), "completed");
+        // The token goes in as the README's start does it: through the command line into the file.
+        Assert.Equal(0, Galnenex.Agent.CommandLine.AgentCommandLine.Run(["configure", "--settings", file, "--token", "token"]));
+        var run = await RunAsync(new AgentSettingsStore(file), "completed");
         Assert.Contains($"Information: Connected to {server.Url} as 'worker-test'", run.All);
         Assert.Contains(run.All, line => line.StartsWith("Information: Running 'hello' (execution "));
         Assert.Contains("Information: Hello, Ada Lovelace", run.All);
