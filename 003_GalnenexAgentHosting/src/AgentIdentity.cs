@@ -7,10 +7,7 @@ using System.Text.Json;
 namespace Galnenex.Agent.Hosting;
 
 /// <summary>Who this machine is to the server: its key, the registration token and the secret the server gave it.</summary>
-public sealed record AgentIdentity(string MachineKey, string RegistrationToken, string AgentSecret)
-{
-    public static AgentIdentity Empty { get; } = new(string.Empty, string.Empty, string.Empty);
-}
+public sealed record AgentIdentity(string MachineKey, string RegistrationToken, string AgentSecret);
 
 /// <summary>
 /// The machine's identity in one file that only SYSTEM and administrators can open, encrypted
@@ -21,8 +18,6 @@ public sealed class ProtectedIdentityFile(string path) : IAgentIdentityStore
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Galnenex.Agent.Identity");
     private readonly object _gate = new();
-
-    public string FilePath => path;
 
     /// <summary>The identity file, in its private folder of the machine data folder.</summary>
     public static ProtectedIdentityFile ForMachine() =>
@@ -82,8 +77,6 @@ public sealed class IdentityPipeClient(string pipeName) : IAgentIdentityStore
     public const string DefaultPipeName = "Melvedex.Agent.Identity";
 
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(5);
-
-    public string PipeName => pipeName;
 
     public AgentIdentity Load()
     {

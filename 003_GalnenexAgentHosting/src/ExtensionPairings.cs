@@ -14,8 +14,6 @@ public sealed class ExtensionPairings(string path)
     private readonly object _gate = new();
     private Dictionary<string, string>? _keys;
 
-    public string FilePath => path;
-
     public static ExtensionPairings ForCurrentUser() => new(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melvedex", "extension-pairings.json"));
 
@@ -40,18 +38,6 @@ public sealed class ExtensionPairings(string path)
             Save(keys);
             paired = true;
             return null;
-        }
-    }
-
-    /// <summary>Forgets an extension, so it pairs anew the next time it connects.</summary>
-    public bool Forget(string extensionId)
-    {
-        lock (_gate)
-        {
-            var keys = Load();
-            if (!keys.Remove(extensionId)) return false;
-            Save(keys);
-            return true;
         }
     }
 

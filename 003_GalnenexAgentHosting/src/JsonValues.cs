@@ -2,6 +2,7 @@ using System.Collections;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Galnenex.Agent.Core.Interfaces;
+using Galnenex.Agent.Execution.Variables;
 
 namespace Galnenex.Agent.Hosting;
 
@@ -12,27 +13,11 @@ namespace Galnenex.Agent.Hosting;
 public static class JsonValues
 {
     /// <summary>A JSON object as a record (names match without regard to case); anything else is an empty record.</summary>
-    public static Dictionary<string, object?> RecordFromJson(JsonElement element)
-    {
-        var record = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-        if (element.ValueKind == JsonValueKind.Object)
-            foreach (var property in element.EnumerateObject())
-                record[property.Name] = FromJson(property.Value);
-        return record;
-    }
+    public static Dictionary<string, object?> RecordFromJson(JsonElement element) =>
+        element.ValueKind == JsonValueKind.Object ? (Dictionary<string, object?>)JsonData.FromElement(element)! : ValueConverter.NewRecord();
 
     /// <summary>One JSON value as a task value.</summary>
-    public static object? FromJson(JsonElement element) => element.ValueKind switch
-    {
-        JsonValueKind.Object => RecordFromJson(element),
-        JsonValueKind.Array => element.EnumerateArray().Select(FromJson).ToList(),
-        JsonValueKind.String => element.GetString(),
-        // A number too large for a decimal keeps what a double can hold.
-        JsonValueKind.Number => element.TryGetDecimal(out var number) ? number : element.GetDouble(),
-        JsonValueKind.True => true,
-        JsonValueKind.False => false,
-        _ => null,
-    };
+    public static object? FromJson(JsonElement element) => JsonData.FromElement(element);
 
     /// <summary>
     /// A task value as JSON for the server. Something that is no value of the task language (a

@@ -36,7 +36,7 @@ public abstract class StreamingReporter
 
 /// <summary>The run's log: <c>task:log</c> for the server, and the agent's own activity list.</summary>
 public sealed class StreamingLogSink(IAgentChannel channel, string executionId, AgentActivityLog activity)
-    : StreamingReporter(channel, "task:log"), IExecutionLogSink
+    : StreamingReporter(channel, AgentEvents.Log), IExecutionLogSink
 {
     public void Write(ExecutionLogEntry entry)
     {
@@ -55,7 +55,7 @@ public sealed class StreamingLogSink(IAgentChannel channel, string executionId, 
 
 /// <summary>The run's timings (<c>task:performance</c>).</summary>
 public sealed class StreamingPerformanceSink(IAgentChannel channel, string executionId)
-    : StreamingReporter(channel, "task:performance"), IPerformanceSink
+    : StreamingReporter(channel, AgentEvents.Performance), IPerformanceSink
 {
     public void Write(PerformanceEntry entry) => Send(new
     {
@@ -72,7 +72,7 @@ public sealed class StreamingPerformanceSink(IAgentChannel channel, string execu
 
 /// <summary>Each element self-healing found in place of a lost one (<c>task:healing</c>).</summary>
 public sealed class HealingReporter(IAgentChannel channel, string executionId)
-    : StreamingReporter(channel, "task:healing"), IHealingSink
+    : StreamingReporter(channel, AgentEvents.Healing), IHealingSink
 {
     public void Write(HealingEntry entry) => Send(new
     {
@@ -90,7 +90,7 @@ public sealed class HealingReporter(IAgentChannel channel, string executionId)
 
 /// <summary>How each element of the run was found (<c>task:elements</c>), for the element-health report.</summary>
 public sealed class ElementHealthReporter(IAgentChannel channel, string executionId)
-    : StreamingReporter(channel, "task:elements"), IElementHealthSink
+    : StreamingReporter(channel, AgentEvents.Elements), IElementHealthSink
 {
     public void Write(ElementHealthEntry entry) => Send(new
     {
@@ -106,7 +106,7 @@ public sealed class ElementHealthReporter(IAgentChannel channel, string executio
 
 /// <summary>Where a debugged run stopped and when it goes on (<c>task:debug:state</c>), for the IDE.</summary>
 public sealed class DebugStateReporter(IAgentChannel channel, string executionId)
-    : StreamingReporter(channel, "task:debug:state")
+    : StreamingReporter(channel, AgentEvents.DebugState)
 {
     public void Paused(DebugPause pause) => Send(new
     {

@@ -54,7 +54,8 @@ public static class JsonData
         }
     }
 
-    private static object? FromElement(JsonElement element)
+    /// <summary>One JSON value as a task value; the agent's host reads the server's JSON with it too.</summary>
+    public static object? FromElement(JsonElement element)
     {
         switch (element.ValueKind)
         {
