@@ -122,9 +122,9 @@ public sealed class WebCaptureBridge(IRobotBrowserPicker robotBrowsers, IBridgeP
         }
         if (!IsExtensionConnected)
             return new { error = "Open the page in Chrome with the Melvedex extension, or with a browser command, to preview the extract" };
-        var reply = await RequestAsync(new
+        var reply = await RequestAsync(requestId => new
         {
-            type = "extract:preview", url, item = itemSelector,
+            type = "extract:preview", requestId, url, item = itemSelector,
             columns = columns.Select(column => new { name = column.Name, path = column.Path, read = column.Read }), maxRows,
         });
         return reply is { } answer ? answer : new { error = "The browser did not answer the preview" };
@@ -288,24 +288,19 @@ public sealed class WebCaptureBridge(IRobotBrowserPicker robotBrowsers, IBridgeP
         }
     }
 
-    private async Task<JsonElement?> RequestAsync(Dictionary<string, object?> request)
+    private async Task<JsonElement?> RequestAsync(Func<string, object> request)
     {
         var id = Guid.NewGuid().ToString("N");
         var reply = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         _replies[id] = reply;
         try
         {
-            request["requestId"] = id;
-            if (!await SendAsync(request)) return null;
+            if (!await SendAsync(request(id))) return null;
             return await reply.Task.WaitAsync(ReplyTimeout, _stop.Token);
         }
         catch (Exception e) when (e is TimeoutException or OperationCanceledException) { return null; }
         finally { _replies.TryRemove(id, out _); }
     }
-
-    private Task<JsonElement?> RequestAsync(object request) =>
-        RequestAsync(JsonSerializer.SerializeToElement(request).EnumerateObject()
-            .ToDictionary(property => property.Name, property => (object?)property.Value.Clone()));
 
     private async Task<bool> SendAsync(object message)
     {

@@ -12,6 +12,7 @@ using Galnenex.Agent.Core.Interfaces;
 using Galnenex.Agent.Hosting;
 using Galnenex.Agent.UI.Views;
 using Microsoft.Extensions.Logging;
+using static Galnenex.Agent.UI.Services.NativeHooks;
 using Drawing = System.Drawing;
 
 namespace Galnenex.Agent.UI.Services;
@@ -491,69 +492,6 @@ public sealed class DesktopRecordingSession : IDesktopRecording
     private sealed record Click(int X, int Y, bool Right, long At) : Input;
 
     private sealed record Key(int Code, IReadOnlyList<string> Modifiers) : Input;
-
-    private delegate nint HookProc(int code, nint message, nint data);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct PointStruct
-    {
-        public int X;
-        public int Y;
-
-        public PointStruct(int x, int y) => (X, Y) = (x, y);
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Msllhookstruct
-    {
-        public PointStruct pt;
-        public int mouseData;
-        public int flags;
-        public int time;
-        public nint dwExtraInfo;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Msg
-    {
-        public nint Hwnd;
-        public uint Message;
-        public nint WParam;
-        public nint LParam;
-        public uint Time;
-        public int X;
-        public int Y;
-    }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern nint SetWindowsHookEx(int idHook, HookProc lpfn, nint hMod, uint dwThreadId);
-
-    [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(nint hhk);
-
-    [DllImport("user32.dll")]
-    private static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
-
-    [DllImport("user32.dll")]
-    private static extern int GetMessage(out Msg message, nint hwnd, uint filterMin, uint filterMax);
-
-    [DllImport("user32.dll")]
-    private static extern bool TranslateMessage(ref Msg message);
-
-    [DllImport("user32.dll")]
-    private static extern nint DispatchMessage(ref Msg message);
-
-    [DllImport("user32.dll")]
-    private static extern bool PostThreadMessage(uint threadId, int message, nint wParam, nint lParam);
-
-    [DllImport("kernel32.dll")]
-    private static extern uint GetCurrentThreadId();
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandle(string? lpModuleName);
-
-    [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out PointStruct point);
 
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int key);
