@@ -26,9 +26,6 @@ internal static class NativeWindows
     /// </summary>
     public static void ExcludeFromCapture(nint handle) => SetWindowDisplayAffinity(handle, WdaExcludeFromCapture);
 
-    /// <summary>The window's rectangle in physical screen pixels.</summary>
-    public static bool GetWindowRect(nint handle, out NativeRect rect) => GetWindowRectNative(handle, out rect);
-
     private static void AddExStyle(nint handle, int style) =>
         SetWindowLong(handle, GwlExStyle, GetWindowLong(handle, GwlExStyle) | style);
 
@@ -50,6 +47,7 @@ internal static class NativeWindows
     [DllImport("user32.dll")]
     private static extern bool SetWindowDisplayAffinity(nint hWnd, uint affinity);
 
-    [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-    private static extern bool GetWindowRectNative(nint hWnd, out NativeRect rect);
+    /// <summary>The window's rectangle in physical screen pixels.</summary>
+    [DllImport("user32.dll")]
+    public static extern bool GetWindowRect(nint hWnd, out NativeRect rect);
 }
