@@ -37,10 +37,10 @@ public sealed class ServerAiClient(IServiceProvider services) : IAiClient
         var reply = await connection.RequestAsync(RequestEvent, payload, cancellationToken, timeout + ReplyMargin)
             ?? throw new InvalidOperationException($"The server did not answer within {timeout.TotalSeconds:0} s");
         if (!(reply.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True))
-            throw new InvalidOperationException(Text(reply, "reason") ?? Text(reply, "error") ?? "The AI request failed");
+            throw new InvalidOperationException(AgentConnection.ReadString(reply, "reason") ?? AgentConnection.ReadString(reply, "error") ?? "The AI request failed");
         if (!reply.TryGetProperty("answer", out var answer) || answer.ValueKind != JsonValueKind.Object)
             throw new InvalidOperationException("The server's AI answer holds no answer");
-        return new AiAnswer(Text(answer, "model") ?? "unknown model",
+        return new AiAnswer(AgentConnection.ReadString(answer, "model") ?? "unknown model",
             answer.TryGetProperty("value", out var value) ? JsonValues.FromJson(value) ?? string.Empty : string.Empty);
     }
 
@@ -50,7 +50,4 @@ public sealed class ServerAiClient(IServiceProvider services) : IAiClient
 
     private static object? Picture(AiPicture? picture) =>
         picture is null ? null : new { contentType = picture.ContentType, data = Convert.ToBase64String(picture.Data) };
-
-    private static string? Text(JsonElement reply, string name) =>
-        reply.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -20,10 +20,7 @@ public sealed class ServerCredentialProvider(IServiceProvider services) : ICrede
         var reply = await connection.RequestAsync(RequestEvent, new { executionId, vault, name = credential }, cancellationToken)
             ?? throw new InvalidOperationException($"The server did not answer the request for credential '{credential}'");
         if (!(reply.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True))
-            throw new InvalidOperationException(Text(reply, "reason") ?? Text(reply, "error") ?? $"The credential '{credential}' could not be read from vault '{vault}'");
-        return new CredentialSecret(Text(reply, "username") ?? string.Empty, Text(reply, "password") ?? string.Empty);
+            throw new InvalidOperationException(AgentConnection.ReadString(reply, "reason") ?? AgentConnection.ReadString(reply, "error") ?? $"The credential '{credential}' could not be read from vault '{vault}'");
+        return new CredentialSecret(AgentConnection.ReadString(reply, "username") ?? string.Empty, AgentConnection.ReadString(reply, "password") ?? string.Empty);
     }
-
-    private static string? Text(JsonElement reply, string name) =>
-        reply.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -152,12 +152,11 @@ public sealed class TriggerHost : IDisposable
         if (_hotkeys is null)
             throw new InvalidOperationException("Key combinations need the Melvedex Agent tray app on the machine");
 
-        var registration = _hotkeys.Register(hotkey, () => _ = FireAsync(trigger, new Dictionary<string, object?>
+        var registration = _hotkeys.Register(hotkey, () => FireAsync(trigger, new Dictionary<string, object?>
         {
             ["Keys"] = hotkey.Text, ["Machine"] = Environment.MachineName,
             ["UserName"] = Environment.UserName, ["Time"] = DateTime.Now,
-        }).ContinueWith(task => _logger.LogWarning(task.Exception, "Trigger {TriggerId} key press could not be handled", trigger.Id),
-            TaskContinuationOptions.OnlyOnFaulted), out problem);
+        }), out problem);
         if (registration is null)
             throw new InvalidOperationException($"Windows did not give the key combination {hotkey.Text} to the agent: {problem}");
         // A null message reports that the trigger now works, clearing an earlier problem on the
