@@ -42,7 +42,7 @@ public static partial class BrowserTitle
     /// Only * and ? are wildcards; every other character matches literally. For "Inbox*", the
     /// result is ^Inbox.*$.
     /// </summary>
-    private static Regex Wildcard(string pattern) => new(
+    internal static Regex Wildcard(string pattern) => new(
         '^' + Regex.Escape(pattern.Trim()).Replace("\\*", ".*").Replace("\\?", ".") + '$',
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
 

@@ -816,17 +816,8 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
     /// Says which step timed out: Playwright's own message names only its timeout. Its whole
     /// message stays, since its call log tells what the element was doing.
     /// </summary>
-    private static async Task Within(Task action, string what, TimeSpan timeout, CancellationToken cancellationToken)
-    {
-        try
-        {
-            await action.WaitAsync(cancellationToken);
-        }
-        catch (TimeoutException exception)
-        {
-            throw new TimeoutException($"{what} did not finish within {timeout.TotalSeconds:0.#} s: {exception.Message}", exception);
-        }
-    }
+    private static Task Within(Task action, string what, TimeSpan timeout, CancellationToken cancellationToken) =>
+        Within(action.ContinueWith(done => { done.GetAwaiter().GetResult(); return true; }, TaskScheduler.Default), what, timeout, cancellationToken);
 
     private static async Task<T> Within<T>(Task<T> action, string what, TimeSpan timeout, CancellationToken cancellationToken)
     {
@@ -862,8 +853,7 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
     }
 
     private static bool Matches(string text, string pattern) => pattern.IndexOfAny(['*', '?']) >= 0
-        ? Regex.IsMatch(text, "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$",
-            RegexOptions.IgnoreCase | RegexOptions.Singleline)
+        ? BrowserTitle.Wildcard(pattern).IsMatch(text)
         : text.Contains(pattern, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The key sequence's names (SAP GUI's, upper case) as Playwright's keyboard spells them.</summary>
@@ -900,19 +890,9 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
     };
 
     /// <summary>One open browser: its context holds the tabs, Page is the tab commands act on.</summary>
-    private sealed class Session(string id, IBrowser browser, IBrowserContext context, bool detached, bool showsActions)
+    /// <param name="Detached">Started outside Playwright, by <see cref="DetachedChromium"/>.</param>
+    private sealed record Session(string Id, IBrowser Browser, IBrowserContext Context, bool Detached, bool ShowsActions)
     {
-        public string Id => id;
-
-        public IBrowser Browser => browser;
-
-        public IBrowserContext Context => context;
-
-        /// <summary>Started outside Playwright, by <see cref="DetachedChromium"/>.</summary>
-        public bool Detached => detached;
-
-        public bool ShowsActions => showsActions;
-
         public IPage? Page { get; set; }
     }
 

@@ -44,11 +44,7 @@ public static class ElementScreenshot
 
     internal static (ScreenPicture Picture, double Scale) Jpeg(Rectangle visible, int maxWidth = MaxWidth, long quality = JpegQuality)
     {
-        using var raw = new Bitmap(visible.Width, visible.Height, PixelFormat.Format32bppArgb);
-        using (var graphics = Graphics.FromImage(raw))
-        {
-            graphics.CopyFromScreen(visible.Location, Point.Empty, visible.Size, CopyPixelOperation.SourceCopy);
-        }
+        using var raw = ScreenCapture.Grab(visible);
 
         // Only width is capped; height shrinks by the same factor, and images are never enlarged.
         var scale = Math.Min(1d, (double)maxWidth / visible.Width);

@@ -70,7 +70,7 @@ public static class ScreenCapture
         bitmap.Save(path, format);
     }
 
-    private static Bitmap Grab(Rectangle area)
+    internal static Bitmap Grab(Rectangle area)
     {
         var bitmap = new Bitmap(area.Width, area.Height, PixelFormat.Format32bppArgb);
         using var graphics = Graphics.FromImage(bitmap);

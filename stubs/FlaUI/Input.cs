@@ -90,7 +90,7 @@ namespace FlaUI.Core.Input
     public static class Wait
     {
         /// <summary>The stand-in handles input at once.</summary>
-        public static bool UntilInputIsProcessed(TimeSpan? waitTimeout = null) => true;
+        public static bool UntilInputIsProcessed() => true;
     }
 }
 
