@@ -14,7 +14,7 @@ namespace FlaUI.Core.Definitions
 
     public enum WindowVisualState { Normal, Maximized, Minimized }
 
-    public enum ExpandCollapseState { Collapsed, Expanded, PartiallyExpanded, LeafNode }
+    public enum ExpandCollapseState { Collapsed, Expanded }
 
     public enum ToggleState { Off, On, Indeterminate }
 }

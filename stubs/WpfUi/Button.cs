@@ -9,9 +9,7 @@ namespace Wpf.Ui.Controls;
 /// <summary>A button with an <see cref="Appearance"/>.</summary>
 public class Button : System.Windows.Controls.Button
 {
-    public static readonly DependencyProperty AppearanceProperty = DependencyProperty.Register(
-        nameof(Appearance), typeof(ControlAppearance), typeof(Button),
-        new PropertyMetadata(ControlAppearance.Secondary, (owner, e) => ((Button)owner).Paint((ControlAppearance)e.NewValue)));
+    private ControlAppearance _appearance = ControlAppearance.Secondary;
 
     public Button()
     {
@@ -19,24 +17,16 @@ public class Button : System.Windows.Controls.Button
         MinWidth = 80;
     }
 
+    /// <summary>Only Primary differs from a standard button: accent background, white text. 002's XAML sets it once.</summary>
     public ControlAppearance Appearance
     {
-        get => (ControlAppearance)GetValue(AppearanceProperty);
-        set => SetValue(AppearanceProperty, value);
-    }
-
-    /// <summary>Only Primary differs from a standard button: accent background, white text.</summary>
-    private void Paint(ControlAppearance appearance)
-    {
-        if (appearance == ControlAppearance.Primary)
+        get => _appearance;
+        set
         {
+            _appearance = value;
+            if (value != ControlAppearance.Primary) return;
             Background = new SolidColorBrush(ApplicationAccentColorManager.PrimaryAccent);
             Foreground = Brushes.White;
-        }
-        else
-        {
-            ClearValue(BackgroundProperty);
-            ClearValue(ForegroundProperty);
         }
     }
 }

@@ -33,11 +33,7 @@ public class PasswordBox : ContentControl
     }
 
     /// <summary>Not a dependency property, as in WPF: the secret is never held by a binding.</summary>
-    public string Password
-    {
-        get => _box.Password;
-        set => _box.Password = value;
-    }
+    public string Password => _box.Password;
 
     public string PlaceholderText
     {

@@ -8,14 +8,6 @@ namespace Wpf.Ui.Controls;
 /// <summary>The icon and title shown at the top of a <see cref="FluentWindow"/>.</summary>
 public class TitleBar : Border
 {
-    public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
-        nameof(Title), typeof(string), typeof(TitleBar),
-        new PropertyMetadata(string.Empty, (owner, e) => ((TitleBar)owner)._title.Text = (string?)e.NewValue ?? string.Empty));
-
-    public static readonly DependencyProperty IconProperty = DependencyProperty.Register(
-        nameof(Icon), typeof(UIElement), typeof(TitleBar),
-        new PropertyMetadata(null, (owner, e) => ((TitleBar)owner)._icon.Content = e.NewValue));
-
     private readonly ContentControl _icon = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
     private readonly TextBlock _title = new() { VerticalAlignment = VerticalAlignment.Center };
 
@@ -30,14 +22,14 @@ public class TitleBar : Border
 
     public string Title
     {
-        get => (string)GetValue(TitleProperty);
-        set => SetValue(TitleProperty, value);
+        get => _title.Text;
+        set => _title.Text = value;
     }
 
     /// <summary>Drawn left of the title, for example an <see cref="ImageIcon"/>.</summary>
     public UIElement? Icon
     {
-        get => (UIElement?)GetValue(IconProperty);
-        set => SetValue(IconProperty, value);
+        get => (UIElement?)_icon.Content;
+        set => _icon.Content = value;
     }
 }

@@ -293,7 +293,6 @@ const answers = {
   'ai:request': (socket, r) => ({ ok: true, answer: { model: 'stand-in (no AI model)', value: aiValue(r), standIn: true } }),
   'trigger:fire': (socket, r) => triggerFire(socket, r),
   'trigger:credential': (socket, r) => credentialReply(findCredential(null, `trigger:${r.triggerId}`), `'trigger:${r.triggerId}'`),
-  'trigger:problem': () => ({ ok: true }),
 };
 
 // ---- HTTP ----------------------------------------------------------------------------------
