@@ -443,7 +443,7 @@ public sealed partial class PlaywrightWebAutomation(WebAutomationOptions options
     /// </summary>
     public async Task<WebExtraction> ExtractAsync(WebExtractRequest request, TimeSpan timeout, CancellationToken cancellationToken)
     {
-        var items = Locate(WebExtractScript.Selector(request.ItemSelector));
+        var items = Locate(request.ItemSelector);
         var rows = new List<IReadOnlyList<string>>();
         var pages = 0;
         while (true)
