@@ -55,22 +55,24 @@ public static class DesktopParams
     public static ElementQuery Element(CommandNode command, TaskExecutionContext context)
     {
         var window = Window(command, context);
-        var technology = command.Param("technology") is null ? "auto" : command.Text(context, "technology");
-        if (!DesktopTechnologies.TryParse(technology, out var parsed))
-        {
-            throw new DslRuntimeException($"Unknown --technology '{technology}'. Use auto, uia3 or uia2");
-        }
-        return Locator(command.Text(context, "element"), window, "--element") with { Technology = parsed };
+        return Locator(command.Text(context, "element"), window, "--element") with { Technology = Technology(command, context) };
     }
 
     /// <summary>The <c>--fallback</c> locators, in order, in the element's window and technology.</summary>
     public static IReadOnlyList<ElementQuery> Fallbacks(CommandNode command, TaskExecutionContext context, WindowQuery window)
     {
-        var technology = command.Param("technology") is null ? "auto" : command.Text(context, "technology");
-        DesktopTechnologies.TryParse(technology, out var parsed);
+        var technology = Technology(command, context);
         return ElementLocating.Fallbacks(command, context)
-            .Select(text => Locator(text, window, "--fallback") with { Technology = parsed })
+            .Select(text => Locator(text, window, "--fallback") with { Technology = technology })
             .ToList();
+    }
+
+    private static DesktopTechnology Technology(CommandNode command, TaskExecutionContext context)
+    {
+        var technology = command.Text(context, "technology", string.Empty);
+        return DesktopTechnologies.TryParse(technology, out var parsed)
+            ? parsed
+            : throw new DslRuntimeException($"Unknown --technology '{technology}'. Use auto, uia3 or uia2");
     }
 
     /// <summary>The <c>--anchor</c> element the target is looked for near, or null without one.</summary>

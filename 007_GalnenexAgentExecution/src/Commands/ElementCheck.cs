@@ -9,24 +9,14 @@ namespace Galnenex.Agent.Execution.Commands;
 /// action is done, written like the captured <c>--properties</c> (<c>{"match":{…},"ops":{…}}</c>), so a
 /// click that did nothing fails where it happened rather than three steps later.
 /// </summary>
-internal sealed class ElementCheck
+/// <param name="kind">"web" or "desktop": whose element the check reads.</param>
+/// <param name="expected">Property name to expected value; a value with <c>*</c> matches as a wildcard.</param>
+internal sealed class ElementCheck(string kind, IReadOnlyDictionary<string, string> expected)
 {
     /// <summary>How long the element may take to show the expected state: a UI repaints a beat after the action.</summary>
     private static readonly TimeSpan Settle = TimeSpan.FromSeconds(2);
 
     private static readonly TimeSpan Poll = TimeSpan.FromMilliseconds(200);
-
-    private ElementCheck(string kind, IReadOnlyDictionary<string, string> expected)
-    {
-        Kind = kind;
-        Expected = expected;
-    }
-
-    /// <summary>"web" or "desktop": whose element the check reads.</summary>
-    public string Kind { get; }
-
-    /// <summary>Property name to expected value; a value with <c>*</c> matches as a wildcard.</summary>
-    public IReadOnlyDictionary<string, string> Expected { get; }
 
     /// <summary>The command's check, or null when it has no <c>--check</c>.</summary>
     public static ElementCheck? For(CommandNode command, TaskExecutionContext context, string kind)
@@ -70,7 +60,7 @@ internal sealed class ElementCheck
             }
             if (DateTime.UtcNow >= deadline)
             {
-                throw new DslRuntimeException($"--check failed after the action: the {check.Kind} element {problem}") { Retryable = false };
+                throw new DslRuntimeException("--check failed after the action: " + problem) { Retryable = false };
             }
             await Task.Delay(Poll);
         }
@@ -79,16 +69,16 @@ internal sealed class ElementCheck
     /// <summary>The first expected property the element does not show, described; null when all match.</summary>
     private string? Mismatch(IReadOnlyDictionary<string, string> live)
     {
-        foreach (var (name, wanted) in Expected)
+        foreach (var (name, wanted) in expected)
         {
             var actual = live.FirstOrDefault(pair => pair.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
             if (actual is null)
             {
-                return $"has no {name} (expected '{wanted}')";
+                return $"the {kind} element has no {name} (expected '{wanted}')";
             }
             if (ElementSimilarity.Similarity(name, wanted, actual) < 1)
             {
-                return $"has {name} '{actual}' (expected '{wanted}')";
+                return $"the {kind} element has {name} '{actual}' (expected '{wanted}')";
             }
         }
         return null;

@@ -27,9 +27,6 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
     /// <summary>Alike enough that a button is found after a repaint, not so loose that its neighbour is taken for it.</summary>
     private const decimal DefaultMinScore = 0.9m;
 
-    /// <summary>How often the screen is looked at again while waiting.</summary>
-    private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(250);
-
     public string CommandType => "image";
 
     public async Task ExecuteAsync(CommandNode command, TaskExecutionContext context, CancellationToken cancellationToken)
@@ -45,32 +42,19 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
         var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
         var desktop = DesktopParams.Session(context, factory);
 
-        // As the picture wait has it: a window that is not open now holds no picture yet.
-        async Task<ImageMatch?> LookNowAsync() =>
-            window is not null && !await desktop.WaitForWindowStateAsync(window, true, TimeSpan.Zero, cancellationToken)
-                ? null
-                : await LookAsync(desktop, window, needle, minScore, cancellationToken);
-
         if (action == "find")
         {
-            var found = await LookNowAsync();
+            var found = await LookAsync(desktop, window, needle, minScore, cancellationToken);
             context.Log(ExecutionLogLevel.Debug, found is null ? "The picture is not on the screen" : $"The picture is at {found.X},{found.Y} (score {found.Score:0.###})");
             Web.SetOutput(command, context, ToRecord(found));
             return;
         }
 
         var timeout = DesktopParams.Timeout(command, context, 5);
-        var deadline = DateTime.UtcNow + timeout;
-        ImageMatch? match;
-        // Looked at least once, so a zero timeout still checks the screen.
-        while ((match = await LookNowAsync()) is null)
+        ImageMatch? match = null;
+        if (!await WaitExecutor.PollAsync(async () => (match = await LookAsync(desktop, window, needle, minScore, cancellationToken)) is not null, timeout, cancellationToken))
         {
-            if (DateTime.UtcNow >= deadline)
-            {
-                throw new DslRuntimeException($"The picture was not found on {(window is null ? "the screen" : $"window {window}")} within {timeout.TotalSeconds:0.##}s (needed score {minScore:0.##})");
-            }
-
-            await Task.Delay(PollInterval, cancellationToken);
+            throw new DslRuntimeException($"The picture was not found on {(window is null ? "the screen" : $"window {window}")} within {timeout.TotalSeconds:0.##}s (needed score {minScore:0.##})");
         }
 
         if (action == "click")
@@ -78,7 +62,7 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
             // Mouse positions with a window are counted from its corner, and the window comes to the front first.
             var origin = window is null ? null : await desktop.ResolveScreenAreaAsync(window, null!, TimeSpan.Zero, cancellationToken);
             await desktop.MouseAsync(window!, new MouseRequest(MouseAction.Click,
-                match.CenterX - (origin?.X ?? 0), match.CenterY - (origin?.Y ?? 0)), timeout, cancellationToken);
+                match!.CenterX - (origin?.X ?? 0), match.CenterY - (origin?.Y ?? 0)), timeout, cancellationToken);
             context.Log(ExecutionLogLevel.Information, $"Clicked the picture at {match.CenterX},{match.CenterY} (score {match.Score:0.###})");
         }
 
@@ -121,11 +105,17 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
 
     /// <summary>
     /// Looks once: the window, or the whole screen, against the needle. The match is in screen pixels; null when
-    /// nothing is alike enough.
+    /// nothing is alike enough or the window is not open.
     /// </summary>
     public static async Task<ImageMatch?> LookAsync(
         IDesktopAutomation desktop, WindowQuery? window, GrayImage needle, double minScore, CancellationToken cancellationToken)
     {
+        // A window that is not open now holds no picture yet, so "imagegone" succeeds when it closes.
+        if (window is not null && !await desktop.WaitForWindowStateAsync(window, true, TimeSpan.Zero, cancellationToken))
+        {
+            return null;
+        }
+
         // A null area is the whole window, or the whole screen without one; the interface is declared without
         // nullable annotations.
         var bounds = await desktop.ResolveScreenAreaAsync(window!, null!, TimeSpan.Zero, cancellationToken);

@@ -24,29 +24,11 @@ public enum MailAuthType
 /// password) and the account, from <c>--credential</c>/<c>--vault</c> or <c>--username</c>/<c>--password</c>.
 /// MailKit's errors come back as one-line script errors that name the server.
 /// </summary>
-internal sealed class MailConnection
+internal sealed class MailConnection(
+    string host, int port, SecureSocketOptions security, MailAuthType auth, string? user, string? password, TimeSpan timeout)
 {
-    private readonly string _host;
-    private readonly int _port;
-    private readonly SecureSocketOptions _security;
-    private readonly MailAuthType _auth;
-    private readonly string? _user;
-    private readonly string? _password;
-    private readonly TimeSpan _timeout;
-
-    private MailConnection(string host, int port, SecureSocketOptions security, MailAuthType auth, string? user, string? password, TimeSpan timeout)
-    {
-        _host = host;
-        _port = port;
-        _security = security;
-        _auth = auth;
-        _user = user;
-        _password = password;
-        _timeout = timeout;
-    }
-
     /// <summary>The server as the log names it: <c>host:port</c>.</summary>
-    public string Server => $"{_host}:{_port}";
+    public string Server => $"{host}:{port}";
 
     /// <param name="remoteParameter">The parameter naming the host: <c>smtp</c> or <c>server</c>.</param>
     /// <param name="defaultPort">The port without <c>--port</c>; null takes <paramref name="defaultTlsPort"/>.</param>
@@ -130,13 +112,13 @@ internal sealed class MailConnection
     /// <summary>Connects and logs in; a failure is a script error naming the server.</summary>
     public async Task OpenAsync(MailService client, CancellationToken cancellationToken)
     {
-        client.Timeout = (int)Math.Min(int.MaxValue, _timeout.TotalMilliseconds);
+        client.Timeout = (int)Math.Min(int.MaxValue, timeout.TotalMilliseconds);
         try
         {
-            await client.ConnectAsync(_host, _port, _security, cancellationToken);
-            if (_auth == MailAuthType.Password)
+            await client.ConnectAsync(host, port, security, cancellationToken);
+            if (auth == MailAuthType.Password)
             {
-                await client.AuthenticateAsync(_user!, _password!, cancellationToken);
+                await client.AuthenticateAsync(user!, password!, cancellationToken);
             }
         }
         catch (Exception exception) when (ShouldDescribe(exception, cancellationToken))
@@ -160,7 +142,7 @@ internal sealed class MailConnection
         return exception switch
         {
             MailKit.Security.AuthenticationException => new DslRuntimeException(
-                $"The mail server {Server} refused the login of '{_user}': {detail}", exception) { Retryable = false },
+                $"The mail server {Server} refused the login of '{user}': {detail}", exception) { Retryable = false },
             SslHandshakeException or System.Security.Authentication.AuthenticationException => new DslRuntimeException(
                 $"Could not set up TLS with the mail server {Server} (check --port and --security): {detail}", exception) { Retryable = false },
             SocketException => new DslRuntimeException($"Could not reach the mail server {Server}: {detail}", exception),

@@ -350,21 +350,9 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
                 var window = command.Param("window") is null ? null : DesktopParams.Window(command, context);
                 var desktop = Desktop(context);
 
-                async Task<bool> ExistsNowAsync()
-                {
-                    // With a window given, the window must be open right now (zero wait) before
-                    // the picture search runs. A closed window counts as the picture being absent,
-                    // so "imagegone" succeeds.
-                    if (window is not null &&
-                        !await desktop.WaitForWindowStateAsync(
-                            window, true, TimeSpan.Zero, cancellationToken).ConfigureAwait(false))
-                    {
-                        return false;
-                    }
-
-                    return await ImageExecutor.LookAsync(desktop, window, needle, minScore, cancellationToken)
-                               .ConfigureAwait(false) is not null;
-                }
+                async Task<bool> ExistsNowAsync() =>
+                    await ImageExecutor.LookAsync(desktop, window, needle, minScore, cancellationToken)
+                        .ConfigureAwait(false) is not null;
 
                 return await PollAsync(
                     async () => await ExistsNowAsync().ConfigureAwait(false) == shouldExist,
@@ -418,7 +406,7 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
     /// Repeats <paramref name="probe"/> every <see cref="PollInterval"/> until it returns true
     /// or <paramref name="timeout"/> passes.
     /// </summary>
-    private static async Task<bool> PollAsync(
+    internal static async Task<bool> PollAsync(
         Func<Task<bool>> probe,
         TimeSpan timeout,
         CancellationToken ct)

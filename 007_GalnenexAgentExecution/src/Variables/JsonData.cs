@@ -45,10 +45,9 @@ public static class JsonData
         }
         try
         {
-            using var document = JsonDocument.Parse(text, ReadOptions);
-            return FromElement(document.RootElement);
+            return Parse(text);
         }
-        catch (JsonException)
+        catch (DslRuntimeException)
         {
             return null;
         }
@@ -86,19 +85,13 @@ public static class JsonData
         using var stream = new MemoryStream();
         using (var writer = new Utf8JsonWriter(stream, WriteOptions))
         {
-            Write(writer, value, 0);
+            Write(writer, value);
         }
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
-    private static void Write(Utf8JsonWriter writer, object? value, int depth)
+    private static void Write(Utf8JsonWriter writer, object? value)
     {
-        // A record that holds itself would otherwise never end.
-        if (depth > 64)
-        {
-            writer.WriteStringValue("…");
-            return;
-        }
         switch (value)
         {
             case null:
@@ -124,7 +117,7 @@ public static class JsonData
                 foreach (var (key, item) in record)
                 {
                     writer.WritePropertyName(key);
-                    Write(writer, item, depth + 1);
+                    Write(writer, item);
                 }
                 writer.WriteEndObject();
                 break;
@@ -133,14 +126,14 @@ public static class JsonData
                 foreach (DictionaryEntry entry in dictionary)
                 {
                     writer.WritePropertyName(Convert.ToString(entry.Key, CultureInfo.InvariantCulture) ?? string.Empty);
-                    Write(writer, entry.Value, depth + 1);
+                    Write(writer, entry.Value);
                 }
                 writer.WriteEndObject();
                 break;
             case IEnumerable items and not byte[]:
                 writer.WriteStartArray();
                 foreach (var item in items)
-                    Write(writer, item, depth + 1);
+                    Write(writer, item);
                 writer.WriteEndArray();
                 break;
             default:

@@ -32,7 +32,7 @@ public static partial class ValueConverter
         bool flag => flag ? "true" : "false",
         DateTime date => date.ToString(DateFormat, Invariant),
         DateTimeOffset date => date.LocalDateTime.ToString(DateFormat, Invariant),
-        IDictionary or IDictionary<string, object?> or (IEnumerable and not byte[]) => JsonData.ToJson(value),
+        IEnumerable and not byte[] => JsonData.ToJson(value),
         IFormattable formattable => formattable.ToString(null, Invariant),
         _ => value.ToString() ?? string.Empty
     };
