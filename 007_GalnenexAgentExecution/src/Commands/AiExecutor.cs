@@ -90,10 +90,17 @@ public sealed partial class AiExecutor(IAiClient? ai = null) : ICommandExecutor
         // The timeout is in seconds and defaults to 120.
         var timeout = TimeSpan.FromSeconds((double)command.Number(context, "timeout", 120));
 
-        AiAnswer answer;
+        var answer = await AskAsync(ai, new AiRequest(action, prompt, instructions, fields, categories, input, source, picture), timeout, cancellationToken);
+        var value = action == "extract" ? TypedRecord(answer.Value, fields) : answer.Value;
+        context.Log(ExecutionLogLevel.Information, $"AI {action} answered by {answer.Model}{Describe(action, value)}");
+        Web.SetOutput(command, context, value);
+    }
+
+    internal static async Task<AiAnswer> AskAsync(IAiClient ai, AiRequest request, TimeSpan timeout, CancellationToken cancellationToken)
+    {
         try
         {
-            answer = await ai.AskAsync(new AiRequest(action, prompt, instructions, fields, categories, input, source, picture), timeout, cancellationToken);
+            return await ai.AskAsync(request, timeout, cancellationToken);
         }
         catch (InvalidOperationException ex)
         {
@@ -101,10 +108,6 @@ public sealed partial class AiExecutor(IAiClient? ai = null) : ICommandExecutor
             // exceptions pass through unchanged.
             throw new DslRuntimeException("AI: " + ex.Message);
         }
-
-        var value = action == "extract" ? TypedRecord(answer.Value, fields) : answer.Value;
-        context.Log(ExecutionLogLevel.Information, $"AI {action} answered by {answer.Model}{Describe(action, value)}");
-        Web.SetOutput(command, context, value);
     }
 
     /// <summary>`Number:number, Date:date, Items:list` → the checked field contract.</summary>

@@ -153,12 +153,7 @@ public sealed class DatabaseExecutor : ICommandExecutor
             return [];
         }
 
-        var value = command.Value(context, "parameters");
-        if (value is string text && text.TrimStart().StartsWith('{'))
-        {
-            value = JsonData.Parse(text);
-        }
-
+        var value = VariableExecutor.RowValue(command.Value(context, "parameters"));
         return value as IDictionary<string, object?>
                ?? throw new DslRuntimeException($"--parameters must be a record of parameter names and values, got {JsonData.Describe(value)}");
     }

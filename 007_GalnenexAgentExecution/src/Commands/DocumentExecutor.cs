@@ -151,16 +151,7 @@ public sealed class DocumentExecutor(IDocumentImaging? imaging, IAiClient? ai) :
             MorePictures = pictures.Skip(1).ToList()
         };
 
-        AiAnswer answer;
-        try
-        {
-            answer = await ai.AskAsync(request, timeout, cancellationToken);
-        }
-        catch (InvalidOperationException exception)
-        {
-            throw new DslRuntimeException("AI: " + exception.Message);
-        }
-
+        var answer = await AiExecutor.AskAsync(ai, request, timeout, cancellationToken);
         var value = action == "extract" ? AiExecutor.TypedRecord(answer.Value, fields) : answer.Value;
         context.Log(ExecutionLogLevel.Information, $"AI {action} on {pictures.Count} page(s) of {Path.GetFileName(file)} answered by {answer.Model}");
         Web.SetOutput(command, context, value);

@@ -556,7 +556,7 @@ public sealed class VariableExecutor : ICommandExecutor
     /// A value destined for a table row: as given, or parsed from JSON when it
     /// is a record. A text beginning "{" is taken to be JSON.
     /// </summary>
-    private static object? RowValue(object? value)
+    internal static object? RowValue(object? value)
     {
         // Leading whitespace is ignored before checking for '{'. Any other text, or a value that
         // is already a record, is stored as given.
