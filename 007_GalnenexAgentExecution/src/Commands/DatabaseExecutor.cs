@@ -30,9 +30,7 @@ public sealed class DatabaseExecutor : ICommandExecutor
         new(StringComparer.OrdinalIgnoreCase)
         {
             ["sqlserver"] = ("sqlserver", () => Microsoft.Data.SqlClient.SqlClientFactory.Instance),
-            ["mssql"] = ("sqlserver", () => Microsoft.Data.SqlClient.SqlClientFactory.Instance),
             ["postgresql"] = ("postgresql", () => Npgsql.NpgsqlFactory.Instance),
-            ["postgres"] = ("postgresql", () => Npgsql.NpgsqlFactory.Instance),
             ["mysql"] = ("mysql", () => MySqlConnector.MySqlConnectorFactory.Instance),
             ["mariadb"] = ("mysql", () => MySqlConnector.MySqlConnectorFactory.Instance),
             ["sqlite"] = ("sqlite", () => Microsoft.Data.Sqlite.SqliteFactory.Instance),

@@ -79,7 +79,6 @@ public sealed class JavaScriptExecutor : ICommandExecutor
         }
         catch (JintException exception)
         {
-            // The limits above: recursion, memory.
             throw new DslRuntimeException("The JavaScript was stopped: " + exception.Message, exception) { Retryable = false };
         }
 
