@@ -30,9 +30,7 @@ public sealed class DatabaseExecutor : ICommandExecutor
         new(StringComparer.OrdinalIgnoreCase)
         {
             ["sqlserver"] = ("sqlserver", () => Microsoft.Data.SqlClient.SqlClientFactory.Instance),
-            ["mssql"] = ("sqlserver", () => Microsoft.Data.SqlClient.SqlClientFactory.Instance),
             ["postgresql"] = ("postgresql", () => Npgsql.NpgsqlFactory.Instance),
-            ["postgres"] = ("postgresql", () => Npgsql.NpgsqlFactory.Instance),
             ["mysql"] = ("mysql", () => MySqlConnector.MySqlConnectorFactory.Instance),
             ["mariadb"] = ("mysql", () => MySqlConnector.MySqlConnectorFactory.Instance),
             ["sqlite"] = ("sqlite", () => Microsoft.Data.Sqlite.SqliteFactory.Instance),
@@ -153,12 +151,7 @@ public sealed class DatabaseExecutor : ICommandExecutor
             return [];
         }
 
-        var value = command.Value(context, "parameters");
-        if (value is string text && text.TrimStart().StartsWith('{'))
-        {
-            value = JsonData.Parse(text);
-        }
-
+        var value = VariableExecutor.RowValue(command.Value(context, "parameters"));
         return value as IDictionary<string, object?>
                ?? throw new DslRuntimeException($"--parameters must be a record of parameter names and values, got {JsonData.Describe(value)}");
     }
