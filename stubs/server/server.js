@@ -6,7 +6,7 @@
 //
 // Usage:
 //   node server.js --port 5055 [--task task.json] [--token T] [--vault vault.json]
-//                  [--triggers triggers.json] [--delay MS]
+//                  [--triggers triggers.json] [--delay MS] [--exit-on-complete]
 //   --port N            port on 127.0.0.1 (0 picks a free one; the chosen port is printed on stderr)
 //   --task FILE         the task:execute payload (executionId, taskName, commands, optional
 //                       inputs, tasks, globals, variableSyntax, ...); executionId is generated and
@@ -19,6 +19,7 @@
 //   --delay MS          wait this long after a connection before sending task:execute (default 1000):
 //                       the agent keeps its connection only once its connect call has returned, and
 //                       what a run emits before that is lost
+//   --exit-on-complete  exit with code 0 once task:complete has been received and acknowledged
 //
 // The two requests whose agent-side classes (ServerCredentialProvider, ServerAiClient) are
 // written against this stand-in; every ack is the first and only ack argument:
@@ -57,7 +58,7 @@ const { Server } = require('socket.io');
 // ---- command line -------------------------------------------------------------------------
 
 function readArgs(argv) {
-  const options = { port: null, task: null, token: null, vault: null, triggers: null, delay: 1000 };
+  const options = { port: null, task: null, token: null, vault: null, triggers: null, delay: 1000, exitOnComplete: false };
   for (let i = 0; i < argv.length; i++) {
     const arg = argv[i];
     const value = () => {
@@ -71,6 +72,7 @@ function readArgs(argv) {
       case '--vault': options.vault = value(); break;
       case '--triggers': options.triggers = value(); break;
       case '--delay': options.delay = Number(value()); break;
+      case '--exit-on-complete': options.exitOnComplete = true; break;
       default: fail(`unknown argument ${arg}`);
     }
   }
@@ -81,7 +83,7 @@ function readArgs(argv) {
 
 function fail(message) {
   process.stderr.write(`stand-in server: ${message}\n` +
-    'usage: node server.js --port N [--task FILE] [--token T] [--vault FILE] [--triggers FILE] [--delay MS]\n');
+    'usage: node server.js --port N [--task FILE] [--token T] [--vault FILE] [--triggers FILE] [--delay MS] [--exit-on-complete]\n');
   process.exit(2);
 }
 
@@ -358,6 +360,10 @@ agents.on('connection', socket => {
       catch (e) { reply = { ok: false, reason: e.message, error: e.message }; }
     }
     if (ack) ack(reply);
+    if (event === 'task:complete' && options.exitOnComplete) {
+      // Give the ack a moment to leave before the process ends.
+      setTimeout(() => process.exit(0), 200);
+    }
   });
 });
 
