@@ -146,7 +146,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     {
         _store.Save(settings);
         Settings = settings.Clone();
-        _activity.Add(ExecutionLogLevel.Information, "Settings saved");
+        _activity.Add(ExecutionLogLevel.Info, "Settings saved");
         await StartAsync();
     }
 
@@ -161,7 +161,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         Settings = saved;
         if (connectionChanged)
         {
-            _activity.Add(ExecutionLogLevel.Information, "Settings were changed; reconnecting");
+            _activity.Add(ExecutionLogLevel.Info, "Settings were changed; reconnecting");
             await StartAsync();
         }
         return displayChanged;
@@ -202,7 +202,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 if (_exploration is { } previous) await previous.Explorer.DisposeAsync();
                 var explorer = _explorers.Create();
                 _exploration = (sessionId, explorer);
-                _activity.Add(ExecutionLogLevel.Information, "The AI task generator is exploring a web page in a browser here");
+                _activity.Add(ExecutionLogLevel.Info, "The AI task generator is exploring a web page in a browser here");
                 var screenshot = request.TryGetProperty("screenshot", out var sc) && sc.ValueKind == JsonValueKind.True;
                 observation = await explorer.StartAsync(request.GetProperty("url").GetString() ?? "about:blank", screenshot, CancellationToken.None);
             }
@@ -362,7 +362,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 settings.AgentSecret = secret;
                 Settings = settings;
                 saved = true;
-                _activity.Add(ExecutionLogLevel.Information, "The server gave this agent its own secret; it is kept and used from now on");
+                _activity.Add(ExecutionLogLevel.Info, "The server gave this agent its own secret; it is kept and used from now on");
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException
                                           or System.Security.Cryptography.CryptographicException or PlatformNotSupportedException)
@@ -422,7 +422,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                         if (target.TryGetProperty("mac", out var mac) && target.TryGetProperty("broadcast", out var broadcast))
                             targets.Add(new WakeTarget(mac.GetString() ?? "", broadcast.GetString() ?? ""));
                 var woken = await WakeOnLan.SendAsync(targets.Take(64), CancellationToken.None);
-                if (woken > 0) _activity.Add(ExecutionLogLevel.Information, $"Woke {woken} machine(s) of this network for the server (Wake-on-LAN)");
+                if (woken > 0) _activity.Add(ExecutionLogLevel.Info, $"Woke {woken} machine(s) of this network for the server (Wake-on-LAN)");
             });
             client.On("task:cancel", async context =>
             {
@@ -455,7 +455,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 if (request.TryGetProperty("run", out _))
                 {
                     var result = await _host.RunWhilePausedAsync(request);
-                    await context.SendAckDataAsync([new { ok = result.Ok, changedStep = result.Commands > 0, error = result.Error, commands = result.Commands }]);
+                    await context.SendAckDataAsync([new { ok = result.Ok, changedStep = result.Ok, error = result.Error, commands = result.Commands }]);
                     return;
                 }
                 var accepted = _host.Debug(request);
@@ -702,7 +702,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 SetState(ConnectionState.Disconnected, Describe(refusal ?? "The server refused the connection", settings));
                 return false;
             }
-            _activity.Add(ExecutionLogLevel.Information, $"Connected to {settings.ServerUrl} as '{settings.AgentName}'");
+            _activity.Add(ExecutionLogLevel.Info, $"Connected to {settings.ServerUrl} as '{settings.AgentName}'");
             ApplyApproval();
             using var heartbeatStop = CancellationTokenSource.CreateLinkedTokenSource(stop);
             var heartbeats = HeartbeatAsync(heartbeatStop.Token);
@@ -871,7 +871,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             }
             _desktopPick = pick;
         }
-        _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Information, what + " capture started");
+        _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Info, what + " capture started");
         _ = Task.Run(async () =>
         {
             PickOutcome outcome;
@@ -890,7 +890,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             }
             if (pick.Replaced) outcome = new PickOutcome("cancelled", string.Empty, null, "A new capture was started");
             else Galnenex.Agent.Core.Interop.Foreground.Bring(editorWindow);
-            _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Information, what + " capture " + outcome.Status);
+            _activity.Add(Galnenex.Agent.Core.Models.ExecutionLogLevel.Info, what + " capture " + outcome.Status);
             var payload = new Dictionary<string, object?> { ["captureId"] = captureId, ["status"] = outcome.Status, ["message"] = outcome.Message };
             if (outcome.Field.Length > 0) payload[outcome.Field] = outcome.Value;
             await EmitAsync(resultEvent, payload, System.Threading.CancellationToken.None);
@@ -1009,7 +1009,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             return "Could not start the recording";
         }
         var where = web && session.Desktop is not null ? "in the browser and on the desktop" : web ? "in the browser" : "on the desktop";
-        _activity.Add(ExecutionLogLevel.Information, $"Recording started {where}: do the steps, then click Stop");
+        _activity.Add(ExecutionLogLevel.Info, $"Recording started {where}: do the steps, then click Stop");
         return null;
     }
 
@@ -1069,7 +1069,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         if (pictureFit > 0)
             _activity.Add(ExecutionLogLevel.Warning, $"The recording is large; {pictureFit} steps are sent without their screenshot");
         Galnenex.Agent.Core.Interop.Foreground.Bring(session.EditorWindow);
-        _activity.Add(ExecutionLogLevel.Information, $"Recording finished ({steps.Count} steps)");
+        _activity.Add(ExecutionLogLevel.Info, $"Recording finished ({steps.Count} steps)");
         await EmitAsync("capture:web:result", new { captureId = session.CaptureId, status = "recorded", steps }, CancellationToken.None);
     }
 
@@ -1177,7 +1177,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             if (approval == "Pending")
                 _activity.Add(ExecutionLogLevel.Warning, "Waiting for an administrator to approve this agent (Administration → Agents). No task runs until then.");
             else if (approval == "Approved" && !first)
-                _activity.Add(ExecutionLogLevel.Information, "An administrator approved this agent: it now runs tasks");
+                _activity.Add(ExecutionLogLevel.Info, "An administrator approved this agent: it now runs tasks");
         }
     }
 

@@ -13,7 +13,6 @@ public sealed class ExecutionBusySignal : IDisposable
     private readonly object _gate = new();
 
     private EventWaitHandle? _event;
-    private bool _started;
 
     public ExecutionBusySignal(ExecutionHost host)
     {
@@ -27,14 +26,8 @@ public sealed class ExecutionBusySignal : IDisposable
         return EventWaitHandle.TryOpenExisting(Name, out EventWaitHandle? handle) && Dispose(handle);
     }
 
-    /// <summary>Follows the host from now on; a second call does nothing.</summary>
     public void Start()
     {
-        lock (_gate)
-        {
-            if (_started) return;
-            _started = true;
-        }
         _host.Changed += Update;
         Update();
     }

@@ -357,7 +357,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
     private async Task RunAsync(ExecutionRequest request, IAgentChannel channel, CancellationToken cancellationToken)
     {
         var startedAt = DateTimeOffset.Now;
-        activity.Add(ExecutionLogLevel.Information, $"Running '{request.TaskName}' (execution {request.ExecutionId})");
+        activity.Add(ExecutionLogLevel.Info, $"Running '{request.TaskName}' (execution {request.ExecutionId})");
         await channel.EmitAsync("task:status", new { executionId = request.ExecutionId, status = "Running" });
 
         var sink = new StreamingLogSink(channel, request.ExecutionId, activity);
@@ -408,7 +408,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
                     await engine.ExecuteBlockAsync(commands, context, token);
             }
             if (request.Debug != null)
-                activity.Add(ExecutionLogLevel.Information, $"Debugging '{request.TaskName}': the IDE controls the run");
+                activity.Add(ExecutionLogLevel.Info, $"Debugging '{request.TaskName}': the IDE controls the run");
 
             WatchPauses(context.Control, request.ExecutionId, channel);
 
@@ -481,7 +481,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
             : error?.Message;
 
         var finished = new FinishedExecution(request.ExecutionId, request.TaskName, startedAt, DateTimeOffset.Now - startedAt, result.Status, message);
-        activity.Add(result.Status == ExecutionStatus.Completed ? ExecutionLogLevel.Information : ExecutionLogLevel.Warning,
+        activity.Add(result.Status == ExecutionStatus.Completed ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning,
             $"'{request.TaskName}' {result.Status.ToString().ToLowerInvariant()}{(error == null ? string.Empty : $": {error.Message}")}");
 
         lock (_gate)

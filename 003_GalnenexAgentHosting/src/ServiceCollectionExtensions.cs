@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Microsoft.Extensions.Hosting;
 using Galnenex.Agent.Core.Interfaces;
 using Galnenex.Agent.Execution;
 using Galnenex.Agent.Hosting.Triggers;
@@ -40,10 +39,6 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<IBridgePeers, BrowserPeers>();
         services.TryAddSingleton(_ => ExtensionPairings.ForCurrentUser());
         services.AddSingleton<WebCaptureBridge>();
-        // The busy event and the browser bridge are started by the host itself, whichever
-        // program runs it (the tray, the console agent).
-        services.TryAddSingleton<ExecutionBusySignal>();
-        services.AddHostedService<AgentHostStartup>();
 
         services.TryAddSingleton<ITriggerServer, ServerTriggerServer>();
         // Hotkeys are optional: GetService passes null when no IHotkeyRegistry is registered.
@@ -60,21 +55,4 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<AgentConnection>();
         return services;
     }
-}
-
-/// <summary>
-/// Starts what the agent host needs besides the connection: the busy event the updater waits on
-/// (a named Windows event, so only on Windows) and the browser bridge for web capture. Starting
-/// either twice does nothing, so a program that starts them itself loses nothing.
-/// </summary>
-internal sealed class AgentHostStartup(ExecutionBusySignal busy, WebCaptureBridge webCapture) : IHostedService
-{
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        if (OperatingSystem.IsWindows()) busy.Start();
-        webCapture.Start();
-        return Task.CompletedTask;
-    }
-
-    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

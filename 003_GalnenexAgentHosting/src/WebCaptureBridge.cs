@@ -238,7 +238,7 @@ public sealed class WebCaptureBridge(IRobotBrowserPicker robotBrowsers, IBridgeP
         finally
         {
             if (admitted && Interlocked.CompareExchange(ref _extension, null, socket) == socket)
-                activity.Add(ExecutionLogLevel.Information, "The browser extension disconnected");
+                activity.Add(ExecutionLogLevel.Info, "The browser extension disconnected");
         }
     }
 
@@ -256,7 +256,7 @@ public sealed class WebCaptureBridge(IRobotBrowserPicker robotBrowsers, IBridgeP
             _extensionBrowsers = [browser];
         // One extension at a time: the newest connection replaces an older one.
         Interlocked.Exchange(ref _extension, socket)?.Abort();
-        activity.Add(ExecutionLogLevel.Information, paired ? "Paired with the browser extension" : "The browser extension connected");
+        activity.Add(ExecutionLogLevel.Info, paired ? "Paired with the browser extension" : "The browser extension connected");
         return true;
     }
 

@@ -54,7 +54,9 @@ public sealed class WindowsDocumentImaging : IDocumentImaging
     /// </summary>
     public byte[] ToJpeg(byte[] picture, int maxSide, int maxBytes)
     {
-        using var original = SKBitmap.Decode(picture)
+        // SKBitmap.Decode(byte[]) throws when no codec reads the bytes; SKCodec.Create answers null.
+        using var codec = SKCodec.Create(new MemoryStream(picture));
+        using var original = (codec is null ? null : SKBitmap.Decode(codec))
             ?? throw new ArgumentException("The picture is not in a format that can be read (PNG, JPEG, GIF, BMP, WEBP)");
         var scale = Math.Min(1d, maxSide / (double)Math.Max(original.Width, original.Height));
         while (true)

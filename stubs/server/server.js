@@ -16,9 +16,7 @@
 //                       vault, {"vault": {"name": {...}}}; a mail trigger's credential is the
 //                       entry named "trigger:<id>"
 //   --triggers FILE     sent as triggers:sync on connect: [{id, type, name, config}] or {triggers: [...]}
-//   --delay MS          wait this long after a connection before sending task:execute (default 1000):
-//                       the agent keeps its connection only once its connect call has returned, and
-//                       what a run emits before that is lost
+//   --delay MS          wait this long after a connection before sending task:execute (default 1000)
 //   --exit-on-complete  exit with code 0 once task:complete has been received and acknowledged
 //
 // The two requests whose agent-side classes (ServerCredentialProvider, ServerAiClient) are

@@ -15,8 +15,6 @@ public partial class ExecutionProgressWindow : Window
     private const int GwlExStyle = -20;
     private const int WsExNoActivate = 0x08000000;
     private const int WsExToolWindow = 0x00000080;
-    /// <summary>How long the finished run's summary stays on screen.</summary>
-    private static readonly TimeSpan SummaryTime = TimeSpan.FromSeconds(5);
 
     private readonly ExecutionProgressViewModel _viewModel;
 
@@ -26,13 +24,8 @@ public partial class ExecutionProgressWindow : Window
         _viewModel = viewModel;
         DataContext = viewModel;
 
-        // Finishing the execution leaves the summary up for a moment before the widget closes
-        // (unless it was hidden meanwhile); closing disposes the view model.
-        viewModel.Finished += async () =>
-        {
-            await Task.Delay(SummaryTime);
-            if (IsVisible) Close();
-        };
+        // Finishing the execution closes the widget, and closing disposes the view model.
+        viewModel.Finished += Close;
 
         Header.MouseLeftButtonDown += (_, e) =>
         {

@@ -98,7 +98,7 @@ public sealed class TriggerHost : IDisposable
                 try
                 {
                     _watchers[trigger.Id] = (trigger.Key, trigger, Start(trigger));
-                    _activity.Add(ExecutionLogLevel.Information, $"Watching trigger '{trigger.Name}' ({trigger.Type})");
+                    _activity.Add(ExecutionLogLevel.Info, $"Watching trigger '{trigger.Name}' ({trigger.Type})");
                 }
                 catch (Exception ex)
                 {
@@ -197,7 +197,7 @@ public sealed class TriggerHost : IDisposable
         }
 
         // An accepted reply with Status "Failed" is still logged as a warning.
-        _activity.Add(reply.Ok && reply.Status != "Failed" ? ExecutionLogLevel.Information : ExecutionLogLevel.Warning,
+        _activity.Add(reply.Ok && reply.Status != "Failed" ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning,
             reply.Ok
                 ? $"Trigger '{trigger.Name}': {reply.Status?.ToLowerInvariant()}{(reply.ExecutionId is null ? "" : " (execution " + reply.ExecutionId + ")")}"
                 : $"Trigger '{trigger.Name}' did not start: {reply.Reason}");
@@ -226,7 +226,7 @@ public sealed class TriggerHost : IDisposable
         }
         // A null reply counts as not sent; unlike FireAsync nothing is queued.
         if (reply is null) return false;
-        _activity.Add(reply.Ok ? ExecutionLogLevel.Information : ExecutionLogLevel.Warning, reply.Ok
+        _activity.Add(reply.Ok ? ExecutionLogLevel.Info : ExecutionLogLevel.Warning, reply.Ok
             ? $"Trigger '{trigger.Name}': {reply.Status?.ToLowerInvariant()}"
             : $"Trigger '{trigger.Name}' did not start: {reply.Reason}");
         return true;

@@ -11,8 +11,9 @@ namespace Galnenex.Agent.CommandLine;
 
 /// <summary>
 /// The verbs an administrator, a script or the installer runs against the agent: automatic
-/// sign-in for an unattended robot, and changes to the saved settings, which a running agent
-/// picks up by itself (AgentConnection.ReloadSettingsAsync). Everything else is for the host.
+/// sign-in for an unattended robot, and changes to the saved settings: the tray picks up the
+/// machine's by itself (SettingsFileWatcher, AgentConnection.ReloadSettingsAsync), while an agent
+/// started with --settings FILE reads its file once, when it starts. Everything else is for the host.
 /// </summary>
 public static class AgentCommandLine
 {
@@ -44,8 +45,8 @@ public static class AgentCommandLine
               Shows whether Windows signs in automatically, as whom, and whether a password is stored.
           {ProgramName} configure [--server-url URL] [--name NAME] [--token TOKEN]
                   [--unattended true|false] [--allow-http-updates true|false] [--settings FILE]
-              Changes the machine's agent settings (elevated), or those in FILE; a running agent
-              picks them up.
+              Changes the machine's agent settings (elevated), which the running tray picks up,
+              or those in FILE, which an agent reads when it starts.
           {ProgramName} [--settings FILE]
               Runs the agent: in the console, or as the Windows service when Windows starts it.
         Exit codes: {Done} done, {Failed} failed, {Usage} wrong arguments.

@@ -138,10 +138,6 @@ public sealed class AgentUpdater : BackgroundService
         }
 
         _logger.LogInformation("Updating the agent from {Current} to {Version}", CurrentVersion, installer.Version);
-        // An earlier installer that is still held has finished (this service is still running):
-        // its open handle would keep the updates folder from being cleared for this download.
-        _installerLock?.Dispose();
-        _installerLock = null;
         // The returned stream is still open, so the file cannot be swapped between hashing and
         // installing.
         var (msi, sha256) = await DownloadAsync(url, installer, cancellationToken);
@@ -269,8 +265,8 @@ public sealed class AgentUpdater : BackgroundService
         }
         // The process is not awaited: the install stops and replaces this service.
         using var process = Process.Start(start);
-        // Kept locked until the next download (MSIs are re-read during an upgrade): the service
-        // stops when its installation is removed, so the file goes away with it.
+        // Kept locked for this service's lifetime (MSIs are re-read during an upgrade): the
+        // service stops when its installation is removed, so the file goes away with it.
         _installerLock?.Dispose();
         _installerLock = msi;
         _logger.LogInformation("Started the installer for {Version} (log: {Log})", version, log);

@@ -92,7 +92,7 @@ public sealed partial class AiExecutor(IAiClient? ai = null) : ICommandExecutor
 
         var answer = await AskAsync(ai, new AiRequest(action, prompt, instructions, fields, categories, input, source, picture), timeout, cancellationToken);
         var value = action == "extract" ? TypedRecord(answer.Value, fields) : answer.Value;
-        context.Log(ExecutionLogLevel.Information, $"AI {action} answered by {answer.Model}{Describe(action, value)}");
+        context.Log(ExecutionLogLevel.Info, $"AI {action} answered by {answer.Model}{Describe(action, value)}");
         Web.SetOutput(command, context, value);
     }
 

@@ -40,7 +40,7 @@ namespace Galnenex.Agent.Execution.Commands
                     if (!Enum.TryParse(browserName, true, out BrowserKind browser))
                         throw new DslRuntimeException("Unknown browser '" + browserName + "'. Use default, chrome, edge or firefox.");
                     if (browser == BrowserKind.Firefox)
-                        context.Log(ExecutionLogLevel.Information, "Opening Firefox (the first run on an agent downloads its automation build)");
+                        context.Log(ExecutionLogLevel.Info, "Opening Firefox (the first run on an agent downloads its automation build)");
                     string session = await web.OpenAsync(url, browser, command.Bool(context, "headless", false), cancellationToken);
                     // This record is the shape Web.Target accepts for --browser: Kind "browser"
                     // plus SessionId. Renaming these keys stops later commands attaching to the
@@ -53,7 +53,7 @@ namespace Galnenex.Agent.Execution.Commands
                     summary["Browser"] = web.Resolve(browser).ToString().ToLowerInvariant();
                     summary["Url"] = await web.GetUrlAsync(cancellationToken);
                     Web.SetOutput(command, context, summary);
-                    context.Log(ExecutionLogLevel.Information, "Browser opened" + (url == null ? string.Empty : " at " + url));
+                    context.Log(ExecutionLogLevel.Info, "Browser opened" + (url == null ? string.Empty : " at " + url));
                     return;
                 }
 

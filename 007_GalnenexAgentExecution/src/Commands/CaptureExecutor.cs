@@ -189,8 +189,7 @@ public sealed class CaptureExecutor : ICommandExecutor
             {
                 var saved = await web.DownloadAsync(selector, Path.GetFullPath(command.Text(context, "path")!),
                     timeout, ct).ConfigureAwait(false);
-                context.Log(ExecutionLogLevel.Information, $"Downloaded {saved}");
-                // The saved path is output but not settable, unlike the read actions.
+                context.Log(ExecutionLogLevel.Info, $"Downloaded {saved}");
                 Web.SetOutput(command, context, saved);
                 break;
             }
@@ -300,7 +299,7 @@ public sealed class CaptureExecutor : ICommandExecutor
         rows.AddRange(extraction.Rows.Select(row => row.ToList()));
         var value = CsvText.ToTable(rows, header: true);
         // Finding nothing is a warning, not a failure; the stop reason is logged either way.
-        context.Log(extraction.Rows.Count == 0 ? ExecutionLogLevel.Warning : ExecutionLogLevel.Information,
+        context.Log(extraction.Rows.Count == 0 ? ExecutionLogLevel.Warning : ExecutionLogLevel.Info,
             extraction.Rows.Count == 0
                 ? $"Extract data: no items found for {selector} ({extraction.StopReason}); the table is empty"
                 : $"Extracted {value.Count} row(s) from {extraction.Pages} page(s); stopped because {extraction.StopReason}");

@@ -117,7 +117,7 @@ public sealed class DatabaseExecutor : ICommandExecutor
             }
 
             context.OpenSession(DatabaseSession.Kind, name, new DatabaseSession(connection, provider.Name));
-            context.Log(ExecutionLogLevel.Information, $"Database session '{name}' opened ({provider.Name})");
+            context.Log(ExecutionLogLevel.Info, $"Database session '{name}' opened ({provider.Name})");
         }
         catch
         {

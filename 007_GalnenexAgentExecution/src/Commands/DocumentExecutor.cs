@@ -153,7 +153,7 @@ public sealed class DocumentExecutor(IDocumentImaging? imaging, IAiClient? ai) :
 
         var answer = await AiExecutor.AskAsync(ai, request, timeout, cancellationToken);
         var value = action == "extract" ? AiExecutor.TypedRecord(answer.Value, fields) : answer.Value;
-        context.Log(ExecutionLogLevel.Information, $"AI {action} on {pictures.Count} page(s) of {Path.GetFileName(file)} answered by {answer.Model}");
+        context.Log(ExecutionLogLevel.Info, $"AI {action} on {pictures.Count} page(s) of {Path.GetFileName(file)} answered by {answer.Model}");
         Web.SetOutput(command, context, value);
     }
 

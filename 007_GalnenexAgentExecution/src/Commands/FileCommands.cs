@@ -150,7 +150,7 @@ public sealed class FileExecutor : ICommandExecutor
                     await File.WriteAllBytesAsync(path, bytes, cancellationToken);
                     // The byte count in the log lets a run confirm the decoded size, e.g. "QUJD"
                     // gives 3 bytes.
-                    context.Log(ExecutionLogLevel.Information, $"{bytes.Length} bytes written to {path}");
+                    context.Log(ExecutionLogLevel.Info, $"{bytes.Length} bytes written to {path}");
                     break;
                 }
             case "wait":

@@ -63,7 +63,7 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
             var origin = window is null ? null : await desktop.ResolveScreenAreaAsync(window, null!, TimeSpan.Zero, cancellationToken);
             await desktop.MouseAsync(window!, new MouseRequest(MouseAction.Click,
                 match!.CenterX - (origin?.X ?? 0), match.CenterY - (origin?.Y ?? 0)), timeout, cancellationToken);
-            context.Log(ExecutionLogLevel.Information, $"Clicked the picture at {match.CenterX},{match.CenterY} (score {match.Score:0.###})");
+            context.Log(ExecutionLogLevel.Info, $"Clicked the picture at {match.CenterX},{match.CenterY} (score {match.Score:0.###})");
         }
 
         Web.SetOutput(command, context, ToRecord(match));
@@ -133,7 +133,9 @@ public sealed class ImageExecutor(IDesktopAutomationFactory? factory) : ICommand
     /// <summary>A picture file's bytes as brightness values.</summary>
     private static GrayImage Decode(byte[] bytes, string what)
     {
-        using var decoded = SKBitmap.Decode(bytes)
+        // SKBitmap.Decode(byte[]) throws when no codec reads the bytes; SKCodec.Create answers null.
+        using var codec = SKCodec.Create(new MemoryStream(bytes));
+        using var decoded = (codec is null ? null : SKBitmap.Decode(codec))
             ?? throw new DslRuntimeException($"{what} is not a picture that can be read (PNG, JPEG, BMP, GIF, WEBP)");
         using var bgra = decoded.ColorType == SKColorType.Bgra8888 ? null : decoded.Copy(SKColorType.Bgra8888);
         var source = bgra ?? decoded;

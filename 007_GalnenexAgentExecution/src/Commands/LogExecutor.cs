@@ -23,7 +23,7 @@ public sealed class LogExecutor : ICommandExecutor
             "debug" => ExecutionLogLevel.Debug,
             "warning" => ExecutionLogLevel.Warning,
             "error" => ExecutionLogLevel.Error,
-            _ => ExecutionLogLevel.Information
+            _ => ExecutionLogLevel.Info
         };
 
         // The message is required: with no default, a missing --message fails through

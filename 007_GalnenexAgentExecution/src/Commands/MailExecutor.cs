@@ -94,7 +94,7 @@ public sealed class MailExecutor(ICredentialProvider? credentials = null, IServe
 
         // Counts addresses after parsing, e.g. two To, one Cc and no Bcc gives 3.
         var recipients = message.To.Count + message.Cc.Count + message.Bcc.Count;
-        context.Log(ExecutionLogLevel.Information,
+        context.Log(ExecutionLogLevel.Info,
             $"Mail '{message.Subject}' sent to {recipients} recipient(s) through {connection.Server}");
     }
 
@@ -156,7 +156,7 @@ public sealed class MailExecutor(ICredentialProvider? credentials = null, IServe
         }
 
         var recipients = message.To.Count + message.Cc.Count + message.Bcc.Count;
-        context.Log(ExecutionLogLevel.Information,
+        context.Log(ExecutionLogLevel.Info,
             $"Mail '{message.Subject}' sent to {recipients} recipient(s) through {account} (the mail settings of the Melvedex server)");
     }
 
@@ -175,8 +175,8 @@ public sealed class MailExecutor(ICredentialProvider? credentials = null, IServe
         // An explicit --from is validated even when it is optional.
         if (from.Length > 0 || requireFrom)
         {
-            // The empty-address check rejects a display name alone, such as "Robot".
-            if (!MailboxAddress.TryParse(from, out var sender) || string.IsNullOrEmpty(sender.Address))
+            // The domain check rejects a display name alone, such as "Robot", which MimeKit reads as an address.
+            if (!MailboxAddress.TryParse(from, out var sender) || string.IsNullOrEmpty(sender.Domain))
             {
                 throw new DslRuntimeException(
                     $"Invalid email address in --from: '{from}' (e.g. bot@company.com or \"Robot <bot@company.com>\")");

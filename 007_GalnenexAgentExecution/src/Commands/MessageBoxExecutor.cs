@@ -61,7 +61,7 @@ public sealed class MessageBoxExecutor(IUserPrompt? prompt = null) : ICommandExe
         // other answer.
         var response = await prompt.ShowMessageAsync(title, message, buttons, autoClose, cancellationToken);
 
-        context.Log(ExecutionLogLevel.Information, $"Message box answered: {response}");
+        context.Log(ExecutionLogLevel.Info, $"Message box answered: {response}");
 
         var output = command.Param("output");
         if (output is not null)

@@ -82,7 +82,7 @@ public sealed class OcrExecutor : ICommandExecutor
         Dictionary<string, object?> record = found is null ? LineRecord(null, origin) : LineRecord(found, origin);
         record["Found"] = found is not null;
 
-        if (found is null) context.Log(ExecutionLogLevel.Information, $"'{wanted}' was not found among {reading.Lines.Count} lines of text");
+        if (found is null) context.Log(ExecutionLogLevel.Info, $"'{wanted}' was not found among {reading.Lines.Count} lines of text");
 
         Web.SetOutput(command, context, record, true);
 

@@ -74,7 +74,7 @@ public sealed class PromptExecutor(IUserPrompt? prompt = null) : ICommandExecuto
         context.SetVariable(output, kind == PromptKind.Number ? (object)value.ToNumber("the entered value") : value);
         // The password value never reaches the log, and it was already registered for masking
         // before this line.
-        context.Log(ExecutionLogLevel.Information, kind == PromptKind.Password ? "Prompt answered" : $"Prompt answered: {value}");
+        context.Log(ExecutionLogLevel.Info, kind == PromptKind.Password ? "Prompt answered" : $"Prompt answered: {value}");
     }
 
     /// <summary>The choices: an array, or a comma separated list such as <c>[Lima,Arequipa]</c>.</summary>

@@ -51,7 +51,7 @@ public sealed class QueueExecutor : ICommandExecutor
                     (int)command.Number(context, "priority", 0),
                     Due(command, context),
                     cancellationToken));
-                context.Log(ExecutionLogLevel.Information, created
+                context.Log(ExecutionLogLevel.Info, created
                     ? $"Added item {id} to queue '{command.Text(context, "queue")}'"
                     : $"Queue '{command.Text(context, "queue")}' already has item {id} with reference '{reference}'");
                 Web.SetOutput(command, context, id);

@@ -72,7 +72,7 @@ public sealed class RunTaskExecutor : ICommandExecutor
             arguments[param] = command.Evaluated(context, param, raw)!;
         }
 
-        context.Log(ExecutionLogLevel.Information, $"Calling task '{task.Name}'");
+        context.Log(ExecutionLogLevel.Info, $"Calling task '{task.Name}'");
 
         // A fresh scope, so the called task cannot touch ours.
         var result = await engine().RunAsync(
@@ -108,6 +108,6 @@ public sealed class RunTaskExecutor : ICommandExecutor
             context.SetVariable(variable, value);
         }
 
-        context.Log(ExecutionLogLevel.Information, $"Task '{task.Name}' finished");
+        context.Log(ExecutionLogLevel.Info, $"Task '{task.Name}' finished");
     }
 }

@@ -92,7 +92,7 @@ public sealed class SapExecutor : ICommandExecutor
                     // An OwnedSession is kept, so logoff or the end of the run closes this session
                     // rather than only letting go of it.
                     context.OpenSession(SessionKind, name, new OwnedSession(iSapSession));
-                    context.Log(ExecutionLogLevel.Information, "Signed in to SAP " + iSapSession.Description + " as " + logon.User);
+                    context.Log(ExecutionLogLevel.Info, "Signed in to SAP " + iSapSession.Description + " as " + logon.User);
                     break;
 
                 case "attach":
@@ -112,7 +112,7 @@ public sealed class SapExecutor : ICommandExecutor
                     // An AttachedSession is kept, so disposing it leaves the user's own session
                     // open.
                     context.OpenSession(SessionKind, name, new AttachedSession(iSapSession2));
-                    context.Log(ExecutionLogLevel.Information, "Attached to SAP " + iSapSession2.Description);
+                    context.Log(ExecutionLogLevel.Info, "Attached to SAP " + iSapSession2.Description);
                     break;
 
                 default:

@@ -67,7 +67,7 @@ internal static class TaskControl
         };
         // Zero runs is logged without failing: "No run of task 'x' to pause". Otherwise the count
         // is given, as in "Stopped 1 run" or "Stopped 2 runs".
-        context.Log(ExecutionLogLevel.Information, ((num != 0) ? $"{arg} {num} run{((num == 1) ? string.Empty : "s")} of task '{task}'" : "No run of task '" + task + "' to " + text));
+        context.Log(ExecutionLogLevel.Info, ((num != 0) ? $"{arg} {num} run{((num == 1) ? string.Empty : "s")} of task '{task}'" : "No run of task '" + task + "' to " + text));
         // The count is turned into a decimal, because workflow numbers are decimals.
         Web.SetOutput(command, context, (decimal)num, false);
     }
@@ -196,14 +196,14 @@ public sealed class PauseTaskExecutor : ICommandExecutor
                 // out; then no timeout resume is logged.
                 if (context.Control.Resume())
                 {
-                    context.Log(ExecutionLogLevel.Information, $"Resumed after {num:0.##} s (--timeout)");
+                    context.Log(ExecutionLogLevel.Info, $"Resumed after {num:0.##} s (--timeout)");
                 }
 
                 return;
             }
         }
 
-        context.Log(ExecutionLogLevel.Information, "Resumed");
+        context.Log(ExecutionLogLevel.Info, "Resumed");
     }
 }
 

@@ -66,7 +66,7 @@ public sealed class WaitExecutor : ICommandExecutor, IScreenStateProbe
 
         if (succeeded)
         {
-            context.Log(ExecutionLogLevel.Information,
+            context.Log(ExecutionLogLevel.Info,
                 $"Waited {stopwatch.Elapsed.TotalSeconds:0.##}s until {description}");
         }
         else

@@ -39,7 +39,7 @@ public sealed class WindowExecutor(IDesktopAutomationFactory factory) : ICommand
                     cancellationToken)
                 : await desktop.WaitForWindowAsync(AttachQuery(command, context), DesktopParams.Timeout(command, context, 30), cancellationToken);
             Web.SetOutput(command, context, DesktopParams.ToRecord(found));
-            context.Log(ExecutionLogLevel.Information, $"Window '{found.Title}' {(action == "open" ? "opened" : "attached")}");
+            context.Log(ExecutionLogLevel.Info, $"Window '{found.Title}' {(action == "open" ? "opened" : "attached")}");
             return;
         }
 

@@ -182,7 +182,7 @@ public sealed class ExecutionDebugger
             _resume = resume;
         }
 
-        context.Log(ExecutionLogLevel.Information,
+        context.Log(ExecutionLogLevel.Info,
             $"Debugger stopped at line {command.Line?.ToString(CultureInfo.InvariantCulture) ?? "?"} ({reason})");
         Paused?.Invoke(new DebugPause(reason, command, error, Snapshot(context)));
 

@@ -124,7 +124,7 @@ public sealed partial class ExecutionEngine
         // Unlike a catch block, the handler always sets a variable, "error" when none is named.
         context.SetVariable(string.IsNullOrEmpty(variable) ? "error" : variable, error);
         context.CurrentCommand = handler;
-        context.Log(ExecutionLogLevel.Information, $"Running the task error handler (line {handler.Line?.ToString() ?? "?"}) for the error at line {exception.Line?.ToString() ?? "?"}");
+        context.Log(ExecutionLogLevel.Info, $"Running the task error handler (line {handler.Line?.ToString() ?? "?"}) for the error at line {exception.Line?.ToString() ?? "?"}");
         var outer = context.CaughtError;
         context.CaughtError = error;
         try
@@ -139,7 +139,7 @@ public sealed partial class ExecutionEngine
         catch (StopTaskException)
         {
             // A stop inside the handler still lets --then decide how the run ends.
-            context.Log(ExecutionLogLevel.Information, "The task error handler was ended by stoptask");
+            context.Log(ExecutionLogLevel.Info, "The task error handler was ended by stoptask");
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

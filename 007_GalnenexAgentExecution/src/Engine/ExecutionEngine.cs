@@ -52,7 +52,7 @@ public sealed partial class ExecutionEngine
         {
             // A whole-run stop raised in a nested call (CallDepth above zero) is not caught here,
             // so it keeps going up to the outermost run; a local stop ends this run as completed.
-            context.Log(ExecutionLogLevel.Information, stop.Reason is null
+            context.Log(ExecutionLogLevel.Info, stop.Reason is null
                 ? "Stopped by stoptask"
                 : "Stopped by stoptask: " + context.Secrets.Redact(stop.Reason));
             return new ExecutionResult(ExecutionStatus.Completed,
@@ -296,7 +296,7 @@ public sealed partial class ExecutionEngine
                 // Delays per failed attempt: 1 gives 0s, 2 gives 1.5s, 3 gives 3s, 4 gives 6s; the
                 // cap of 6 is never passed, because the fifth attempt is the last.
                 var seconds = attempt == 1 ? 0 : Math.Min(6.0, 1.5 * (1 << (attempt - 2)));
-                context.Log(ExecutionLogLevel.Information,
+                context.Log(ExecutionLogLevel.Info,
                     $"Attempt {attempt} of {command.Type} at line {command.Line} failed ({context.Secrets.Redact(exception.Message)}); retrying in {seconds}s");
                 // The delay ignores the token, so a cancellation arriving mid-wait is only seen at
                 // the pause check of the next attempt.
@@ -515,7 +515,7 @@ public sealed partial class ExecutionEngine
             // Counts every item taken so far, failed ones included, so the index keeps rising
             // across failures.
             if (index is not null) context.SetVariable(index, (decimal)(processed + failed));
-            context.Log(ExecutionLogLevel.Information,
+            context.Log(ExecutionLogLevel.Info,
                 $"Processing item {item.Id}{(item.Reference is null ? string.Empty : " '" + item.Reference + "'")} of queue '{queue}' (attempt {item.Attempt})");
             // Raised around the body so commands inside know their failure will be caught here and
             // not end the run.
@@ -554,7 +554,7 @@ public sealed partial class ExecutionEngine
             if (Equals(record["Status"], "Completed")) processed++; else failed++;
             if (signal == FlowSignal.Break) break;
         }
-        context.Log(ExecutionLogLevel.Information,
+        context.Log(ExecutionLogLevel.Info,
             $"Queue '{queue}': {processed + failed} round(s), {processed} completed, {failed} failed");
     }
 

@@ -69,8 +69,8 @@ public interface IWebAutomation : IAsyncDisposable
     /// </summary>
     Task ClickAsync(string selector, WebClickKind kind, TimeSpan timeout, CancellationToken cancellationToken);
     /// <summary>
-    /// Replaces the field's content, which is why appending text reads the value first and types
-    /// the two together.
+    /// Callers that need to replace a field's content can call ClearAsync first; the contract does
+    /// not say whether typing appends.
     /// </summary>
     Task TypeAsync(string selector, string text, TimeSpan timeout, CancellationToken cancellationToken);
     /// <summary>
@@ -81,7 +81,7 @@ public interface IWebAutomation : IAsyncDisposable
     /// <summary>Selects an option in a &lt;select&gt;.</summary>
     Task SelectAsync(string selector, string option, TimeSpan timeout, CancellationToken cancellationToken);
 
-    /// <summary>Selects an option in a <c>&lt;select&gt;</c> by its <paramref name="index"/>, 1 for the first option.</summary>
+    /// <summary>Selects an option in a <c>&lt;select&gt;</c> by its <paramref name="index"/>.</summary>
     Task SelectIndexAsync(string selector, int index, TimeSpan timeout, CancellationToken cancellationToken);
 
     /// <summary>Checks (<paramref name="isChecked"/>) or unchecks a checkbox/radio.</summary>

@@ -16,7 +16,7 @@ public enum ExecutionStatus
 public enum ExecutionLogLevel
 {
     Debug,
-    Information,
+    Info,
     Warning,
     Error,
 }

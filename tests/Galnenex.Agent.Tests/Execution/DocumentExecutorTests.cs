@@ -38,7 +38,7 @@ public sealed class DocumentExecutorTests
     }
 
     [Fact]
-    public async Task Extract_shows_the_pages_to_the_model_as_small_jpeg_pictures()
+    public async Task Extract_shows_the_pages_to_the_model_as_small_jpeg_pictures_and_refuses_a_file_that_is_not_one()
     {
         var d = TaskRun.Folder();
         WritePdf($"{d}/scan.pdf");
@@ -54,6 +54,14 @@ public sealed class DocumentExecutorTests
         var pictures = new[] { ai.Request!.Picture }.Concat(ai.Request.MorePictures).ToList();
         Assert.Equal(("extract", "scan.pdf", 2), (ai.Request.Action, ai.Request.Source, pictures.Count));
         Assert.All(pictures, picture => Assert.Equal(("image/jpeg", (byte)0xFF, (byte)0xD8), (picture.ContentType, picture.Data[0], picture.Data[1])));
+
+        // A file named like a picture that no codec reads fails with the imaging's own message.
+        File.WriteAllText($"{d}/notes.png", "not a picture");
+        var notPicture = await TaskRun.RunAsync($$$"""
+            [{'type':'document','params':{'action':'extract','file':'{{{d}}}/notes.png','fields':'Number','output':'x'}}]
+            """, services: services);
+        Assert.Equal(ExecutionStatus.Failed, notPicture.Result.Status);
+        Assert.Contains("The picture is not in a format that can be read", notPicture.Result.Error!.Message);
     }
 
     private static void WritePdf(string path)

@@ -44,6 +44,20 @@ public sealed class ImageExecutorTests
         Assert.Contains("The picture was not found on the screen within 0s", run.Result.Error!.Message);
     }
 
+    [Fact]
+    public async Task A_file_that_is_not_a_picture_fails_with_its_own_message()
+    {
+        var d = TaskRun.Folder();
+        File.WriteAllText($"{d}/notes.png", "not a picture");
+
+        var run = await TaskRun.RunAsync($$$"""
+            [{'type':'image','params':{'action':'find','file':'{{{d}}}/notes.png','output':'found'}}]
+            """);
+
+        Assert.Equal(ExecutionStatus.Failed, run.Result.Status);
+        Assert.Contains("notes.png is not a picture that can be read", run.Result.Error!.Message);
+    }
+
     private static int Gray(int level) => unchecked((int)0xFF000000) | level << 16 | level << 8 | level;
 
     private static byte[] Png(int width, int height, Func<int, int, int> pixel)

@@ -82,8 +82,15 @@ public sealed class MailTests
     }
 
     [Fact]
-    public async Task A_wrong_password_fails_the_command_with_a_readable_error()
+    public async Task A_wrong_password_or_a_sender_without_a_domain_fails_the_command_with_a_readable_error()
     {
+        var robot = await TaskRun.RunAsync("""
+            [{'type':'mail','params':{'action':'send','smtp':'127.0.0.1','port':'2525','from':'Robot','to':'robot@example.test','subject':'s','body':'b'}}]
+            """);
+        Assert.Equal(ExecutionStatus.Failed, robot.Result.Status);
+        Assert.Contains("Invalid email address in --from: 'Robot'", robot.Result.Error!.Message);
+
+
         var run = await TaskRun.RunAsync("""
             [{'type':'mail','params':{'action':'count','server':'127.0.0.1','port':'10143','username':'robot','password':'wrong','output':'n'}}]
             """);

@@ -22,8 +22,9 @@ public sealed class ConnectionTests
         await using var agent = await AgentUnderTest.StartAsync(server.Url, "right-token");
         await AgentUnderTest.WaitUntilAsync(() => agent.Connection.State == ConnectionState.Connected, what: "the approval");
         Assert.Null(agent.Connection.LastError);
-        Assert.Contains(server.Notes, note => note.Contains("agent connected: test-agent") && note.Contains("machineKey TESTright-token")
-            && note.Contains("\"enclosed-variables\""));
+        // The stand-in's notes come on standard error, which may be read after the approval arrived.
+        await AgentUnderTest.WaitUntilAsync(() => server.Notes.Any(note => note.Contains("agent connected: test-agent")
+            && note.Contains("machineKey TESTright-token") && note.Contains("\"enclosed-variables\"")), seconds: 5, what: "the handshake's note");
         // The first heartbeat comes after 30 s, and says whether a task runs.
         var beat = await server.WaitForAsync("agent:heartbeat", seconds: 45);
         Assert.Equal(0, beat.GetProperty("running").GetInt32());
