@@ -49,7 +49,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
         {
             request = ExecutionRequest.Parse(payload);
         }
-        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException or ArgumentException)
         {
             logger.LogWarning(exception, "Rejected an invalid task:execute payload");
             return false;

@@ -75,6 +75,13 @@ internal static class DetachedChromium
             port = await WaitForPortAsync(profile, process, cancellationToken);
             return await playwright.Chromium.ConnectOverCDPAsync($"http://127.0.0.1:{port}");
         }
+        catch
+        {
+            // A browser that was started but could not be attached is closed again, so failed
+            // launches leave nothing running.
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
         finally
         {
             process?.Dispose();

@@ -80,7 +80,12 @@ public sealed class RobotBrowserPicker : IRobotBrowserPicker, IAsyncDisposable
             _playwright ??= await Microsoft.Playwright.Playwright.CreateAsync();
 
             var session = new Session(onPicked, _logger);
-            _session = session;
+            // A start that overlapped this one may have armed its own session meanwhile: it is
+            // disarmed here, so only one set of pages stays armed.
+            if (Interlocked.Exchange(ref _session, session) is { } overlapped)
+            {
+                await overlapped.DisposeAsync();
+            }
 
             foreach (var port in ports)
             {

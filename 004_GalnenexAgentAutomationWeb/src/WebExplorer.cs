@@ -40,8 +40,8 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
             JsonObject? step = type switch
             {
                 "read" => null,
-                "navigate" => await NavigateAsync((string?)action["url"] ?? "", cancellationToken),
-                "scroll" => await ScrollAsync(action["amount"]?.GetValue<double>() ?? -3, cancellationToken),
+                "navigate" => await NavigateAsync((string?)action["url"] ?? "", perform, cancellationToken),
+                "scroll" => await ScrollAsync(action["amount"]?.GetValue<double>() ?? -3, perform, cancellationToken),
                 "type" or "select" or "click" or "check" or "press" or "uncheck" => await OnElementAsync(type, action, perform, cancellationToken),
                 _ => throw new ArgumentException($"Unknown action '{type}'"),
             };
@@ -90,15 +90,16 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
         return first;
     }
 
-    private async Task<JsonObject> NavigateAsync(string url, CancellationToken cancellationToken)
+    private async Task<JsonObject> NavigateAsync(string url, bool perform, CancellationToken cancellationToken)
     {
+        if (!perform) return new JsonObject { ["action"] = "navigate", ["source"] = "web", ["url"] = url, ["at"] = Now() };
         await _web.NavigateAsync(url, TimeSpan.FromSeconds(30), cancellationToken);
         return new JsonObject { ["action"] = "navigate", ["source"] = "web", ["url"] = _web.Page.Url, ["at"] = Now() };
     }
 
-    private async Task<JsonObject> ScrollAsync(double amount, CancellationToken cancellationToken)
+    private async Task<JsonObject> ScrollAsync(double amount, bool perform, CancellationToken cancellationToken)
     {
-        await _web.WheelAsync(null, amount, ActionTimeout, cancellationToken);
+        if (perform) await _web.WheelAsync(null, amount, ActionTimeout, cancellationToken);
         return new JsonObject { ["action"] = "scroll", ["source"] = "web", ["amount"] = amount, ["at"] = Now() };
     }
 
@@ -270,7 +271,9 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
         // so the chain reads outermost first, and " >> " steps into each frame in turn.
         for (var current = frame; current.ParentFrame is not null; current = current.ParentFrame)
         {
-            var element = await current.FrameElementAsync();
+            // Each frame element's handle is let go once read, so handles do not pile up in the
+            // documents with every snapshot.
+            await using var element = await current.FrameElementAsync();
             var box = await element.BoundingBoxAsync();
             // If any frame element on the way is missing a box or is under 20×20 pixels, the whole
             // frame is skipped.

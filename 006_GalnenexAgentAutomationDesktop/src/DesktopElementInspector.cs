@@ -592,8 +592,9 @@ public sealed class DesktopElementInspector : IDisposable
         }
     }
 
-    /// <summary>A single-quoted literal unless the value already contains single quotes.</summary>
-    private static string Literal(string value) => value.Contains('\'') ? $"\"{value}\"" : $"'{value}'";
+    /// <summary>A single-quoted literal unless the value already contains single quotes; a value
+    /// holding both quote marks is spliced by <see cref="XPathLiteral"/>.</summary>
+    private static string Literal(string value) => value.Contains('\'') ? XPathLiteral(value) : $"'{value}'";
 
     /// <summary>
     /// The ellipsis takes the last place, so the result is at most length characters. For example,

@@ -570,8 +570,9 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
     public async Task SendKeysAsync(WindowQuery? query, IReadOnlyList<KeyToken> keys,
         TimeSpan interval, bool activate, TimeSpan timeout, CancellationToken cancellationToken)
     {
-        var window = await RequireWindowAsync(query!, timeout, cancellationToken);
-        if (activate)
+        // Without a window the keys go to whatever has the focus, and there is nothing to raise.
+        var window = query is null ? null : await RequireWindowAsync(query, timeout, cancellationToken);
+        if (activate && window is not null)
         {
             // Keyboard focus cannot be targeted without real events. Change it only when asked.
             BringToFront(window.AsWindow());

@@ -50,7 +50,8 @@ public sealed partial class ExecutionProgressViewModel : ObservableObject, IDisp
             System.Windows.Threading.Dispatcher.CurrentDispatcher);
 
         Refresh();
-        _timer.Start();
+        // A run that had already ended is summed up by the Refresh above: nothing is left to poll.
+        if (!IsFinished) _timer.Start();
     }
 
     /// <summary>Raised on the UI thread once the run has ended.</summary>

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using FlaUI.Core.AutomationElements;
+using FlaUI.Core.Exceptions;
 using Galnenex.Agent.Automation.Desktop;
 using Galnenex.Agent.Core.Interfaces;
 using Galnenex.Agent.Hosting;
@@ -126,9 +127,19 @@ public partial class PickerOverlayWindow : System.Windows.Window
             {
                 // The button-down already landed AT the point: pick the element beneath it.
                 var element = inspector.ElementAt((int)wanted.X, (int)wanted.Y) ?? lastGood;
-                var result = element is null
-                    ? new DesktopPickResult("failed", null, "No element could be read at that point (elevated apps cannot be inspected)")
-                    : Services.DesktopPickResults.Captured(inspector.Inspect(element));
+                DesktopPickResult result;
+                try
+                {
+                    result = element is null
+                        ? new DesktopPickResult("failed", null, "No element could be read at that point (elevated apps cannot be inspected)")
+                        : Services.DesktopPickResults.Captured(inspector.Inspect(element));
+                }
+                catch (Exception ex) when (ex is COMException or ElementNotAvailableException)
+                {
+                    // The element went away or changed while it was read: the pick fails, and
+                    // Finish still runs below.
+                    result = new DesktopPickResult("failed", null, "The element changed while it was read; pick it again");
+                }
                 // Finish touches the window, so it is marshalled to the UI thread; the worker then
                 // exits.
                 Dispatcher.BeginInvoke(() => Finish(result));

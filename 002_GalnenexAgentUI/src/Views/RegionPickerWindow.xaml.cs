@@ -33,6 +33,8 @@ public partial class RegionPickerWindow : Window
     /// </summary>
     private int _finished;
     private CancellationTokenSource? _confirming;
+    /// <summary>Set once the window has closed, so Finish does not close it a second time.</summary>
+    private bool _closed;
 
     public RegionPickerWindow(bool point = false)
     {
@@ -45,6 +47,8 @@ public partial class RegionPickerWindow : Window
         MouseLeftButtonUp += OnMouseUp;
         // Right-click cancels at once, but not while the Escape confirmation is open.
         MouseRightButtonDown += (_, _) => { if (_confirming == null) Cancel("Cancelled on the agent"); };
+        // Closed by Alt+F4 or any other way than Finish: the hook is removed and the caller told.
+        Closed += (_, _) => { _closed = true; Cancel("Cancelled on the agent"); };
     }
 
     public event Action<Agent.Hosting.ScreenRect?, string?>? Finished;
@@ -81,7 +85,7 @@ public partial class RegionPickerWindow : Window
         if (IsMouseCaptured) ReleaseMouseCapture();
         // Cancelling the token closes any open confirmation prompt along with the picker.
         _confirming?.Cancel();
-        Close();
+        if (!_closed) Close();
         // Subscribers are notified only after the window is closed and the hook removed.
         Finished?.Invoke(area, message);
     }

@@ -138,6 +138,10 @@ public sealed class AgentUpdater : BackgroundService
         }
 
         _logger.LogInformation("Updating the agent from {Current} to {Version}", CurrentVersion, installer.Version);
+        // An earlier installer that left this service running is done with: its lock is let go, so
+        // the updates folder can be renewed for this download.
+        _installerLock?.Dispose();
+        _installerLock = null;
         // The returned stream is still open, so the file cannot be swapped between hashing and
         // installing.
         var (msi, sha256) = await DownloadAsync(url, installer, cancellationToken);
@@ -265,8 +269,9 @@ public sealed class AgentUpdater : BackgroundService
         }
         // The process is not awaited: the install stops and replaces this service.
         using var process = Process.Start(start);
-        // Kept locked for this service's lifetime (MSIs are re-read during an upgrade): the
-        // service stops when its installation is removed, so the file goes away with it.
+        // Kept locked until the next download or this service's end (MSIs are re-read during an
+        // upgrade): the service stops when its installation is removed, so the file goes away
+        // with it.
         _installerLock?.Dispose();
         _installerLock = msi;
         _logger.LogInformation("Started the installer for {Version} (log: {Log})", version, log);

@@ -213,7 +213,7 @@ internal sealed class SapSession : ISapSession, IDisposable
     {
         var table = Find(id);
         return (string)table.Type == "GuiTableControl"
-            ? ReadTableControl(table, maxRows)
+            ? ReadTableControl(id, table, maxRows)
             : ReadGrid(table, maxRows);
     });
 
@@ -271,7 +271,7 @@ internal sealed class SapSession : ISapSession, IDisposable
 
     // The table control: only the visible rows are data, so the table is read one
     // screen at a time by scrolling it.
-    private static SapTable ReadTableControl(dynamic table, int maxRows)
+    private SapTable ReadTableControl(string id, dynamic table, int maxRows)
     {
         var titles = new List<string>();
         // The loop stops on the count of titles, not on i, so each column is read exactly once.
@@ -288,6 +288,9 @@ internal sealed class SapSession : ISapSession, IDisposable
             // After scrolling, row indexes in GetCell count from the first visible row, so row 0
             // is absolute row from.
             table.VerticalScrollbar.Position = from;
+            // Scrolling goes to the server, which builds the table anew: the object held before
+            // is stale, so the table is looked up again.
+            table = Find(id);
             var visible = (int)table.VisibleRowCount;
             for (var row = 0; row < visible && rows.Count < total; row++)
             {

@@ -30,8 +30,9 @@ internal static class ElementLocating
     {
         // Without --anchorposition the position is "near"; anything given must name a position.
         var text = command.Param("anchorposition") is null ? "near" : command.Text(context, "anchorposition").Trim();
-        // Enum.TryParse also accepts numeric strings, so "2" names a position as well.
-        return !System.Enum.TryParse<AnchorPosition>(text, ignoreCase: true, out var position)
+        // Enum.TryParse also accepts numeric strings, so "2" names a position as well; a number
+        // outside the positions names none.
+        return !System.Enum.TryParse<AnchorPosition>(text, ignoreCase: true, out var position) || !System.Enum.IsDefined(position)
             ? throw new DslRuntimeException(
                 $"Unknown --anchorposition '{text}'. Use near, right, left, below or above")
             : position;

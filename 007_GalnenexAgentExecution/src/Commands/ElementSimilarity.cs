@@ -174,7 +174,7 @@ public static class ElementSimilarity
     /// counts as unchanged.
     /// </summary>
     public static double Drift(string kind, IReadOnlyDictionary<string, string> captured, IReadOnlyDictionary<string, string> live) =>
-        Score(kind, captured, live, kind == "desktop" ? null : DataProperties);
+        Score(kind, captured, live, kind == "desktop" ? [] : DataProperties);
 
     private static double Score(
         string kind,

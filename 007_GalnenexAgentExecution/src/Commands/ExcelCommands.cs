@@ -40,10 +40,15 @@ internal static class ExcelData
             throw new DslRuntimeException("--data must be a data table or a list (of records, lists or values)");
         }
 
+        // A list of records is laid out as a data table: every record's keys make the header, and
+        // each value lands under its own key, whatever order the record holds them in.
+        if (rows.Count > 0 && rows.Cast<object?>().All(entry => entry is IDictionary<string, object?>))
+        {
+            return Lines(new DataTableValue([], rows.Cast<object?>()), header);
+        }
+
         var result = new List<List<object?>>();
-        // The header comes from the first record's keys only; later records write their values in
-        // their own key order, so records with other keys or another order land under the wrong
-        // header.
+        // In a mixed list the header comes from the first record's keys only.
         if (header && rows.Count > 0 && rows[0] is IDictionary<string, object?> first)
         {
             result.Add(first.Keys.Select(key => (object?)key).ToList());

@@ -56,7 +56,9 @@ internal static class FileSystem
         if (name.IndexOfAny(['\\', '/', ':']) >= 0) throw new DslRuntimeException("--newname must be a name, not a path");
         // The null-forgiving operator holds because every path reaching here went through
         // Path.GetFullPath and points at an existing item.
-        return Path.Combine(Path.GetDirectoryName(path)!, name);
+        // A trailing separator is dropped first, so a folder given as "C:\in\" is renamed beside
+        // itself, not inside itself.
+        return Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(path))!, name);
     }
 }
 

@@ -143,8 +143,11 @@ public sealed class ProcessExecutor : ICommandExecutor
       {
         Process process = Process.GetProcessById(id);
 
-        // A process that has exited but still has a handle counts as not running.
-        return process.HasExited ? new List<Process>() : new List<Process> { process };
+        // A process that has exited but still has a handle counts as not running, and its handle
+        // is let go.
+        if (!process.HasExited) return new List<Process> { process };
+        process.Dispose();
+        return new List<Process>();
       }
       catch (Exception error) when (error is ArgumentException or InvalidOperationException)
       {

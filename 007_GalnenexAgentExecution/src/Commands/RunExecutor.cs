@@ -82,8 +82,9 @@ public sealed class RunExecutor : ICommandExecutor
       }
       catch (OperationCanceledException)
       {
-        // A cancellation from the task is passed on as it is; only the timer's own expiry is
-        // turned into a timeout error.
+        // A cancellation from the task is passed on as it is, after a capturing run's process tree
+        // is stopped; only the timer's own expiry is turned into a timeout error.
+        if (capture && cancellationToken.IsCancellationRequested) process.Kill(true);
         cancellationToken.ThrowIfCancellationRequested();
 
         // A capturing run stops the process; any other run leaves it running

@@ -286,6 +286,14 @@ public sealed class ExecutionDebugger
             // stopped run.
             request.Result.TrySetResult(new ImmediateRunResult(true, null, count));
         }
+        catch (Exception exception)
+        {
+            // Any other failure (a timeout's own cancellation, say) is answered like a command's
+            // error, so the caller is not left waiting and the run stays stopped.
+            var message = context.Secrets.Redact(exception.Message);
+            context.Log(ExecutionLogLevel.Error, $"Failed: {message}; the run is still stopped");
+            request.Result.TrySetResult(new ImmediateRunResult(false, message, count));
+        }
         finally
         {
             _immediate = false;

@@ -290,7 +290,10 @@ public sealed partial class ExecutionEngine
                 await executor.ExecuteAsync(command, context, cancellationToken);
                 return;
             }
-            catch (DslRuntimeException exception) when (attempt < Attempts && IsTransient(exception, onceOnly && context.OnceOnlyActionFailed))
+            // A raw error (a locked file, a dropped connection) is weighed like a wrapped one; a
+            // once-only action is always weighed strictly, as it may have taken effect.
+            catch (Exception exception) when (exception is not OperationCanceledException and not StopTaskException
+                                              && attempt < Attempts && IsTransient(exception, onceOnly))
             {
                 context.OnceOnlyActionFailed = false;
                 // Delays per failed attempt: 1 gives 0s, 2 gives 1.5s, 3 gives 3s, 4 gives 6s; the

@@ -322,7 +322,9 @@ internal sealed class FormulaParser
             case FormulaTokenKind.Number:
                 // The number pattern is parsed with the invariant culture so '.' is always the
                 // decimal point.
-                return new NumberNode(FormulaEvaluator.Normalize(decimal.Parse(token.Text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture)), start, end);
+                return new NumberNode(FormulaEvaluator.Normalize(decimal.TryParse(token.Text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var number)
+                    ? number
+                    : throw new FormulaError("the number " + token.Text + " is too large", start, end)), start, end);
 
             case FormulaTokenKind.Text:
                 var raw = token.Text;

@@ -3,6 +3,7 @@ using FlaUI.Core.Definitions;
 using FlaUI.Core.StandIn;
 using FlaUI.UIA3;
 using Galnenex.Agent.Automation.Desktop;
+using Galnenex.Agent.Core.Input;
 using Galnenex.Agent.Core.Interfaces;
 
 namespace Galnenex.Agent.Tests.Desktop;
@@ -106,6 +107,20 @@ public sealed class FlaUiDesktopAutomationTests
         Assert.Equal(ExpandCollapseState.Expanded, Lines());
         await desktop.ElementActionAsync(Id("lines"), ElementAction.ExpandCollapse, null, Wait, None);
         Assert.Equal(ExpandCollapseState.Collapsed, Lines());
+    }
+
+    [Fact]
+    public async Task Sends_keys_to_the_focused_element_with_or_without_a_window()
+    {
+        using var file = new StandInDesktopFile(Invoice);
+        using var desktop = Create();
+        await desktop.ElementActionAsync(Id("customer"), ElementAction.Click, null, Wait, None);
+
+        await desktop.SendKeysAsync(Editor, KeySequence.Parse("AC"), TimeSpan.Zero, false, Wait, None);
+        // Without a window the keys go to the focused element, and nothing is raised.
+        await desktop.SendKeysAsync(null!, KeySequence.Parse("ME"), TimeSpan.Zero, true, Wait, None);
+
+        Assert.Equal("ACME", await desktop.GetElementPropertyAsync(Id("customer"), "value", Wait, None));
     }
 
     [Fact]

@@ -43,4 +43,21 @@ public sealed class ErrorTests
         Assert.Equal((ErrorType.Business, 1m), (failed.Result.Error!.Type, failed["n"]));
         Assert.Empty(failed.Result.Outputs);
     }
+
+    [Fact]
+    public async Task A_command_failing_on_a_file_another_program_holds_is_tried_again()
+    {
+        var path = Path.Combine(TaskRun.Folder(), "held.txt");
+        File.WriteAllText(path, "free");
+        var held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
+        _ = Task.Delay(500).ContinueWith(_ => held.Dispose());
+
+        var run = await TaskRun.RunAsync($$$"""
+            [{'type':'file','params':{'action':'read','path':'{{{path}}}','output':'text'}}]
+            """);
+
+        Assert.Equal(ExecutionStatus.Completed, run.Result.Status);
+        Assert.Equal("free", run["text"]);
+        Assert.Contains("Attempt 1 of file", run.LogText);
+    }
 }

@@ -55,7 +55,10 @@ public sealed class FileTests
              {'type':'excel','params':{'action':'open','session':'s','file':'{{{d}}}/book.xlsx'}},
              {'type':'excel','params':{'action':'readrange','session':'s','output':'sheet'}},
              {'type':'loop','params':{'type':'excelrows','session':'s','variable':'row'},'body':[
-               {'type':'logtofile','params':{'file':'{{{d}}}/log/run.txt','text':'row $row.Name$'}}]}]
+               {'type':'logtofile','params':{'file':'{{{d}}}/log/run.txt','text':'row $row.Name$'}}]},
+             {'type':'set','params':{'name':'records','type':'list','value':'[{\'Name\':\'d\'},{\'Qty\':5,\'Name\':\'e\'}]'}},
+             {'type':'excel','params':{'action':'writerange','session':'s','range':'D1','data':'$records$'}},
+             {'type':'excel','params':{'action':'readcell','session':'s','row':'3','col':'E','output':'qty'}}]
             """);
 
         Assert.Equal(ExecutionStatus.Completed, run.Result.Status);
@@ -68,7 +71,7 @@ public sealed class FileTests
         Assert.Equal((2m, "9"), (run["nodes"], run["attr"]));
         Assert.Contains("n=\"9\"", File.ReadAllText(Path.Combine(d, "r.xml")));
         Assert.Equal((2m, "Invoice two", 2m), (run["pages"], run["pdftext"], run["merged"]));
-        Assert.Equal(3m, run["cell"]);
+        Assert.Equal((3m, 5m), (run["cell"], run["qty"]));
         Assert.Equal("""[{"Name":"a,b","Qty":2},{"Name":"c","Qty":3}]""", ValueConverter.ToText(run["sheet"]));
         Assert.Equal(["row a,b", "row c"], File.ReadAllLines(Path.Combine(d, "log", "run.txt")));
     }

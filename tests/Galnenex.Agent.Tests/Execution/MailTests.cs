@@ -101,6 +101,38 @@ public sealed class MailTests
     }
 
     [Fact]
+    public async Task A_send_cut_off_by_the_server_fails_and_is_not_sent_again()
+    {
+        // An SMTP server that greets, answers EHLO and then resets the connection at MAIL FROM.
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var connections = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var socket = await listener.AcceptSocketAsync();
+                connections++;
+                using var reader = new StreamReader(new System.Net.Sockets.NetworkStream(socket));
+                socket.Send("220 fake\r\n"u8);
+                await reader.ReadLineAsync();
+                socket.Send("250 fake\r\n"u8);
+                await reader.ReadLineAsync();
+                socket.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+            }
+        });
+
+        var run = await TaskRun.RunAsync($$$"""
+            [{'type':'mail','params':{'action':'send','smtp':'127.0.0.1','port':'{{{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}}}',
+              'from':'bot@example.test','to':'robot@example.test','subject':'s','body':'b'}}]
+            """);
+
+        Assert.Equal(ExecutionStatus.Failed, run.Result.Status);
+        Assert.Contains("not sent again automatically", run.Result.Error!.Message);
+        Assert.Equal(1, connections);
+    }
+
+    [Fact]
     public async Task The_mail_trigger_check_reports_a_new_message_once_and_not_again()
     {
         var token = Guid.NewGuid().ToString("N");

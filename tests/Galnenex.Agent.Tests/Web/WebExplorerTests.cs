@@ -84,6 +84,10 @@ public sealed class WebExplorerTests : IClassFixture<VirtualDisplay>
             var clicked = JsonNode.Parse(await explorer.ActAsync($$"""{"type":"click","element":{{Number("button")}}}"""))!;
             Assert.Contains("Welcome Ada on Pro", (string?)clicked["snapshot"]!["text"]);
 
+            // A step only described leaves the page where it is.
+            var described = JsonNode.Parse(await explorer.ActAsync($$"""{"type":"navigate","url":"{{site.Url("/other")}}","perform":false}"""))!;
+            Assert.Equal(("navigate", "Explore"), ((string?)described["step"]!["action"], (string?)described["snapshot"]!["title"]));
+
             // A number the latest snapshot did not give is an error in the answer, with a fresh snapshot.
             var stale = JsonNode.Parse(await explorer.ActAsync("""{"type":"click","element":99}"""))!;
             Assert.Contains("not on the page any more", (string?)stale["error"]);
