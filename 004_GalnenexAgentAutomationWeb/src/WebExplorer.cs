@@ -92,9 +92,8 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
 
     private async Task<JsonObject> NavigateAsync(string url, bool perform, CancellationToken cancellationToken)
     {
-        if (!perform) return new JsonObject { ["action"] = "navigate", ["source"] = "web", ["url"] = url, ["at"] = Now() };
-        await _web.NavigateAsync(url, TimeSpan.FromSeconds(30), cancellationToken);
-        return new JsonObject { ["action"] = "navigate", ["source"] = "web", ["url"] = _web.Page.Url, ["at"] = Now() };
+        if (perform) await _web.NavigateAsync(url, TimeSpan.FromSeconds(30), cancellationToken);
+        return new JsonObject { ["action"] = "navigate", ["source"] = "web", ["url"] = perform ? _web.Page.Url : url, ["at"] = Now() };
     }
 
     private async Task<JsonObject> ScrollAsync(double amount, bool perform, CancellationToken cancellationToken)

@@ -112,7 +112,7 @@ public sealed class MailTests
             while (true)
             {
                 using var socket = await listener.AcceptSocketAsync();
-                connections++;
+                Interlocked.Increment(ref connections);
                 using var reader = new StreamReader(new System.Net.Sockets.NetworkStream(socket));
                 socket.Send("220 fake\r\n"u8);
                 await reader.ReadLineAsync();
