@@ -52,7 +52,7 @@ public sealed class WorkerTests : IDisposable
     [Fact]
     public async Task Console_run_reports_incomplete_settings_with_their_file_and_prints_a_run_and_its_result()
     {
-        await using var server = await StandInServer.StartAsync("--task", Path.Combine(StandInServer.Root, "005_GalnenexAgent", "hello-task.json"));
+        await using var server = await StandInServer.StartAsync("--task", Path.Combine(StandInServer.Root, "Galnenex.Agent", "hello-task.json"));
         var file = Path.Combine(_root, "agent.json");
         File.WriteAllText(file, JsonSerializer.Serialize(new { ServerUrl = server.Url, AgentName = "worker-test" }));
 
