@@ -17,7 +17,7 @@ public class Button : System.Windows.Controls.Button
         MinWidth = 80;
     }
 
-    /// <summary>Only Primary differs from a standard button: accent background, white text. 002's XAML sets it once.</summary>
+    /// <summary>Only Primary differs from a standard button: accent background, white text. The tray app's XAML sets it once.</summary>
     public ControlAppearance Appearance
     {
         get => _appearance;
