@@ -114,10 +114,10 @@ public sealed class DesktopElementInspector : IDisposable
         element.Automation is UIA2Automation ? "uia2" : "uia3";
 
     /// <summary>The rectangle and a one-line description for a hover preview.</summary>
-    public static (Rectangle bounds, string tree) Preview(AutomationElement element) =>
+    public static (Rectangle bounds, string label) Preview(AutomationElement element) =>
         Uia2Proxies.For(element, () => PreviewInTree(element));
 
-    private static (Rectangle bounds, string tree) PreviewInTree(AutomationElement element)
+    private static (Rectangle bounds, string label) PreviewInTree(AutomationElement element)
     {
         var controlType = ControlTypeName(element);
         var name = element.Properties.Name.ValueOrDefault;
@@ -192,7 +192,7 @@ public sealed class DesktopElementInspector : IDisposable
 
         // The recommended candidate goes first, and the others keep their order: automationid,
         // name, classname, xpath.
-        var others = candidates
+        var ordered = candidates
             .Where(candidate => candidate != recommended)
             .Prepend(recommended)
             .ToList();
@@ -210,7 +210,7 @@ public sealed class DesktopElementInspector : IDisposable
             ControlTypeName(element),
             DescribeWindow(window),
             element.BoundingRectangle,
-            others)
+            ordered)
         {
             Properties = properties,
             WindowBounds = window.BoundingRectangle,

@@ -224,9 +224,8 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
     public async Task ResizeWindowAsync(WindowQuery query, int width, int height,
         TimeSpan timeout, CancellationToken cancellationToken)
     {
-        var element = await RequireWindowAsync(query, timeout, cancellationToken);
+        var window = await RequireWindowAsync(query, timeout, cancellationToken);
         // Resizing a maximized window is refused; restoring then resizing is what the user means
-        var window = element;
         await RetryTransientAsync(() =>
         {
             // Restoring runs inside the retry so a repeated attempt restores again before
@@ -240,9 +239,8 @@ public sealed class FlaUiDesktopAutomation : IDesktopAutomation, IWindowProbe, I
     public async Task MoveWindowAsync(WindowQuery query, int x, int y,
         TimeSpan timeout, CancellationToken cancellationToken)
     {
-        var element = await RequireWindowAsync(query, timeout, cancellationToken);
+        var window = await RequireWindowAsync(query, timeout, cancellationToken);
         // Moving a maximized window is refused; restoring then moving is what the user means
-        var window = element;
         await RetryTransientAsync(() =>
         {
             // Restoring runs inside the retry so a repeated attempt restores again before moving.

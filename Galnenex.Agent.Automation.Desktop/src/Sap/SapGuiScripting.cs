@@ -86,13 +86,13 @@ public sealed class SapGuiScripting : ISapGui
 
                 try
                 {
-                    dynamic? element = session.FindByPosition(x, y, false);
-                    if (element is null)
+                    dynamic? found = session.FindByPosition(x, y, false);
+                    if (found is null)
                         continue;
 
-                    for (int i = 0; i < element.Count; i++)
+                    for (int i = 0; i < found.Count; i++)
                     {
-                        string? id = element.ElementAt(i) as string;
+                        string? id = found.ElementAt(i) as string;
                         if (id is not null && id.Contains("wnd["))
                         {
                             // Keeps only the part from the first "wnd[" onward, so the id starts
