@@ -49,7 +49,7 @@ internal static class DetachedChromium
         // and this one starts with nothing of theirs in it.
         var profile = Directory.CreateDirectory(Path.Combine(ProfilesRoot, Guid.NewGuid().ToString("N"))).FullName;
 
-        var started = new ProcessStartInfo(path) { UseShellExecute = false };
+        var startInfo = new ProcessStartInfo(path) { UseShellExecute = false };
 
         // Port 0 lets the browser pick a free port and write it to DevToolsActivePort in the
         // profile, which is how the port is found.
@@ -62,12 +62,12 @@ internal static class DetachedChromium
                      "about:blank"
                  })
         {
-            started.ArgumentList.Add(argument);
+            startInfo.ArgumentList.Add(argument);
         }
 
         // Disposing the Process only frees the handle; the browser keeps running after this method
         // returns.
-        var process = Process.Start(started) ?? throw new InvalidOperationException($"Could not start {kind}");
+        var process = Process.Start(startInfo) ?? throw new InvalidOperationException($"Could not start {kind}");
         int port;
 
         try

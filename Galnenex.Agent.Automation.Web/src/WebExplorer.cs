@@ -34,7 +34,7 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
         // described and recorded, and nothing happens on the page.
         var perform = action["perform"] is not JsonValue value || value.GetValue<bool>();
         // The screenshot choice persists for all later calls until changed again.
-        if (action["screenshot"] is JsonValue window) _screenshot = window.GetValue<bool>();
+        if (action["screenshot"] is JsonValue screenshot) _screenshot = screenshot.GetValue<bool>();
         try
         {
             JsonObject? step = type switch
@@ -227,8 +227,8 @@ public sealed class WebExplorer(WebAutomationOptions options) : IWebExplorer, IA
             numbered.Add(entry.Item);
         }
         // Each frame maps its own elements to the numbers given here.
-        foreach (var per_frame in found.Where(entry => entry.Number > 0).GroupBy(entry => entry.Frame))
-            await per_frame.Key.EvaluateAsync(RenumberScript, per_frame.Select(entry => new[] { entry.Local, entry.Number }).ToArray());
+        foreach (var frameEntries in found.Where(entry => entry.Number > 0).GroupBy(entry => entry.Frame))
+            await frameEntries.Key.EvaluateAsync(RenumberScript, frameEntries.Select(entry => new[] { entry.Local, entry.Number }).ToArray());
         main["elements"] = numbered;
         return main;
     }
