@@ -317,9 +317,9 @@ public sealed class CaptureExecutor : ICommandExecutor
     /// An InvalidOperationException from the automation carries the reason a well-formed request failed;
     /// it is passed on as a DslRuntimeException with the same message.
     /// </summary>
-    private static async Task<T> Checked<T>(Task<T> resolve)
+    private static async Task<T> Checked<T>(Task<T> task)
     {
-        try { return await resolve.ConfigureAwait(false); }
+        try { return await task.ConfigureAwait(false); }
         catch (InvalidOperationException ex) { throw new DslRuntimeException(ex.Message); }
     }
 }

@@ -40,14 +40,14 @@ public static class ElementSimilarity
         try
         {
             using var document = JsonDocument.Parse(json);
-            var objects = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var operators = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
             if (document.RootElement.TryGetProperty("ops", out var ops) && ops.ValueKind == JsonValueKind.Object)
             {
                 foreach (var op in ops.EnumerateObject())
                 {
                     if (op.Value.ValueKind == JsonValueKind.String)
                     {
-                        objects[op.Name] = op.Value.GetString()!;
+                        operators[op.Name] = op.Value.GetString()!;
                     }
                 }
             }
@@ -60,11 +60,11 @@ public static class ElementSimilarity
                     continue;
                 }
 
-                foreach (var value in section.EnumerateObject())
+                foreach (var property in section.EnumerateObject())
                 {
-                    var captured = value.Value.ValueKind == JsonValueKind.String
-                        ? value.Value.GetString()
-                        : value.Value.ToString();
+                    var captured = property.Value.ValueKind == JsonValueKind.String
+                        ? property.Value.GetString()
+                        : property.Value.ToString();
                     if (string.IsNullOrEmpty(captured))
                     {
                         continue;
@@ -72,11 +72,11 @@ public static class ElementSimilarity
 
                     // The operator recorded for the property decides how its value is matched:
                     // a negated one asserts nothing, a partial one becomes a wildcard.
-                    string? wanted = objects.TryGetValue(value.Name, out var op) ? op : null;
+                    string? matchOperator = operators.TryGetValue(property.Name, out var op) ? op : null;
                     // A "notequal" property is dropped, because it only says what the element is
                     // not. For example, contains "Save" becomes "*Save*", which Similarity then
                     // matches as a wildcard.
-                    captured = wanted switch
+                    captured = matchOperator switch
                     {
                         "notequal" => null,
                         "contains" => "*" + captured + "*",
@@ -89,7 +89,7 @@ public static class ElementSimilarity
                     {
                         // TryAdd keeps the first value, so when a name appears in both, "match"
                         // wins over "other".
-                        properties.TryAdd(value.Name, captured);
+                        properties.TryAdd(property.Name, captured);
                     }
                 }
             }
@@ -194,7 +194,7 @@ public static class ElementSimilarity
         var weights = kind == "desktop" ? DesktopWeights : WebWeights;
         var weighted = 0.0;
         var matched = 0.0;
-        foreach (var (name, captured_) in captured)
+        foreach (var (name, capturedValue) in captured)
         {
             if (name.Equals(gate, System.StringComparison.OrdinalIgnoreCase)
                 || Positional.Contains(name)
@@ -219,7 +219,7 @@ public static class ElementSimilarity
                 // A property missing from the candidate still adds its weight to the denominator,
                 // so it lowers the score. For example, id (3) matched and text (2.5) missing gives
                 // 3/5.5, about 0.55.
-                matched += weight * Similarity(name, captured_, actual);
+                matched += weight * Similarity(name, capturedValue, actual);
             }
         }
 

@@ -132,8 +132,8 @@ public sealed class ExcelAppSession : IDisposable
                 application.Visible = visible;
             });
 
-            dynamic application2 = app;
-            dynamic workbooks = application2.Workbooks;
+            dynamic excelApplication = app;
+            dynamic workbooks = excelApplication.Workbooks;
 
             if (exists)
             {

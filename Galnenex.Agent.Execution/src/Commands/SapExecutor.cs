@@ -61,11 +61,11 @@ public sealed class SapExecutor : ICommandExecutor
                     // leaves a half-made logon behind.
                     string multipleLogonText = (command.Param("multiplelogon") == null) ? "continue" : command.Text(context, "multiplelogon").Trim()
                         .ToLowerInvariant();
-                    string text = command.Text(context, "connection").Trim();
-                    string text2 = command.Text(context, "client").Trim();
+                    string connection = command.Text(context, "connection").Trim();
+                    string client = command.Text(context, "client").Trim();
                     string username = secret.Username;
                     string password = secret.Password;
-                    string? text3 = ((command.Param("language") == null) ? null : command.Text(context, "language").Trim());
+                    string? language = ((command.Param("language") == null) ? null : command.Text(context, "language").Trim());
                     SapMultipleLogon multipleLogon;
                     switch (multipleLogonText)
                     {
@@ -85,34 +85,34 @@ public sealed class SapExecutor : ICommandExecutor
                             throw new DslRuntimeException("Unknown --multiplelogon '" + multipleLogonText + "'. Use continue, endothers or fail");
                     }
 
-                    SapLogon logon = new SapLogon(text, text2, username, password, text3, multipleLogon);
+                    SapLogon logon = new SapLogon(connection, client, username, password, language, multipleLogon);
                     // The timeout defaults to 60 seconds, which allows for a slow connection and
                     // the multiple-logon prompt.
-                    ISapSession iSapSession = await gui.LogonAsync(logon, DesktopParams.Timeout(command, context, 60d), cancellationToken);
+                    ISapSession loggedOn = await gui.LogonAsync(logon, DesktopParams.Timeout(command, context, 60d), cancellationToken);
                     // An OwnedSession is kept, so logoff or the end of the run closes this session
                     // rather than only letting go of it.
-                    context.OpenSession(SessionKind, name, new OwnedSession(iSapSession));
-                    context.Log(ExecutionLogLevel.Info, "Signed in to SAP " + iSapSession.Description + " as " + logon.User);
+                    context.OpenSession(SessionKind, name, new OwnedSession(loggedOn));
+                    context.Log(ExecutionLogLevel.Info, "Signed in to SAP " + loggedOn.Description + " as " + logon.User);
                     break;
 
                 case "attach":
                     string? attachTo = ((command.Param("connection") == null) ? null : command.Text(context, "connection").Trim());
                     // The workflow counts sessions from 1, while Attach takes them from 0;
                     // --sessionindex 2 becomes index 1.
-                    int num = (int)command.Number(context, "sessionindex", 1m);
+                    int sessionIndex = (int)command.Number(context, "sessionindex", 1m);
 
-                    if (num < 1)
+                    if (sessionIndex < 1)
                     {
                         throw new DslRuntimeException("--sessionindex starts at 1");
                     }
 
                     // An empty or missing --connection is passed as null, never as an empty
                     // string.
-                    ISapSession iSapSession2 = gui.Attach(string.IsNullOrEmpty(attachTo) ? null : attachTo, num - 1);
+                    ISapSession attached = gui.Attach(string.IsNullOrEmpty(attachTo) ? null : attachTo, sessionIndex - 1);
                     // An AttachedSession is kept, so disposing it leaves the user's own session
                     // open.
-                    context.OpenSession(SessionKind, name, new AttachedSession(iSapSession2));
-                    context.Log(ExecutionLogLevel.Info, "Attached to SAP " + iSapSession2.Description);
+                    context.OpenSession(SessionKind, name, new AttachedSession(attached));
+                    context.Log(ExecutionLogLevel.Info, "Attached to SAP " + attached.Description);
                     break;
 
                 default:
@@ -223,9 +223,9 @@ public sealed class SapExecutor : ICommandExecutor
         {
             throw new DslRuntimeException(ex.Message, ex);
         }
-        catch (TimeoutException ex2)
+        catch (TimeoutException ex)
         {
-            throw new DslRuntimeException(ex2.Message, ex2);
+            throw new DslRuntimeException(ex.Message, ex);
         }
     }
 
@@ -235,27 +235,27 @@ public sealed class SapExecutor : ICommandExecutor
     /// </summary>
     internal static string TransactionCode(string text)
     {
-        string text2 = text.Trim();
+        string code = text.Trim();
 
         // A length of more than 2 is needed so that "/n" on its own is kept and then sent
         // upper-cased, not cut to an empty code.
-        if (text2.Length > 2 && text2[0] == '/')
+        if (code.Length > 2 && code[0] == '/')
         {
-            char c = text2[1];
+            char c = code[1];
 
             if (c == 'N' || c == 'O' || c == 'n' || c == 'o')
             {
                 // "/nVA01" becomes "VA01".
-                text2 = text2.Substring(2, text2.Length - 2);
+                code = code.Substring(2, code.Length - 2);
             }
         }
 
-        if (text2.Length <= 0)
+        if (code.Length <= 0)
         {
             throw new DslRuntimeException("--transaction is empty");
         }
 
-        return text2.ToUpperInvariant();
+        return code.ToUpperInvariant();
     }
 
     /// <summary>
@@ -272,15 +272,13 @@ public sealed class SapExecutor : ICommandExecutor
             throw new DslRuntimeException("--id is empty");
         }
 
-        int num = text.IndexOf("wnd[", StringComparison.Ordinal);
+        int windowStart = text.IndexOf("wnd[", StringComparison.Ordinal);
 
         // A position of 0 means the id already starts at its window, so it is kept as it is; when
         // "wnd[" does not occur at all, IndexOf gives -1 and the id is kept too.
-        if (num > 0)
+        if (windowStart > 0)
         {
-            string text2 = text;
-            int startIndex = num;
-            text = text2.Substring(startIndex, text2.Length - startIndex);
+            text = text.Substring(windowStart, text.Length - windowStart);
         }
 
         return text;
@@ -351,12 +349,12 @@ public sealed class SapExecutor : ICommandExecutor
         foreach (object? item in source)
         {
             // Anything that is negative or has a fraction fails: 2.5 fails, and 2.0 is taken as 2.
-            if (!ValueConverter.TryToNumber(item, out var value2) || value2 < decimal.Zero || value2 != decimal.Truncate(value2))
+            if (!ValueConverter.TryToNumber(item, out var number) || number < decimal.Zero || number != decimal.Truncate(number))
             {
                 throw new DslRuntimeException("--rows takes row numbers from 0, got '" + ValueConverter.ToText(item) + "'");
             }
 
-            list.Add((int)value2);
+            list.Add((int)number);
         }
 
         if (list.Count <= 0)
@@ -375,37 +373,37 @@ public sealed class SapExecutor : ICommandExecutor
     /// </summary>
     private static DataTableValue ToDataTable(SapTable table)
     {
-        List<string> list = new List<string>();
+        List<string> columns = new List<string>();
 
         foreach (string column in table.Columns)
         {
             // N is the column's 1-based position, so a blank third column is named "Column3".
-            string text = (string.IsNullOrWhiteSpace(column) ? $"Column{list.Count + 1}" : column.Trim());
-            string candidate = text;
+            string baseName = (string.IsNullOrWhiteSpace(column) ? $"Column{columns.Count + 1}" : column.Trim());
+            string candidate = baseName;
             int i = 2;
 
             // Names are compared without regard to case; "Name", "name" and "NAME" become "Name",
             // "name 2" and "NAME 3".
-            while (list.Contains(candidate, StringComparer.OrdinalIgnoreCase))
+            while (columns.Contains(candidate, StringComparer.OrdinalIgnoreCase))
             {
-                candidate = $"{text} {i}";
+                candidate = $"{baseName} {i}";
                 i++;
             }
 
-            list.Add(candidate);
+            columns.Add(candidate);
         }
 
-        DataTableValue dataTableValue = new DataTableValue(list);
+        DataTableValue dataTableValue = new DataTableValue(columns);
 
         foreach (IReadOnlyList<string> row in table.Rows)
         {
             Dictionary<string, object?> dictionary = ValueConverter.NewRecord();
 
-            for (int j = 0; j < list.Count; j++)
+            for (int j = 0; j < columns.Count; j++)
             {
                 // Cells beyond the last column are dropped, and a missing cell is null, not an
                 // empty string.
-                dictionary[list[j]] = ((j < row.Count) ? row[j] : null);
+                dictionary[columns[j]] = ((j < row.Count) ? row[j] : null);
             }
 
             dataTableValue.AddRow(dictionary);

@@ -23,15 +23,15 @@ internal static class TaskControl
             return null;
         }
 
-        string text = command.Text(context, "name").Trim();
+        string name = command.Text(context, "name").Trim();
 
         // A blank --name counts as no name, so the command acts on the running task.
-        if (text.Length <= 0)
+        if (name.Length <= 0)
         {
             return null;
         }
 
-        return text;
+        return name;
     }
 
     /// <summary>
@@ -48,18 +48,18 @@ internal static class TaskControl
             throw new CommandNotSupportedException(command.Type + " --name needs a connection to the Melvedex server");
         }
 
-        int num;
+        int affected;
 
         try
         {
-            num = await client.ControlAsync(action, task, message, cancellationToken);
+            affected = await client.ControlAsync(action, task, message, cancellationToken);
         }
         catch (InvalidOperationException ex)
         {
             throw new DslRuntimeException(ex.Message, ex);
         }
 
-        var (text, arg) = action switch
+        var (verb, pastTense) = action switch
         {
             TaskControlAction.Stop => (Action: "stop", "Stopped"),
             TaskControlAction.Pause => (Action: "pause", "Paused"),
@@ -67,9 +67,9 @@ internal static class TaskControl
         };
         // Zero runs is logged without failing: "No run of task 'x' to pause". Otherwise the count
         // is given, as in "Stopped 1 run" or "Stopped 2 runs".
-        context.Log(ExecutionLogLevel.Info, ((num != 0) ? $"{arg} {num} run{((num == 1) ? string.Empty : "s")} of task '{task}'" : "No run of task '" + task + "' to " + text));
+        context.Log(ExecutionLogLevel.Info, ((affected != 0) ? $"{pastTense} {affected} run{((affected == 1) ? string.Empty : "s")} of task '{task}'" : "No run of task '" + task + "' to " + verb));
         // The count is turned into a decimal, because workflow numbers are decimals.
-        Web.SetOutput(command, context, (decimal)num, false);
+        Web.SetOutput(command, context, (decimal)affected, false);
     }
 
     /// <summary>
@@ -82,14 +82,14 @@ internal static class TaskControl
             return null;
         }
 
-        string text = command.Text(context, "message").Trim();
+        string message = command.Text(context, "message").Trim();
 
-        if (text.Length <= 0)
+        if (message.Length <= 0)
         {
             return null;
         }
 
-        return text;
+        return message;
     }
 }
 
@@ -111,25 +111,25 @@ public sealed class StopTaskExecutor : ICommandExecutor
     public async Task ExecuteAsync(CommandNode command, TaskExecutionContext context, CancellationToken cancellationToken)
     {
         string? message = TaskControl.Message(command, context);
-        string? text = TaskControl.TargetTask(command, context);
+        string? target = TaskControl.TargetTask(command, context);
 
-        if (text != null)
+        if (target != null)
         {
-            await TaskControl.ControlOtherAsync(_client, TaskControlAction.Stop, text, message, command, context, cancellationToken);
+            await TaskControl.ControlOtherAsync(_client, TaskControlAction.Stop, target, message, command, context, cancellationToken);
             return;
         }
 
         // The scope is checked only when no --name is given; it is ignored for another task.
-        string text2 = ((command.Param("scope") == null) ? "run" : command.Text(context, "scope").Trim().ToLowerInvariant());
+        string scope = ((command.Param("scope") == null) ? "run" : command.Text(context, "scope").Trim().ToLowerInvariant());
 
-        if (!(text2 == "run") && !(text2 == "task"))
+        if (!(scope == "run") && !(scope == "task"))
         {
-            throw new DslRuntimeException("Unknown --scope '" + text2 + "'. Use run or task");
+            throw new DslRuntimeException("Unknown --scope '" + scope + "'. Use run or task");
         }
 
         // The stop is raised as an exception so that it unwinds the workflow; true means only this
         // run is stopped.
-        throw new StopTaskException(message, text2 == "run");
+        throw new StopTaskException(message, scope == "run");
     }
 }
 
@@ -152,18 +152,18 @@ public sealed class PauseTaskExecutor : ICommandExecutor
     public async Task ExecuteAsync(CommandNode command, TaskExecutionContext context, CancellationToken cancellationToken)
     {
         string? message = TaskControl.Message(command, context);
-        string? text = TaskControl.TargetTask(command, context);
+        string? target = TaskControl.TargetTask(command, context);
 
-        if (text != null)
+        if (target != null)
         {
-            await TaskControl.ControlOtherAsync(_client, TaskControlAction.Pause, text, message, command, context, cancellationToken);
+            await TaskControl.ControlOtherAsync(_client, TaskControlAction.Pause, target, message, command, context, cancellationToken);
             return;
         }
 
         // No --timeout, or 0, means waiting with no limit.
-        decimal num = ((command.Param("timeout") != null) ? command.Number(context, "timeout", decimal.Zero) : decimal.Zero);
+        decimal timeoutSeconds = ((command.Param("timeout") != null) ? command.Number(context, "timeout", decimal.Zero) : decimal.Zero);
 
-        if (num < decimal.Zero)
+        if (timeoutSeconds < decimal.Zero)
         {
             throw new DslRuntimeException("--timeout cannot be negative");
         }
@@ -177,14 +177,14 @@ public sealed class PauseTaskExecutor : ICommandExecutor
             return;
         }
 
-        if (num == decimal.Zero)
+        if (timeoutSeconds == decimal.Zero)
         {
             await context.Control.WaitIfPausedAsync(cancellationToken);
         }
         else
         {
             using CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            cancellationTokenSource.CancelAfter(TimeSpan.FromSeconds((double)num));
+            cancellationTokenSource.CancelAfter(TimeSpan.FromSeconds((double)timeoutSeconds));
 
             try
             {
@@ -196,7 +196,7 @@ public sealed class PauseTaskExecutor : ICommandExecutor
                 // out; then no timeout resume is logged.
                 if (context.Control.Resume())
                 {
-                    context.Log(ExecutionLogLevel.Info, $"Resumed after {num:0.##} s (--timeout)");
+                    context.Log(ExecutionLogLevel.Info, $"Resumed after {timeoutSeconds:0.##} s (--timeout)");
                 }
 
                 return;

@@ -412,8 +412,7 @@ public sealed class VariableExecutor : ICommandExecutor
     private static List<object?> AddItem(List<object?> list, object? item)
     {
         // Copying the list first keeps the source variable unchanged.
-        var result = new List<object?>(list) { item };
-        return result;
+        return new List<object?>(list) { item };
     }
 
     private static List<object?> RemoveItem(List<object?> list, object? item)

@@ -25,18 +25,18 @@ public sealed class XmlExecutor : ICommandExecutor
             case "open":
                 var path = Path.GetFullPath(command.Text(context, "file"));
                 if (!File.Exists(path)) throw new DslRuntimeException("XML file not found: " + path);
-                context.OpenSession("xml", name, new XmlSession(Load(() => XDocument.Load(path)), path));
+                context.OpenSession(XmlSession.Kind, name, new XmlSession(Load(() => XDocument.Load(path)), path));
                 return Task.CompletedTask;
             case "create":
                 var document = command.Param("text") is not null
                     ? Load(() => XDocument.Parse(command.Text(context, "text")))
                     : new XDocument(new XElement(command.Text(context, "root", "root")));
-                context.OpenSession("xml", name, new XmlSession(document, null));
+                context.OpenSession(XmlSession.Kind, name, new XmlSession(document, null));
                 return Task.CompletedTask;
         }
 
         // Every action below needs an open session; only "open" and "create" start one.
-        var session = context.GetSession<XmlSession>("xml", name);
+        var session = context.GetSession<XmlSession>(XmlSession.Kind, name);
         switch (action)
         {
             case "getvalue":
@@ -77,7 +77,7 @@ public sealed class XmlExecutor : ICommandExecutor
                 var count = Evaluate(session, command, context);
                 // A node-set counts its members; an expression such as count(//item) already
                 // returns a number and is used as is, so both forms give the same result.
-                Web.SetOutput(command, context, (decimal)(count is IList nodes ? nodes.Count : Variables.ValueConverter.ToNumber(count!, "XPath result")));
+                Web.SetOutput(command, context, count is IList nodes ? nodes.Count : Variables.ValueConverter.ToNumber(count!, "XPath result"));
                 break;
             case "addnode":
                 // The new element goes under the first matched element only, as its last child.
@@ -107,7 +107,7 @@ public sealed class XmlExecutor : ICommandExecutor
             case "close":
                 // Without --save, unsaved edits are dropped when the session closes.
                 if (command.Bool(context, "save")) Save(session, session.Path ?? throw new DslRuntimeException("XML session '" + name + "' was created in memory; use saveas with --file"));
-                context.CloseSession("xml", name);
+                context.CloseSession(XmlSession.Kind, name);
                 break;
             default:
                 throw new DslRuntimeException("Unknown xml action '" + command.Param("action") + "'");

@@ -80,7 +80,7 @@ public sealed partial class ExecutionEngine
                 {
                     case ErrorHandlerOutcome.Completed:
                         return new ExecutionResult(ExecutionStatus.Completed, context.DeclaredOutputs.ToDictionary(
-                            name => name, name => (object?)context.Secrets.RedactValue(
+                            name => name, name => context.Secrets.RedactValue(
                                 context.HasVariable(name) ? context.GetVariable(name) : null),
                             StringComparer.OrdinalIgnoreCase));
                     case ErrorHandlerOutcome.Cancelled:
@@ -679,7 +679,7 @@ public sealed partial class ExecutionEngine
         };
 
     /// <summary>
-    /// Declared alongside the other command sets but not read by any code shown here.
+    /// Declared alongside the other command sets but not read anywhere.
     /// </summary>
     private static readonly HashSet<string> AutoRetryCommands =
         new(StringComparer.OrdinalIgnoreCase)

@@ -720,20 +720,20 @@ internal sealed class FormulaEvaluator
 
             // A negative base to a fractional power has no real answer, and a number past double's
             // range overflows instead of reaching decimal.
-            var result2 = Math.Pow((double)number, (double)exponent);
-            if (double.IsNaN(result2))
+            var powered = Math.Pow((double)number, (double)exponent);
+            if (double.IsNaN(powered))
             {
                 throw Fail(node, "power() has no real result for these numbers");
             }
 
-            if (double.IsInfinity(result2))
+            if (double.IsInfinity(powered))
             {
                 throw Fail(node, "number is too large");
             }
 
             // Converting a finite double above decimal's range throws OverflowException, which the
             // call site reports as too large.
-            return Normalize((decimal)result2);
+            return Normalize((decimal)powered);
         }
     }
 

@@ -134,20 +134,20 @@ public static partial class DataTableOperations
         // A pair like Id=CustomerId names two different columns, so the right CustomerId becomes a column of its
         // own. A pair whose two columns share a name differs at most in casing: the right column is not repeated
         // in the result, and the left key column stands for both.
-        var passenger = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var mergedKeyColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < leftColumns.Count; i++)
         {
             // Only pairs naming the same column on both sides are recorded here. A pair like
             // Id=CustomerId leaves the right column to be copied as a column of its own.
             if (leftColumns[i].Equals(rightColumns[i], StringComparison.OrdinalIgnoreCase))
             {
-                passenger[rightColumns[i]] = leftColumns[i];
+                mergedKeyColumns[rightColumns[i]] = leftColumns[i];
             }
         }
         var fromRight = new List<(string Source, string Output)>();
         foreach (var column in right.Columns)
         {
-            if (passenger.ContainsKey(column))
+            if (mergedKeyColumns.ContainsKey(column))
             {
                 continue;
             }
@@ -213,7 +213,7 @@ public static partial class DataTableOperations
                 {
                     var row = Combine(joined, null, right[i], fromRight);
                     // A right-only row still carries its key values, under the left key column's name.
-                    foreach (var (source, output) in passenger)
+                    foreach (var (source, output) in mergedKeyColumns)
                     {
                         // Without this step, a right-only row would have null in the left key
                         // column, because the matching right key column was left out of the

@@ -99,7 +99,7 @@ public static class ImageMatcher
         var coarseNeedle = needle.Shrink(factor);
 
         // Candidates closer than half the coarse needle are treated as the same place.
-        var candidates = Candidates_(coarseHaystack, coarseNeedle, Candidates,
+        var candidates = PickCandidates(coarseHaystack, coarseNeedle, Candidates,
             Math.Max(1, Math.Min(coarseNeedle.Width, coarseNeedle.Height) / 2));
 
         ImageMatch? best = null;
@@ -146,7 +146,7 @@ public static class ImageMatcher
         return 1;
     }
 
-    private static List<(int X, int Y)> Candidates_(
+    private static List<(int X, int Y)> PickCandidates(
         GrayImage haystack,
         GrayImage needle,
         int count,
@@ -243,9 +243,7 @@ public static class ImageMatcher
         int bottom)
     {
         var n = needle.Width * needle.Height;
-        // The mean is cast to float so the centred needle matches the float buffer it is stored
-        // in.
-        var mean = (float)needle.Pixels.Average();
+        var mean = needle.Pixels.Average();
 
         var centred = new float[n];
         var needleEnergy = 0.0;
