@@ -116,7 +116,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             object payload = element is null
                 ? new { captureId = result.CaptureId, status = result.Status, element = result.Element, steps = result.Steps, message = result.Message }
                 : new { captureId = result.CaptureId, status = result.Status, element, message = result.Message };
-            _ = EmitAsync("capture:web:result", payload, CancellationToken.None);
+            _ = EmitAsync(AgentEvents.CaptureWebResult, payload, CancellationToken.None);
         };
     }
     public event Action? Changed;
@@ -392,7 +392,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             var closed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             string? refusal = null;
             _approval = null;
-            client.On("agent:approval", context =>
+            client.On(AgentEvents.Approval, context =>
             {
                 var element = context.GetValue<JsonElement>(0);
                 _approval = element.GetProperty("status").GetString();
@@ -401,20 +401,20 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             });
             // The server gave this machine a secret (it announced none): keep it and present it from
             // every connection from now on, so the address alone can no longer take the agent's place.
-            client.On("agent:secret", SaveAgentSecretAsync);
+            client.On(AgentEvents.Secret, SaveAgentSecretAsync);
             client.OnDisconnected += (_, reason) => closed.TrySetResult(reason);
             client.OnError += (_, message) =>
             {
                 refusal = message;
                 closed.TrySetResult(message);
             };
-            client.On("task:execute", async context =>
+            client.On(AgentEvents.Execute, async context =>
             {
                 _host.AgentName = Settings.AgentName;
                 var started = _host.TryStart(context.GetValue<JsonElement>(0), this);
                 await context.SendAckDataAsync([new { ok = started }]);
             });
-            client.On("agent:wake", async context =>
+            client.On(AgentEvents.Wake, async context =>
             {
                 var targets = new List<WakeTarget>();
                 if (context.GetValue<JsonElement>(0).TryGetProperty("targets", out var given) && given.ValueKind == JsonValueKind.Array)
@@ -424,7 +424,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 var woken = await WakeOnLan.SendAsync(targets.Take(64), CancellationToken.None);
                 if (woken > 0) _activity.Add(ExecutionLogLevel.Info, $"Woke {woken} machine(s) of this network for the server (Wake-on-LAN)");
             });
-            client.On("task:cancel", async context =>
+            client.On(AgentEvents.Cancel, async context =>
             {
                 var executionId = context.GetValue<JsonElement>(0).GetProperty("executionId").GetString() ?? "";
                 var cancelled = _host.Cancel(executionId);
@@ -432,24 +432,24 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 await context.SendAckDataAsync([new { ok = cancelled }]);
             });
             // The server sends the whole set of triggers whenever it changes.
-            client.On("triggers:sync", async context =>
+            client.On(ServerTriggerServer.SyncEvent, async context =>
             {
                 var applied = _triggers is not null;
                 _triggers?.Apply(TriggerHost.Parse(context.GetValue<JsonElement>(0)));
                 await context.SendAckDataAsync([new { ok = applied }]);
                 _triggers?.FlushAsync();
             });
-            client.On("task:pause", async context =>
+            client.On(AgentEvents.Pause, async context =>
             {
                 var paused = _host.SetPausedFromServer(context.GetValue<JsonElement>(0), true);
                 await context.SendAckDataAsync([new { ok = paused }]);
             });
-            client.On("task:resume", async context =>
+            client.On(AgentEvents.Resume, async context =>
             {
                 var resumed = _host.SetPausedFromServer(context.GetValue<JsonElement>(0), false);
                 await context.SendAckDataAsync([new { ok = resumed }]);
             });
-            client.On("task:debug", async context =>
+            client.On(AgentEvents.Debug, async context =>
             {
                 var request = context.GetValue<JsonElement>(0);
                 if (request.TryGetProperty("run", out _))
@@ -461,7 +461,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 var accepted = _host.Debug(request);
                 await context.SendAckDataAsync([new { ok = accepted }]);
             });
-            client.On("capture:web:start", async context =>
+            client.On(AgentEvents.CaptureWebStart, async context =>
             {
                 var payload = context.GetValue<JsonElement>(0);
                 var captureId = payload.GetProperty("captureId").GetString() ?? "";
@@ -497,14 +497,14 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 if (startOnDesktop && error is null && _host.Current is null) StartBrowserUiWatch(captureId);
                 await context.SendAckDataAsync([new { started = error is null, error }]);
             });
-            client.On("capture:record:finish", async context =>
+            client.On(AgentEvents.CaptureRecordFinish, async context =>
             {
                 var captureId = context.GetValue<JsonElement>(0).GetProperty("captureId").GetString() ?? "";
                 // Passes on what Chrome has seen so far; the result carries the whole step list and
                 // is sent when the page reports it, or by the result timeout if it never does.
                 await FinishRecordingAsync(captureId);
             });
-            client.On("capture:desktop:start", async context =>
+            client.On(AgentEvents.CaptureDesktopStart, async context =>
             {
                 var request = context.GetValue<JsonElement>(0);
                 var captureId = request.GetProperty("captureId").GetString() ?? "";
@@ -519,7 +519,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 await context.SendAckDataAsync([new { started = error is null, error }]);
             });
             // Area pick: the same rubber band, but it returns the screen pixels instead of a control.
-            client.On("capture:region:start", async context =>
+            client.On(AgentEvents.CaptureRegionStart, async context =>
             {
                 var request = context.GetValue<JsonElement>(0);
                 var captureId = request.GetProperty("captureId").GetString() ?? "";
@@ -530,28 +530,28 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 var error = StartRegionPick(captureId, editorWindow, request);
                 await context.SendAckDataAsync([new { started = error is null, error }]);
             });
-            client.On("capture:desktop:cancel", context => CancelPicker(context));
-            client.On("capture:region:cancel", context => CancelPicker(context));
+            client.On(AgentEvents.CaptureDesktopCancel, context => CancelPicker(context));
+            client.On(AgentEvents.CaptureRegionCancel, context => CancelPicker(context));
             // One exploration session: open a page in a browser on this machine and report what its
             // elements are called, or act on one element of it.
-            client.On("explore:start", async context =>
+            client.On(AgentEvents.ExploreStart, async context =>
             {
                 var reply = await ExploreAsync(context.GetValue<JsonElement>(0), start: true);
                 await context.SendAckDataAsync([reply]);
             });
-            client.On("explore:act", async context =>
+            client.On(AgentEvents.ExploreAct, async context =>
             {
                 var reply = await ExploreAsync(context.GetValue<JsonElement>(0), start: false);
                 await context.SendAckDataAsync([reply]);
             });
-            client.On("explore:end", async context =>
+            client.On(AgentEvents.ExploreEnd, async context =>
             {
                 var sessionId = context.GetValue<JsonElement>(0).TryGetProperty("sessionId", out var sid) ? sid.GetString() : null;
                 await EndExplorationAsync(sessionId);
                 await context.SendAckDataAsync([new { ok = true }]);
             });
             // The visible windows of this machine, for the picker's window choices.
-            client.On("windows:list", async context =>
+            client.On(AgentEvents.WindowsList, async context =>
             {
                 object reply;
                 if (_desktopPicker is null || _desktop is null)
@@ -580,7 +580,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 await context.SendAckDataAsync([reply]);
             });
             // The files and folders of one folder on this machine, for browsing a path.
-            client.On("files:list", async context =>
+            client.On(AgentEvents.FilesList, async context =>
             {
                 var request = context.GetValue<JsonElement>(0);
                 var path = request.TryGetProperty("path", out var p) ? p.GetString() : null;
@@ -603,7 +603,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             });
             // The Windows file dialog on this machine, for a 'file path' input of a task: one dialog
             // at a time, and a dialog that cannot be shown says why.
-            client.On("path:pick", async context =>
+            client.On(AgentEvents.PathPick, async context =>
             {
                 var request = context.GetValue<JsonElement>(0);
                 object reply;
@@ -641,7 +641,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             });
             // The item selector of an extract, read from the page and sent back with one value per
             // declared column. It runs in the tray process, where the browser is.
-            client.On("capture:web:preview", async context =>
+            client.On(AgentEvents.CaptureWebPreview, async context =>
             {
                 var request = context.GetValue<JsonElement>(0);
                 object reply;
@@ -667,7 +667,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
                 }
                 await context.SendAckDataAsync([reply]);
             });
-            client.On("capture:web:cancel", async context =>
+            client.On(AgentEvents.CaptureWebCancel, async context =>
             {
                 var captureId = context.GetValue<JsonElement>(0).GetProperty("captureId").GetString() ?? "";
                 // A recording that is cancelled in the editor is ended without handing in its steps.
@@ -768,7 +768,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     }
 
     private string? StartDesktopPick(string captureId, nint editorWindow, DesktopTechnology technology) =>
-        StartPick(captureId, editorWindow, "Desktop element", "capture:desktop:result",
+        StartPick(captureId, editorWindow, "Desktop element", AgentEvents.CaptureDesktopResult,
             async cancellationToken =>
             {
                 var outcome = await _desktopPicker!.PickAsync(cancellationToken, technology);
@@ -778,7 +778,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
     // Area pick: rubber band with the rectangle capture's own picker; the result is a rectangle
     // relative to the window it was picked in (or to the screen when there is none).
     private string? StartRegionPick(string captureId, nint editorWindow, JsonElement request) =>
-        StartPick(captureId, editorWindow, "Screen area", "capture:region:result",
+        StartPick(captureId, editorWindow, "Screen area", AgentEvents.CaptureRegionResult,
             async cancellationToken =>
             {
                 var pointOnly = request.TryGetProperty("point", out var pointProbe) && pointProbe.ValueKind == JsonValueKind.True;
@@ -982,8 +982,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         }
         if (web)
         {
-            var started = await _webCapture.StartCaptureAsync(captureId, false, url, true);
-            web = started;
+            web = await _webCapture.StartCaptureAsync(captureId, false, url, true);
         }
         if (desktop)
         {
@@ -1047,7 +1046,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             _ = Task.Run(async () =>
             {
                 await EndRecordingAsync(session);
-                await EmitAsync("capture:web:result", new { captureId = session.CaptureId, status = result.Status, message = result.Message }, CancellationToken.None);
+                await EmitAsync(AgentEvents.CaptureWebResult, new { captureId = session.CaptureId, status = result.Status, message = result.Message }, CancellationToken.None);
             });
     }
 
@@ -1070,7 +1069,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
             _activity.Add(ExecutionLogLevel.Warning, $"The recording is large; {pictureFit} steps are sent without their screenshot");
         Galnenex.Agent.Core.Interop.Foreground.Bring(session.EditorWindow);
         _activity.Add(ExecutionLogLevel.Info, $"Recording finished ({steps.Count} steps)");
-        await EmitAsync("capture:web:result", new { captureId = session.CaptureId, status = "recorded", steps }, CancellationToken.None);
+        await EmitAsync(AgentEvents.CaptureWebResult, new { captureId = session.CaptureId, status = "recorded", steps }, CancellationToken.None);
     }
 
     // How long the browser's steps are waited for after Stop before the recording is handed in
@@ -1154,7 +1153,7 @@ public sealed partial class AgentConnection : IAgentChannel, IAsyncDisposable
         try
         {
             while (await timer.WaitForNextTickAsync(cancellationToken))
-                await EmitAsync("agent:heartbeat", new { running = _host.Current is not null ? 1 : 0 }, cancellationToken);
+                await EmitAsync(AgentEvents.Heartbeat, new { running = _host.Current is not null ? 1 : 0 }, cancellationToken);
         }
         catch (OperationCanceledException) { }
     }

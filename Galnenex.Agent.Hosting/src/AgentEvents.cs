@@ -8,7 +8,7 @@ public static class AgentEvents
     /// <summary>Outbound roster/health beat.</summary>
     public const string Heartbeat = "agent:heartbeat";
 
-    /// <summary>Outbound: the approval secret.</summary>
+    /// <summary>Inbound: the approval secret.</summary>
     public const string Secret = "agent:secret";
 
     /// <summary>Inbound: run a job.</summary>
@@ -26,10 +26,10 @@ public static class AgentEvents
     /// <summary>Outbound terminal report.</summary>
     public const string Complete = "task:complete";
 
-    /// <summary>Outbound debug snapshot.</summary>
+    /// <summary>Inbound step control.</summary>
     public const string Debug = "task:debug";
 
-    /// <summary>Inbound step control.</summary>
+    /// <summary>Outbound debug snapshot.</summary>
     public const string DebugState = "task:debug:state";
 
     /// <summary>Outbound per-node timing.</summary>
@@ -47,7 +47,7 @@ public static class AgentEvents
     /// <summary>Inbound: cancel web recording.</summary>
     public const string CaptureWebCancel = "capture:web:cancel";
 
-    /// <summary>Outbound preview during capture.</summary>
+    /// <summary>Inbound: preview during capture.</summary>
     public const string CaptureWebPreview = "capture:web:preview";
 
     /// <summary>Outbound recording result.</summary>
@@ -104,7 +104,7 @@ public static class AgentEvents
     /// <summary>Outbound: the run has paused.</summary>
     public const string Paused = "task:paused";
 
-    /// <summary>Inbound: a flow-control verb against a running run.</summary>
+    /// <summary>Outbound: a flow-control verb against a running run.</summary>
     public const string Control = "task:control";
 
     /// <summary>Inbound: ask whether the agent could take a run right now.</summary>

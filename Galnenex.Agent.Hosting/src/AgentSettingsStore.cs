@@ -47,7 +47,7 @@ public sealed partial class AgentSettingsStore
         var path = Adopted(Environment.SpecialFolder.CommonApplicationData, true);
         return new AgentSettingsStore(path, DataProtectionScope.LocalMachine, IsElevated()
             ? ProtectedIdentityFile.ForMachine()
-            : new IdentityPipeClient("Melvedex.Agent.Identity"));
+            : new IdentityPipeClient(IdentityPipeClient.DefaultPipeName));
     }
 
     private static bool IsElevated()

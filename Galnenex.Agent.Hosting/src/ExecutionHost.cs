@@ -93,10 +93,10 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
         {
             // A missing or non-numeric variableSyntax counts as 1. Below 2 the command trees are
             // upgraded to enclosed variable syntax; below 3 the implicit error variable stays on.
-            var legacyTokens = payload.TryGetProperty("variableSyntax", out var syntax) && syntax.ValueKind == JsonValueKind.Number
+            var syntaxVersion = payload.TryGetProperty("variableSyntax", out var syntax) && syntax.ValueKind == JsonValueKind.Number
                 ? syntax.GetInt32()
                 : 1;
-            var enclosed = legacyTokens >= 2;
+            var enclosed = syntaxVersion >= 2;
 
             IReadOnlyList<CommandNode> Parse(JsonElement element)
             {
@@ -131,7 +131,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
                 Healing: payload.TryGetProperty("healing", out var healing) && healing.ValueKind == JsonValueKind.Object
                     ? ParseHealing(healing)
                     : HealingOptions.Default,
-                ImplicitErrorVariable: legacyTokens < 3,
+                ImplicitErrorVariable: syntaxVersion < 3,
                 Globals: payload.TryGetProperty("globals", out var globals) && globals.ValueKind == JsonValueKind.Array
                     ? globals.EnumerateArray()
                         .Select(global => new GlobalValue(
@@ -221,7 +221,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
             Changed?.Invoke();
             lock (gate)
                 reports = reports.ContinueWith(
-                    _ => channel.EmitAsync("task:paused", new { executionId, paused, message }), TaskScheduler.Default).Unwrap();
+                    _ => channel.EmitAsync(AgentEvents.Paused, new { executionId, paused, message }), TaskScheduler.Default).Unwrap();
         };
     }
 
@@ -358,7 +358,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
     {
         var startedAt = DateTimeOffset.Now;
         activity.Add(ExecutionLogLevel.Info, $"Running '{request.TaskName}' (execution {request.ExecutionId})");
-        await channel.EmitAsync("task:status", new { executionId = request.ExecutionId, status = "Running" });
+        await channel.EmitAsync(AgentEvents.Status, new { executionId = request.ExecutionId, status = "Running" });
 
         var sink = new StreamingLogSink(channel, request.ExecutionId, activity);
         var performanceSink = new StreamingPerformanceSink(channel, request.ExecutionId);
@@ -439,7 +439,7 @@ public sealed class ExecutionHost(ExecutionEngine engine, AgentActivityLog activ
 
         var error = result.Error;
 
-        var reported = await channel.EmitAsync("task:complete", new
+        var reported = await channel.EmitAsync(AgentEvents.Complete, new
         {
             executionId = request.ExecutionId,
             status = result.Status.ToString(),

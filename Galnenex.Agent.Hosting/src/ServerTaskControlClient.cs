@@ -21,7 +21,7 @@ public sealed class ServerTaskControlClient : ITaskControlClient
 
         var connection = services.GetRequiredService<AgentConnection>();
         // The action travels in lower case, so for example Kill becomes "kill".
-        var reply = await connection.RequestAsync("task:control",
+        var reply = await connection.RequestAsync(AgentEvents.Control,
             new { executionId, action = action.ToString().ToLowerInvariant(), task, message }, cancellationToken)
             ?? throw new InvalidOperationException("The server did not answer (it may be an older version)");
 

@@ -211,8 +211,8 @@ public sealed class TriggerHost : IDisposable
     {
         // A mail with an Id gets an id built from its folder and Id, so sending it twice gives the
         // same event id; without an Id a fresh one is used.
-        var id = data.TryGetValue("Id", out var mail) && mail is not null
-            ? $"mail:{data.GetValueOrDefault("Folder")}:{mail}"
+        var id = data.TryGetValue("Id", out var mailId) && mailId is not null
+            ? $"mail:{data.GetValueOrDefault("Folder")}:{mailId}"
             : Guid.NewGuid().ToString("N");
         // Ids longer than 100 characters are replaced by "mail:" plus a 64-character hex SHA-256,
         // 69 characters in all, and the same mail always gives the same id.
