@@ -79,11 +79,11 @@ if (dataFolderNotes.Count > 0)
 {
     // Notes go through the host's logger factory so they reach the file sink and the event log,
     // not only the console.
-    var notes = host.Services.GetRequiredService<ILoggerFactory>()
+    var logger = host.Services.GetRequiredService<ILoggerFactory>()
         .CreateLogger("Galnenex.Agent.DataFolder");
     foreach (var note in dataFolderNotes)
     {
-        notes.LogWarning("{Note}", note);
+        logger.LogWarning("{Note}", note);
     }
 }
 

@@ -11,7 +11,7 @@ using Galnenex.Agent.Hosting;
 namespace Galnenex.Agent.Updates;
 
 /// <summary>
-/// The agent building block (docs/architecture.md): every half hour, and a bit after starting, asks
+/// Every half hour, and a bit after starting, asks
 /// the server whether a newer installer is published, and when there is one and auto-update is
 /// on, downloads it, checks it (name, SHA-256, size, signature) and puts it to work with msiexec:
 /// installing over the running agent replaces the files and restarts the service, so the
