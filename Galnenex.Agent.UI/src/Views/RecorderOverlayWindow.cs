@@ -123,24 +123,24 @@ internal sealed class RecorderOverlayWindow : Window
     {
         // Bounds arrive in screen pixels and are mapped into window coordinates, which also
         // absorbs the virtual-screen offset and DPI scaling.
-        var p = PointFromScreen(new System.Windows.Point(bounds.Left, bounds.Top));
-        var q = PointFromScreen(new System.Windows.Point(bounds.Right, bounds.Bottom));
-        Canvas.SetLeft(frame, p.X - pad);
-        Canvas.SetTop(frame, p.Y - pad);
+        var topLeft = PointFromScreen(new System.Windows.Point(bounds.Left, bounds.Top));
+        var bottomRight = PointFromScreen(new System.Windows.Point(bounds.Right, bounds.Bottom));
+        Canvas.SetLeft(frame, topLeft.X - pad);
+        Canvas.SetTop(frame, topLeft.Y - pad);
         // The frame grows by pad on each side; for example, a 100 x 20 control with pad 3 gives a
         // 106 x 26 frame. It never shrinks below 4 x 4.
-        frame.Width = Math.Max(4, q.X - p.X + pad * 2);
-        frame.Height = Math.Max(4, q.Y - p.Y + pad * 2);
+        frame.Width = Math.Max(4, bottomRight.X - topLeft.X + pad * 2);
+        frame.Height = Math.Max(4, bottomRight.Y - topLeft.Y + pad * 2);
         frame.Visibility = Visibility.Visible;
 
         ((TextBlock)labelBox.Child).Text = label;
         labelBox.Visibility = Visibility.Visible;
         // The label is measured so its height is known before it is placed above the frame.
         labelBox.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-        Canvas.SetLeft(labelBox, p.X);
+        Canvas.SetLeft(labelBox, topLeft.X);
         // The label sits 5 px above the frame, but falls back to below it when the frame starts
         // within 30 px of the top edge and would push it off screen.
-        Canvas.SetTop(labelBox, p.Y > 30 ? p.Y - labelBox.DesiredSize.Height - 5 : q.Y + 5);
+        Canvas.SetTop(labelBox, topLeft.Y > 30 ? topLeft.Y - labelBox.DesiredSize.Height - 5 : bottomRight.Y + 5);
     }
 
     private static Border Label(Brush background, string font) => new()
